@@ -1066,7 +1066,7 @@ namespace AlleTo.Game
         void OnNetState(NetState state)
         {
             if (_disposed) return;
-            if (state != NetState.Open)
+            if (state != NetState.Connected)
             {
                 // Anything but an open connection drops the live world state; the next welcome sends it again.
                 _fishingCast = null; _fishingPeers = Array.Empty<PlayerState>(); _view?.Fishing.Clear();
@@ -1091,7 +1091,7 @@ namespace AlleTo.Game
                 SetFlying(false);
                 if (_view != null && _view.Projectiles != null) _view.Projectiles.Clear();
             }
-            if (state == NetState.Open)
+            if (state == NetState.Connected)
             {
                 _net.Send(new HelloMsg
                 {
@@ -1102,7 +1102,7 @@ namespace AlleTo.Game
                     appearance = PlayerPrefs.GetString("colonize.appearance", "african"),
                 });
             }
-            else if (state == NetState.Closed && !_userDisconnect)
+            else if (state == NetState.Disconnected && !_userDisconnect)
             {
                 int? status = _net.LastCloseStatus;
                 // 4003 clears the stored account session, so the next login asks for credentials
@@ -1215,7 +1215,7 @@ namespace AlleTo.Game
             _ui.SetHealth(_hp, _maxHp);
             SetVitals(m.food, m.water);
             _ui.SetOxygen(m.oxygen ?? 60f);
-            _stamina.ApplyServer(m.stamina, reset: true);
+            _stamina.ApplyServer(m.stamina, exact: true);
             PushStamina(force: true);
             _timeKnown = true; _clockText = null;
             UpdateDayNight();
@@ -1254,7 +1254,7 @@ namespace AlleTo.Game
                         ShowBanner(seconds > 0 ? "Connection lost. Reconnecting in " + seconds + "s…" : "Connection lost. Reconnecting…", StatusLevel.Warn);
                     }
                     break;
-                case NetState.Open:
+                case NetState.Connected:
                     if (_net.Welcomed) ShowBanner(null, StatusLevel.Info); // hides the banner
                     else ShowBanner("Joining…", StatusLevel.Info);
                     break;
@@ -1452,8 +1452,8 @@ namespace AlleTo.Game
             }
 
             _use.FillSkin = Items.Held(_slots, _selected)?.Id == "waterskin";
-            _use.Update(player.X, player.Y, player.Z, player.Swimming, _rig.Yaw, ox, oy, oz, dirX, dirY, dirZ, _net.PlayerId, lootableBag: _lootBagId != null,
-                flintPouch: Items.Held(_slots, _selected)?.Id == "flint_knife");
+            _use.Update(player.X, player.Y, player.Z, player.Swimming, _rig.Yaw, ox, oy, oz, dirX, dirY, dirZ, _net.PlayerId, hasBag: _lootBagId != null,
+                knife: Items.Held(_slots, _selected)?.Id == "flint_knife");
         }
 
         void Use()

@@ -79,7 +79,7 @@ namespace AlleTo.UI
             // menu.
             backdrop.raycastTarget = true;
             UiFactory.Stretch(backdrop.rectTransform, 0);
-            var glow = UiFactory.Panel("Glow", backdrop.transform, new Color(0.08f, 0.22f, 0.3f, 0.35f), raycast: true, cornerRadius: 0.08f);
+            var glow = UiFactory.Panel("Glow", backdrop.transform, new Color(0.08f, 0.22f, 0.3f, 0.35f), raycast: true, radius: 0.08f);
             var glowRt = (RectTransform)glow.rectTransform;
             // The glow spills past the screen edges on purpose. Anchors outside 0–1 push its
             // rounded corners off screen.
@@ -164,10 +164,10 @@ namespace AlleTo.UI
             _status.gameObject.AddComponent<LayoutElement>().minHeight = 26f;
 
             // Determinate/indeterminate progress bar for long downloads and the server handshake.
-            var barBg = UiFactory.Panel("Progress", panel.transform, new Color(1, 1, 1, 0.08f), raycast: true, cornerRadius: 6f);
+            var barBg = UiFactory.Panel("Progress", panel.transform, new Color(1, 1, 1, 0.08f), raycast: true, radius: 6f);
             UiFactory.Size(barBg, height: 6f);
             _bar = barBg.gameObject;
-            var fill = UiFactory.Panel("Fill", barBg.transform, UiTheme.Accent2, raycast: true, cornerRadius: 6f);
+            var fill = UiFactory.Panel("Fill", barBg.transform, UiTheme.Accent2, raycast: true, radius: 6f);
             _barFill = (RectTransform)fill.rectTransform;
             _barFill.anchorMin = Vector2.zero;
             // The fill starts at zero width. SetProgress widens it by moving anchorMax.x.

@@ -41,7 +41,7 @@ namespace AlleTo.UI
             var dim = UiFactory.Panel("Dim", root, new Color(0.01f, 0.02f, 0.04f, 0.55f), false, 1.6f);
             dim.raycastTarget = true;
             UiFactory.Stretch(dim.rectTransform);
-            var card = UiFactory.Panel("Card", root, UiTheme.PanelStrong, bevel: 1.2f);
+            var card = UiFactory.Panel("Card", root, UiTheme.PanelStrong, radius: 1.2f);
             var cardRect = card.rectTransform;
             cardRect.anchorMin = cardRect.anchorMax = new Vector2(0.5f, 0.5f);
             cardRect.pivot = new Vector2(0.5f, 0.5f);
@@ -50,7 +50,7 @@ namespace AlleTo.UI
             UiFactory.VStack(card.gameObject, 28, 20, 8);
             // Card width is fixed at 460 while its height follows the stacked children, which is
             // why sizeDelta.y starts at zero.
-            UiFactory.FitContent(card.gameObject, height: true);
+            UiFactory.FitContent(card.gameObject, fitHeight: true);
             UiFactory.Label("Title", card.transform, "Settings", 32, UiTheme.Accent, TextAnchor.MiddleCenter,
                 FontStyle.Bold);
             UiFactory.Label("Sub", card.transform, "The world keeps going while you're here.", 17, UiTheme.Muted,
@@ -94,7 +94,7 @@ namespace AlleTo.UI
             players.pivot = new Vector2(0.5f, 1f);
             players.sizeDelta = Vector2.zero;
             UiFactory.VStack(players.gameObject, 4, 4);
-            UiFactory.FitContent(players.gameObject, height: true);
+            UiFactory.FitContent(players.gameObject, fitHeight: true);
             _online = UiFactory.Label("Online", players, "Players online: loading…", 15, UiTheme.Text,
                 TextAnchor.MiddleLeft);
             // Overflow lets the label grow past its rect, so FitContent can size the scrolling
@@ -208,12 +208,12 @@ namespace AlleTo.UI
             UiFactory.Size(row, -1, 45);
             var label = UiFactory.Label("Label", row, "", 15, UiTheme.Text, TextAnchor.UpperLeft);
             UiFactory.Stretch(label.rectTransform);
-            var track = UiFactory.Panel("Slider", row, new Color(.08f, .11f, .15f), bevel: 1.6f);
+            var track = UiFactory.Panel("Slider", row, new Color(.08f, .11f, .15f), radius: 1.6f);
             track.raycastTarget = true;
             var rect = track.rectTransform;
             rect.anchorMin = new Vector2(0, 0); rect.anchorMax = new Vector2(1, 0); rect.pivot = new Vector2(.5f, 0);
             rect.offsetMin = new Vector2(8, 2); rect.offsetMax = new Vector2(-8, 16);
-            var handle = UiFactory.Panel("Handle", rect, UiTheme.Accent, bevel: 1.6f); handle.raycastTarget = true;
+            var handle = UiFactory.Panel("Handle", rect, UiTheme.Accent, radius: 1.6f); handle.raycastTarget = true;
             handle.rectTransform.sizeDelta = new Vector2(18, 20);
             var slider = track.gameObject.AddComponent<Slider>(); slider.minValue = 0; slider.maxValue = 100;
             slider.wholeNumbers = true; slider.handleRect = handle.rectTransform; slider.targetGraphic = handle;

@@ -42,7 +42,7 @@ namespace AlleTo.World
         public Color LocalShirt = new Color(0.62f, 0.57f, 0.49f);
 
         /// <summary>The armour look the local player is wearing.</summary>
-        public ArmorLook LocalChest = null;
+        public ArmorLook LocalChest = ArmorLook.None;
 
         /// <summary>The local player's rig, or null when there is none.</summary>
         public Transform LocalAvatar = null;

@@ -509,7 +509,7 @@ namespace AlleTo.World
         // ------------------------------------------------------------------
         public void Surface(int cols, int rows, Func<float, float, Vector3> pos,
                             Func<Vector3, Vector3> outward, int layer,
-                            Func<float, float, Color> color, float uTiles, float vTiles,
+                            Func<float, float, Color> color, float uTiles = 1f, float vTiles = 1f,
                             Func<float, float, bool> skip = null,
                             Func<float, float, float> wear = null)
         {

@@ -1054,7 +1054,7 @@ namespace AlleTo.World.Characters
         void UpdateSleeve()
         {
             if (_sleeve == null || _kit == null) return;
-            var look = _kit.LocalChest == ArmorLook.Mail ? ArmorLook.Mail : _kit.LocalChest == ArmorLook.Hide ? ArmorLook.Hide : ArmorLook.Wear;
+            var look = _kit.LocalChest == ArmorLook.Mail ? ArmorLook.Mail : _kit.LocalChest == ArmorLook.Hide ? ArmorLook.Hide : ArmorLook.None;
             // Real materials show mail and hide through their own textures with a white tint; the
             // procedural arm tints hide with a fixed colour.
             var col = look == ArmorLook.Mail ? Color.white : look == ArmorLook.Hide ? (_assets != null ? Color.white : HideSleeve) : _kit.LocalShirt;

@@ -160,9 +160,9 @@ namespace AlleTo.World.Characters
                 b.Polyhedron(MeshBuilder.Solid.Icosahedron, 1, u => u * 0.010f, Vector3.zero, Color.white));
             for (int side = -1; side <= 1; side += 2)
             {
-                Part(this._body, eye, WorldPalette.Srgb(0xB7_AE_8F), smooth: 1.2f).localPosition =
+                Part(this._body, eye, WorldPalette.Srgb(0xB7_AE_8F), gloss: 1.2f).localPosition =
                     new Vector3(side * 0.026f, 0.045f, 0.27f);
-                Part(this._body, pupil, WorldPalette.Srgb(0x05_05_05), smooth: 1.6f).localPosition =
+                Part(this._body, pupil, WorldPalette.Srgb(0x05_05_05), gloss: 1.6f).localPosition =
                     new Vector3(side * 0.036f, 0.046f, 0.275f);
             }
 
