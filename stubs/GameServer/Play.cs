@@ -1,5 +1,7 @@
 // Stand-in for the AlleTo game server's protocol on /ws (003_AlleToNet/src/Protocol.cs and Messages.cs):
-// pong, hello -> welcome and the state lists, snapshots at 20 Hz, chat, roster, voice and containers.
+// pong, hello -> welcome and the state lists (or a close: 4001 protocol, 4003 no account, 4000 to the older
+// connection of the same player), snapshots at 20 Hz, chat, roster, voice and containers.
+// A test adds to the snapshots (Scene) and sends other server messages (SendAsync).
 // Every message it receives is printed as one line "<t> <json>"; none of them changes the world.
 using System;
 using System.Collections.Concurrent;
@@ -30,16 +32,29 @@ public sealed partial class GameServer
     }
 
     readonly ConcurrentDictionary<Peer, bool> _peers = new ConcurrentDictionary<Peer, bool>();
+    /// <summary>The protocol a hello must carry; another one is closed with 4001.</summary>
+    public int ProtocolVersion { get; set; } = GameConfig.ProtocolVersion;
     /// <summary>"name:N" and "token:T" to the player id and token first given for them.</summary>
     readonly Dictionary<string, (string id, string token)> _players = new Dictionary<string, (string, string)>();
 
     static double Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
+    /// <summary>What a test adds to every snapshot (creatures, vessels, riders, crossbow, bags): the stand-in has no rules that make them.</summary>
+    public SnapshotMsg Scene { get; } = new SnapshotMsg();
+
+    /// <summary>Sends a server message (e.g. died, respawn) to every welcomed player, as the game server would.</summary>
+    public async Task SendAsync(object msg)
+    {
+        foreach (Peer p in _peers.Keys) await Send(p, msg);
+    }
+
     void MapPlay(WebApplication app) => app.Map(GameConfig.WsPath, async c =>
     {
         if (!c.WebSockets.IsWebSocketRequest) { c.Response.StatusCode = 400; return; }
         var peer = new Peer { Socket = await c.WebSockets.AcceptWebSocketAsync() };
-        try { await Serve(peer, c.RequestAborted); }
+        // Stopping the server drops its connections, as a server that goes down does.
+        using var ends = CancellationTokenSource.CreateLinkedTokenSource(c.RequestAborted, app.Lifetime.ApplicationStopping);
+        try { await Serve(peer, ends.Token); }
         catch (Exception e) when (e is WebSocketException || e is OperationCanceledException) { }
         finally { _peers.TryRemove(peer, out _); peer.Socket.Dispose(); }
     });
@@ -108,7 +123,7 @@ public sealed partial class GameServer
 
     async Task<bool> Hello(Peer peer, HelloMsg hello)
     {
-        if (hello.protocol != GameConfig.ProtocolVersion) { await Close(peer, 4001, "Protocol mismatch"); return false; }
+        if (hello.protocol != ProtocolVersion) { await Close(peer, 4001, "Protocol mismatch"); return false; }
         Account account = AccountOf(hello.session);
         if (AccountsRequired && account == null) { await Close(peer, 4003, "Sign in again"); return false; }
         string name = account?.Username ?? (string.IsNullOrWhiteSpace(hello.name) ? "Wanderer" : hello.name.Trim());
@@ -121,6 +136,8 @@ public sealed partial class GameServer
                 _players["name:" + name] = _players["token:" + who.token] = who;
             }
         }
+        // The same player joining again replaces the older connection.
+        foreach (Peer old in _peers.Keys.Where(p => p.State.id == who.id)) { _peers.TryRemove(old, out _); await Close(old, 4000, "Logged in elsewhere"); }
         int color = SocialRules.AppearanceColors[Math.Max(0, Array.IndexOf(SocialRules.AppearanceIds, hello.appearance))];
         float y = World.Terrain.HeightAt(GameConfig.SpawnX, GameConfig.SpawnZ);
         List<ItemStack> slots = World.Inventory();
@@ -154,8 +171,10 @@ public sealed partial class GameServer
     static async Task Close(Peer peer, int code, string reason)
     {
         using var timeout = new CancellationTokenSource(2000);
+        await peer.SendLock.WaitAsync();
         try { await peer.Socket.CloseAsync((WebSocketCloseStatus)code, reason, timeout.Token); }
         catch (OperationCanceledException) { }
+        finally { peer.SendLock.Release(); }
     }
 
     /// <summary>Every tick, each welcomed player gets the others' last states.</summary>
@@ -168,7 +187,8 @@ public sealed partial class GameServer
             {
                 Peer[] all = _peers.Keys.ToArray();
                 foreach (Peer p in all)
-                    await Send(p, new SnapshotMsg { t = "snapshot", serverTime = Now, players = all.Where(o => o != p).Select(o => o.State).ToList() });
+                    await Send(p, new SnapshotMsg { t = "snapshot", serverTime = Now, players = all.Where(o => o != p).Select(o => o.State).ToList(),
+                        creatures = Scene.creatures, vessels = Scene.vessels, vesselRiders = Scene.vesselRiders, rider = Scene.rider, crossbow = Scene.crossbow, bags = Scene.bags });
             }
         }
         catch (OperationCanceledException) { }

@@ -40,6 +40,8 @@ public sealed partial class GameServer : IAsyncDisposable
     public bool AccountsRequired { get; private set; }
     /// <summary>Path of the PEM certificate written for --https, else null.</summary>
     public string CertificatePath { get; private set; }
+    /// <summary>The bound https port (443 for --https; a test may ask for 0, a free one), else 0.</summary>
+    public int HttpsPort { get; private set; }
 
     public static async Task<int> Main(string[] args)
     {
@@ -67,21 +69,21 @@ public sealed partial class GameServer : IAsyncDisposable
 
     /// <summary>Builds and starts the stand-in on a loopback http URL (port 0 picks a free port).</summary>
     public static async Task<GameServer> StartAsync(string url = "http://127.0.0.1:0", bool accounts = false,
-        string latest = ReleaseVersion.Current, bool https = false)
+        string latest = ReleaseVersion.Current, bool https = false, int httpsPort = 443)
     {
         var uri = new Uri(url);
         if (uri.Scheme != "http" || !uri.IsLoopback) throw new ArgumentException("--urls must be a loopback http URL", nameof(url));
         if (ReleaseVersion.Compare(latest, latest) == null) throw new ArgumentException("--latest must be X.Y.Z", nameof(latest));
         var server = new GameServer { AccountsRequired = accounts };
         server.SetLatest(latest);
-        X509Certificate2 cert = https ? server.MakeCertificate() : null;
+        X509Certificate2 cert = https ? server.MakeCertificate(httpsPort == 443 ? "" : "-" + Guid.NewGuid().ToString("N")) : null;
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k =>
         {
             k.Listen(IPAddress.Loopback, uri.Port);
-            if (cert != null) k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(cert));
+            if (cert != null) k.Listen(IPAddress.Loopback, httpsPort, l => l.UseHttps(cert));
         });
         WebApplication app = server._app = builder.Build();
         app.UseWebSockets();
@@ -89,8 +91,9 @@ public sealed partial class GameServer : IAsyncDisposable
         server.MapServices(app);
         server.MapPlay(app);
         await app.StartAsync();
-        server.Address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()
-            .Addresses.First(a => a.StartsWith("http://", StringComparison.Ordinal));
+        ICollection<string> addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
+        server.Address = addresses.First(a => a.StartsWith("http://", StringComparison.Ordinal));
+        server.HttpsPort = addresses.Where(a => a.StartsWith("https://", StringComparison.Ordinal)).Select(a => new Uri(a).Port).FirstOrDefault();
         server.StartSnapshots(app.Lifetime.ApplicationStopping);
         return server;
     }
@@ -101,6 +104,7 @@ public sealed partial class GameServer : IAsyncDisposable
     {
         await _app.StopAsync();
         await _app.DisposeAsync();
+        if (HttpsPort != 443 && CertificatePath != null) File.Delete(CertificatePath);
     }
 
     void Print(string line)
@@ -109,7 +113,7 @@ public sealed partial class GameServer : IAsyncDisposable
         Console.WriteLine(line);
     }
 
-    X509Certificate2 MakeCertificate()
+    X509Certificate2 MakeCertificate(string suffix)
     {
         using RSA key = RSA.Create(2048);
         var request = new CertificateRequest("CN=" + Hosts[0], key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -119,7 +123,7 @@ public sealed partial class GameServer : IAsyncDisposable
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
         X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        CertificatePath = Path.Combine(Path.GetTempPath(), "alleto-gameserver.pem");
+        CertificatePath = Path.Combine(Path.GetTempPath(), "alleto-gameserver" + suffix + ".pem");
         File.WriteAllText(CertificatePath, cert.ExportCertificatePem() + "\n");
         return cert;
     }

@@ -27,11 +27,19 @@ public sealed partial class GameServer
     readonly Dictionary<string, Account> _sessions = new Dictionary<string, Account>();
     UpdateManifest _latest;
     byte[] _payload;
+    /// <summary>The checkout request ids answered so far, and those whose checkout has expired (410).</summary>
+    readonly HashSet<string> _checkouts = new HashSet<string>(), _expired = new HashSet<string>();
 
     /// <summary>Adds credits to a registered account. For tests only: no request can do this.</summary>
     public void GiveCredits(string email, int credits)
     {
         lock (_accounts) _accounts[email].Credits += credits;
+    }
+
+    /// <summary>Lets every checkout answered so far expire, as a hosted checkout does after a while. For tests only.</summary>
+    public void ExpireCheckouts()
+    {
+        lock (_accounts) _expired.UnionWith(_checkouts);
     }
 
     Account AccountOf(string session)
@@ -48,7 +56,8 @@ public sealed partial class GameServer
 
     static (object, int) Fail(string error, int status) => (new { error }, status);
 
-    void SetLatest(string version)
+    /// <summary>Sets the release the update feed offers (also for a test, while it runs).</summary>
+    public void SetLatest(string version)
     {
         _payload = new byte[64 * 1024];
         new Random(1).NextBytes(_payload);
@@ -129,7 +138,7 @@ public sealed partial class GameServer
     {
         JObject body = await ReadJson(c);
         Account me = AccountOf(Bearer(c));
-        string skin = (string)body["skin"];
+        string skin = (string)body["skin"], requestId = (string)body["requestId"] ?? "";
         int index = Array.IndexOf(SocialRules.AppearanceIds, skin), credits = (int?)body["credits"] ?? 0;
         (object body, int status) r;
         lock (_accounts)
@@ -148,7 +157,9 @@ public sealed partial class GameServer
                     break;
                 case "checkout" when me == null: r = Fail("Sign in to buy credits.", 401); break;
                 case "checkout" when credits < 50 || credits > 100000: r = Fail("Enter 50–100,000 whole credits.", 400); break;
+                case "checkout" when _expired.Contains(requestId): r = Fail("Checkout expired.", 410); break;
                 case "checkout":
+                    _checkouts.Add(requestId);
                     r = (new StoreCheckout { paid = false, url = "https://checkout.stripe.com/c/pay/cs_test_" + Guid.NewGuid().ToString("N") }, 200);
                     break;
                 default: r = Fail("Not found.", 404); break;

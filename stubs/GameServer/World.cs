@@ -1,7 +1,7 @@
 // Stand-in for the world that an AlleTo game server publishes under /data (as 003_AlleToNet's
 // WorldClient reads it): a small generated island around the spawn at the origin, laid out so that every
-// job can be tried from the spawn facing +z, the initial structures and deployables that Play.cs sends,
-// and a map layer rendered from the heights as a PNG.
+// job can be tried a few metres from the spawn (on its +z side: the player spawns facing -z and turns round),
+// the initial structures and deployables that Play.cs sends, and a map layer rendered from the heights as a PNG.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -49,6 +49,7 @@ static class World
     public static readonly List<DeployableState> Deployables = new List<DeployableState>
     {
         Deployable("deployable_1", "storage_box", -2.5f, 9), Deployable("deployable_2", "campfire", 1, 10),
+        Deployable("deployable_3", "tanning_rack", 3.5f, 10),
     };
     /// <summary>What openContainer shows; the storage box holds a few things.</summary>
     public static readonly Dictionary<string, ContainerView> Containers = Deployables.ToDictionary(d => d.id, d =>

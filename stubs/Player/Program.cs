@@ -103,6 +103,10 @@ static class Program
                     var path = line.Substring(parts[0].Length).Trim();
                     if (!StandInUi.Click(path)) Console.Error.WriteLine("click: nothing active at " + path);
                     break;
+                case "drag":
+                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (!StandInUi.Drag(Arg(1), Arg(2))) Console.Error.WriteLine("drag: no slot at " + Arg(1) + " or " + Arg(2));
+                    break;
                 case "type":
                     if (!StandInUi.Type(Arg(1), parts.Length > 2 ? parts[2] : "")) Console.Error.WriteLine("type: no active input field at " + Arg(1));
                     break;

@@ -56,10 +56,20 @@ public static class RectTransformUtility
 
     public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
     {
-        localPoint = rect.InverseTransformPoint(screenPoint);
+        localPoint = screenPoint - ScreenPivot(rect);
         return true;
     }
 
     public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        => rect.rect.Contains((Vector2)rect.InverseTransformPoint(screenPoint));
+        => rect.rect.Contains(screenPoint - ScreenPivot(rect));
+
+    // Where a rect's pivot lies on the screen: a root canvas fills it from (0, 0); a child's pivot sits at its
+    // anchors in the parent's rect plus anchoredPosition (UI scale and rotation are taken as none).
+    private static Vector2 ScreenPivot(RectTransform rect)
+    {
+        if (!(rect.parent is RectTransform parent)) return Vector2.Scale(rect.pivot, rect.rect.size);
+        var area = parent.rect;
+        var anchor = rect.anchorMin + Vector2.Scale(rect.anchorMax - rect.anchorMin, rect.pivot);
+        return ScreenPivot(parent) + area.min + Vector2.Scale(area.size, anchor) + rect.anchoredPosition;
+    }
 }

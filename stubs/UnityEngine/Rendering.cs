@@ -260,13 +260,22 @@ public static class Resources
     // except for the assets whose callers have none, which get a blank placeholder.
     private static readonly HashSet<string> Placeholders = new HashSet<string>
     {
-        "AlleToMaterials/PineTrunk", "AlleToMaterials/PineNeedles",
+        "AlleToMaterials/PineTrunk", "AlleToMaterials/PineNeedles", "AlleToAnimals/boar",
     };
+    // The boar model's bones that AnimalAvatar moves (its legs and head), with no mesh.
+    private static GameObject _boar;
 
     public static T Load<T>(string path) where T : Object
     {
         if (!Placeholders.Contains(path)) return null;
         if (typeof(T) == typeof(Material)) return (T)(Object)new Material(Shader.Find(path)) { name = System.IO.Path.GetFileName(path) };
+        if (typeof(T) == typeof(GameObject) && _boar == null)
+        {
+            _boar = new GameObject("boar");
+            foreach (var bone in new[] { "head", "body.001_L", "body.001_R", "body_L", "body_R", "body.001_L.001", "body.001_R.001", "body_L.001", "body_R.001" })
+                new GameObject(bone).transform.SetParent(_boar.transform, false);
+        }
+        if (typeof(T) == typeof(GameObject)) return (T)(Object)_boar;
         return null;
     }
     public static T[] LoadAll<T>(string path) where T : Object => new T[0];

@@ -168,13 +168,16 @@ public sealed class RectTransform : Transform
         }
     }
 
-    // The size from the parent's rect and the anchors; a root's rect is its sizeDelta.
+    // The size from the parent's rect and the anchors; a root's rect is its sizeDelta, or the screen for a
+    // screen-space canvas (the callers' scaler reference resolution is the stand-in's screen, so no scaling).
     public Rect rect
     {
         get
         {
             var p = _parent as RectTransform;
-            var size = p == null ? sizeDelta : Vector2.Scale(p.rect.size, anchorMax - anchorMin) + sizeDelta;
+            var screen = p == null && GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace;
+            var size = p == null ? (screen ? new Vector2(Screen.width, Screen.height) : sizeDelta)
+                : Vector2.Scale(p.rect.size, anchorMax - anchorMin) + sizeDelta;
             return new Rect(-Vector2.Scale(pivot, size), size);
         }
     }

@@ -17,13 +17,16 @@ public sealed class PlayerRun : IAsyncDisposable
     readonly string _data;
     readonly List<string> _lines = new List<string>();
 
-    PlayerRun(IEnumerable<string> args, string data)
+    PlayerRun(IEnumerable<string> args, string data, IDictionary<string, string> env = null)
     {
         _data = data;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(PlayerDll());
         foreach (string arg in args) start.ArgumentList.Add(arg);
         start.Environment["ALLETO_DATA"] = data;
+        // The saved account sessions (AccountSessionStore, under LocalApplicationData) stay in the run's folder too.
+        start.Environment["XDG_DATA_HOME"] = data;
+        foreach (KeyValuePair<string, string> e in env ?? new Dictionary<string, string>()) start.Environment[e.Key] = e.Value;
         _process = Process.Start(start);
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
         _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
@@ -40,6 +43,9 @@ public sealed class PlayerRun : IAsyncDisposable
     public string Data => _data;
 
     public static PlayerRun Start(params string[] args) => new PlayerRun(args, Directory.CreateTempSubdirectory("alleto-run-").FullName);
+
+    /// <summary>Start with more environment variables (e.g. a proxy for the client's fixed hosts).</summary>
+    public static PlayerRun Start(IDictionary<string, string> env, params string[] args) => new PlayerRun(args, Directory.CreateTempSubdirectory("alleto-run-").FullName, env);
 
     /// <summary>-autoplay into the server stand-in as Ada, waiting for the HUD's welcome line.</summary>
     public static async Task<PlayerRun> JoinAsync(GameServer server, params string[] extra)

@@ -1,4 +1,4 @@
-// Stand-in hook for the Player's typed commands `click`, `type` and `screen` (not Unity API): acts on the live uGUI
+// Stand-in hook for the Player's typed commands `click`, `drag`, `type` and `screen` (not Unity API): acts on the live uGUI
 // objects of the stand-in as a user's mouse, keyboard and eyes would. A path is the GameObject names from the
 // root joined with '/'; PATH names an object whose path is PATH or ends with "/PATH". "Live" means active in the
 // hierarchy and enabled, and interactable where that applies. Call these on the frame loop's thread.
@@ -19,6 +19,21 @@ public static class StandInUi
         if (target is Selectable selectable) selectable.Select();
         ((IPointerClickHandler)target).OnPointerClick(new PointerEventData(EventSystem.current)
             { button = PointerEventData.InputButton.Left, clickCount = 1, position = Input.mousePosition });
+        return true;
+    }
+
+    /// <summary>Drags (left button) from the first live drag handler at from onto the drop handler at to: begin drag,
+    /// pointer enter, drop, end drag; false when either is missing.</summary>
+    public static bool Drag(string from, string to)
+    {
+        var source = Object.FindObjectsByType<MonoBehaviour>().FirstOrDefault(b => b is IBeginDragHandler && Live(b) && Matches(b, from));
+        var target = Object.FindObjectsByType<MonoBehaviour>().FirstOrDefault(b => b is IDropHandler && Live(b) && Matches(b, to));
+        if (source == null || target == null) return false;
+        var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = Input.mousePosition };
+        ((IBeginDragHandler)source).OnBeginDrag(e);
+        (target as IPointerEnterHandler)?.OnPointerEnter(e);
+        ((IDropHandler)target).OnDrop(e);
+        ((IEndDragHandler)source).OnEndDrag(e);
         return true;
     }
 
