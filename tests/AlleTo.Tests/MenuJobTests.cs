@@ -52,6 +52,26 @@ public class MenuJobTests
         Assert.Equal(0, player.Process.ExitCode);
     }
 
+    // Job 7: Tab moves to the next field of the form and Shift+Tab back, wrapping round.
+    [Fact]
+    public async Task TabAndShiftTabMoveBetweenTheFields()
+    {
+        await using GameServer server = await ServiceAsync(true);
+        using var tunnel = new HostsProxy(server.HttpsPort);
+        await using PlayerRun player = PlayerRun.Start(tunnel.Env(server), "-batchmode");
+        await player.WaitForAsync(l => l == Card + "Heading: Sign in to AlleTo");
+        await player.SendAsync("click Card/CreateAccount");
+        async Task Selected(string field) => await player.WaitForAsync(_ =>
+            player.Lines.LastOrDefault(l => l.StartsWith("Selected ")) == "Selected AlleToMainMenu/Card/" + field);
+        foreach (string field in new[] { "Email", "Password", "ConfirmPassword", "Email" })
+        {
+            await player.SendAsync("key Tab");
+            await Selected(field);
+        }
+        await player.SendAsync("hold LeftShift", "key Tab", "release LeftShift");
+        await Selected("ConfirmPassword");
+    }
+
     // Job 2 (and job 1's guest form): Play with no name joins the world as "Wanderer".
     [Fact]
     public async Task GuestPlayWithNoNameJoinsAsWanderer()

@@ -46,7 +46,8 @@ public static class StandInUi
     }
 
     /// <summary>One line per live Text, InputField, Button and Slider: "Kind path: text" (a password as stars, a
-    /// button by its label, a slider by its value; line breaks written as \n).</summary>
+    /// button by its label, a slider by its value; line breaks written as \n), then "Selected path" for the
+    /// selected object (the focused field).</summary>
     public static void Screen(TextWriter w)
     {
         foreach (var b in Object.FindObjectsByType<UIBehaviour>())
@@ -62,6 +63,8 @@ public static class StandInUi
             };
             if (value != null) w.WriteLine(b.GetType().Name + " " + PathOf(b.transform) + ": " + value.Replace("\n", "\\n"));
         }
+        var selected = EventSystem.current?.currentSelectedGameObject;
+        if (selected != null && selected.activeInHierarchy) w.WriteLine("Selected " + PathOf(selected.transform));
     }
 
     private static bool Live(Behaviour b) => b.isActiveAndEnabled && !(b is Selectable s && !s.interactable);
