@@ -97,7 +97,7 @@ public sealed partial class GameServer
                 return await Hello(peer, m.ToObject<HelloMsg>());
             case "state" when me != null:
                 StateMsg s = m.ToObject<StateMsg>();
-                me.x = s.x; me.y = s.y; me.z = s.z; me.yaw = s.yaw; me.anim = s.anim; me.stance = s.stance;
+                me.x = s.x; me.y = s.y; me.z = s.z; me.yaw = s.yaw; me.anim = s.anim; me.stance = s.stance ?? me.stance;
                 break;
             case "chat" when me != null:
                 var chat = new ChatMsg { t = "chat", from = me.id, name = me.name, text = (string)m["text"], serverTime = Now };
