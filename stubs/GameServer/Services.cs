@@ -27,7 +27,7 @@ public sealed partial class GameServer
     readonly Dictionary<string, Account> _sessions = new Dictionary<string, Account>();
     UpdateManifest _latest;
     byte[] _payload;
-    /// <summary>The checkout request ids answered so far, and those whose checkout has expired (410).</summary>
+    /// <summary>The checkout request ids answered so far, and those that have expired and are still to be answered 410 once.</summary>
     readonly HashSet<string> _checkouts = new HashSet<string>(), _expired = new HashSet<string>();
 
     /// <summary>Adds credits to a registered account. For tests only: no request can do this.</summary>
@@ -157,7 +157,11 @@ public sealed partial class GameServer
                     break;
                 case "checkout" when me == null: r = Fail("Sign in to buy credits.", 401); break;
                 case "checkout" when credits < 50 || credits > 100000: r = Fail("Enter 50–100,000 whole credits.", 400); break;
-                case "checkout" when _expired.Contains(requestId): r = Fail("Checkout expired.", 410); break;
+                case "checkout" when _expired.Remove(requestId):
+                    // Answered once: the id is then forgotten, so the same id starts a new checkout.
+                    _checkouts.Remove(requestId);
+                    r = Fail("Checkout expired.", 410);
+                    break;
                 case "checkout":
                     _checkouts.Add(requestId);
                     r = (new StoreCheckout { paid = false, url = "https://checkout.stripe.com/c/pay/cs_test_" + Guid.NewGuid().ToString("N") }, 200);

@@ -175,11 +175,9 @@ public sealed class AppearancePicker {
         Run(async () => {
             // A retry for the same amount reuses the request id, so the server can treat it as the
             // same checkout. A different amount gets a new id. The id is cleared only after a paid
-            // response or an expired one (410), so an amount that failed otherwise or stayed unpaid keeps its id.
+            // response, so an amount that failed or stayed unpaid keeps its id.
             if (_requestId == null || credits != _requestCredits) { _requestId = Guid.NewGuid().ToString(); _requestCredits = credits; }
-            StoreCheckout checkout;
-            try { checkout = await StoreClient.Request<StoreCheckout>("https://game-store.example", _session(), "checkout", new { credits, requestId = _requestId }, _ct); }
-            catch (CheckoutExpiredException) { _requestId = null; throw; }
+            var checkout = await StoreClient.Request<StoreCheckout>("https://game-store.example", _session(), "checkout", new { credits, requestId = _requestId }, _ct);
             if (checkout.paid) {
                 _requestId = null;
                 // Do not turn the paid-but-return-pending response into cosmetic credits locally.
