@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 static class Program
@@ -94,7 +95,10 @@ static class Program
                     parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     StandInInput.Look(Num(1), Num(2));
                     break;
-                case "scroll": StandInInput.Scroll(Num(1)); break;
+                case "scroll":
+                    StandInInput.Scroll(Num(1));
+                    if (parts.Length > 2 && !StandInUi.Scroll(parts[2], Num(1))) Console.Error.WriteLine("scroll: nothing to scroll at " + parts[2]);
+                    break;
                 case "point":
                     parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     StandInInput.Point(Num(1), Num(2));
@@ -103,9 +107,26 @@ static class Program
                     var path = line.Substring(parts[0].Length).Trim();
                     if (!StandInUi.Click(path)) Console.Error.WriteLine("click: nothing active at " + path);
                     break;
+                case "rightclick":
+                case "doubleclick":
+                    path = line.Substring(parts[0].Length).Trim();
+                    bool right = parts[0].ToLowerInvariant() == "rightclick";
+                    if (!StandInUi.Click(path, right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, right ? 1 : 2))
+                        Console.Error.WriteLine(parts[0] + ": nothing active at " + path);
+                    break;
                 case "drag":
                     parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (!StandInUi.Drag(Arg(1), Arg(2))) Console.Error.WriteLine("drag: no slot at " + Arg(1) + " or " + Arg(2));
+                    string to = parts.Length > 2 ? parts[parts.Length - 1] : Arg(2);
+                    if (!StandInUi.Drag(Arg(1), to, parts.Skip(2).Take(parts.Length - 3).ToArray()))
+                        Console.Error.WriteLine("drag: no slot at one of " + string.Join(" ", parts.Skip(1)));
+                    break;
+                case "pan":
+                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (!StandInUi.Pan(Arg(1), Num(2), Num(3))) Console.Error.WriteLine("pan: nothing to drag at " + Arg(1));
+                    break;
+                case "slide":
+                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (!StandInUi.Slide(Arg(1), Num(2))) Console.Error.WriteLine("slide: no active slider at " + Arg(1));
                     break;
                 case "type":
                     if (!StandInUi.Type(Arg(1), parts.Length > 2 ? parts[2] : "")) Console.Error.WriteLine("type: no active input field at " + Arg(1));

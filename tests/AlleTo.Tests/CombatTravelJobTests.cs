@@ -212,11 +212,14 @@ public class CombatTravelJobTests
         await using PlayerRun player = await PlayerRun.JoinAsync(server);
         await player.SendAsync("key Escape");
         await Shown(player, "Roster/Players/Online", "Players online: 1\\nAda");
-        await player.SendAsync("click TierLow");
+        await player.SendAsync("slide Audio_effects/Slider 40", "click TierLow");
         await player.WaitForAsync(l => l == "[AlleTo] Graphics: Low (quality level Low)");
         await player.SendAsync("click Resume");
         Assert.DoesNotContain(await ScreenAsync(player), l => l.Contains("AlleToPauseMenu/"));
-        await player.SendAsync("key Escape", "wait 0.2", "click Quit");
+        await player.SendAsync("key Escape");
+        Assert.Contains(await ScreenAsync(player), l => l.EndsWith("Audio_effects/Slider: 40"));
+        Assert.Contains("\"colonize.audio.effects\": 0.4", System.IO.File.ReadAllText(System.IO.Path.Combine(player.Data, "playerprefs.json")));
+        await player.SendAsync("click Quit");
         Assert.True(player.Process.WaitForExit(20000), "the Player did not end");
         Assert.Equal(0, player.Process.ExitCode);
     }
@@ -237,13 +240,21 @@ public class CombatTravelJobTests
         // The readout under the pointer: the play area's centre, then (centred on me) where the HUD says I am.
         double before = Lat((await ScreenAsync(player)).Single(l => l.Contains("Map/Cursor: ")));
         await player.SendAsync("click CentreOnMe");
-        double after = Lat((await ScreenAsync(player, 1)).Single(l => l.Contains("Map/Cursor: ")));
+        string centred = (await ScreenAsync(player, 1)).Single(l => l.Contains("Map/Cursor: "));
+        double after = Lat(centred);
         Assert.True(Math.Abs(before - here) > 0.0005 && Math.Abs(after - here) < 0.00003, before + " " + after + " " + here);
+        // The wheel on the map zooms back in; dragging it 200 px to the right brings the land west of me under the pointer.
+        await player.SendAsync("scroll 2 Viewport");
+        Assert.Contains(await ScreenAsync(player, 1), l => l.EndsWith("Map/Scale/Text: 500 m  <color=#8a96a3>(25 game m)</color>"));
+        await player.SendAsync("pan Viewport 200 0");
+        double panned = Lon((await ScreenAsync(player)).Single(l => l.Contains("Map/Cursor: ")));
+        Assert.True(Lon(centred) - panned > 0.005, Lon(centred) + " " + panned);
         await player.SendAsync("key M");
         Assert.DoesNotContain(await ScreenAsync(player), l => l.Contains("/Map/"));
     }
 
     static double Lat(string line) => double.Parse(line[(line.IndexOf(": ") + 2)..line.IndexOf('°')], System.Globalization.CultureInfo.InvariantCulture);
+    static double Lon(string line) => double.Parse(line[(line.IndexOf(", ") + 2)..line.LastIndexOf('°')], System.Globalization.CultureInfo.InvariantCulture);
 
     [Fact]
     public async Task HelpTogglesAndTheHudShowsServerVitalsAndRefusals()

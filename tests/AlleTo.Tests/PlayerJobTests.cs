@@ -151,9 +151,10 @@ public class PlayerJobTests
         Items.AddItem(slots, "cooked_meat", 5);
         await server.SendAsync(new InventoryMsg { t = "inventory", slots = slots, selected = 0 });
         await player.WaitForAsync(l => l == "Text AlleToGameUi/AlleToGameUi/Hotbar/Slot1/Count: 5");
-        await player.SendAsync("key Alpha2", "key Alpha3");
-        await PlayerRun.WaitForLogAsync(server, l => l.StartsWith("selectSlot {"));
-        Assert.Equal(1, (int)Assert.Single(Received(server, "eat"))["slot"]);
+        // The number key on food, then Alt + right-click on it in the open inventory.
+        await player.SendAsync("key Alpha2", "key Alpha3", "key I", "wait 0.2", "hold LeftAlt", "rightclick Hotbar/Slot1", "release LeftAlt");
+        await PlayerRun.WaitForLogAsync(server, l => Received(server, "eat").Count == 2);
+        Assert.Equal(new[] { 1, 1 }, Received(server, "eat").Select(m => (int)m["slot"]));
         Assert.Equal(2, (int)Assert.Single(Received(server, "selectSlot"))["slot"]);
     }
 
@@ -175,7 +176,6 @@ public class PlayerJobTests
     [Fact]
     public async Task ShiftClickMovesAStackIntoTheOpenContainer()
     {
-        // Dragging can't be typed (the Player's `click` is a left click only); shift-click is the stack gesture it reaches.
         await using GameServer server = await GameServer.StartAsync();
         await using PlayerRun player = await PlayerRun.JoinAsync(server);
         // Turn to the campfire north of the spawn, step left into its line and creep up to it.
@@ -197,9 +197,20 @@ public class PlayerJobTests
         await using PlayerRun player = await PlayerRun.JoinAsync(server);
         await player.SendAsync("key I", "wait 0.2", "drag Backpack/Slot25 Equipment/Slot40", "drag Backpack/Slot21 Backpack/Slot3", "drag Backpack/Slot0 Equipment/Slot40");
         await player.WaitForAsync(l => l.EndsWith(": Only head armour fits there"));
+        // The stack gestures: a right-click arms half the berries and one on an empty slot places one, a double-click
+        // collects, an Alt-drag over two slots distributes.
+        await player.SendAsync("rightclick Backpack/Slot22", "rightclick Backpack/Slot30", "doubleclick Backpack/Slot23",
+            "hold LeftAlt", "drag Backpack/Slot24 Backpack/Slot31 Backpack/Slot32", "release LeftAlt");
+        await player.WaitForAsync(l => l.EndsWith(": Half stack selected: 5. Right-click places one; drag places the half."));
         await player.SendAsync("key I", "wait 0.2", "key Alpha4");
         await PlayerRun.WaitForLogAsync(server, l => l.StartsWith("eat {"));
         Assert.Equal(new[] { (25, 40), (21, 3) }, Received(server, "moveItem").Select(m => ((int)m["from"], (int)m["to"])));
         Assert.Equal(3, (int)Assert.Single(Received(server, "eat"))["slot"]);
+        Assert.Equal(new[]
+        {
+            "{\"from\":{\"slot\":22},\"to\":{\"slot\":30},\"mode\":\"quantity\",\"count\":1,\"t\":\"transfer\"}",
+            "{\"from\":{\"slot\":23},\"to\":{\"slot\":23},\"mode\":\"collect\",\"t\":\"transfer\"}",
+            "{\"from\":{\"slot\":24},\"to\":{\"slot\":32},\"mode\":\"distribute\",\"count\":0,\"targets\":[{\"slot\":31},{\"slot\":32}],\"t\":\"transfer\"}",
+        }, server.Log.Where(l => l.StartsWith("transfer {")).Select(l => l.Substring(9)));
     }
 }
