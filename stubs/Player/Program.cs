@@ -71,12 +71,15 @@ static class Program
     // Carries out one typed command; returns the time until which no further command is read.
     private static double Execute(string line)
     {
-        var parts = line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
-        string Arg(int i) => i < parts.Length ? parts[i] : throw new FormatException("missing argument");
+        var space = new[] { ' ', '\t' };
+        var words = line.Split(space, StringSplitOptions.RemoveEmptyEntries);
+        string Arg(int i) => i < words.Length ? words[i] : throw new FormatException("missing argument");
         float Num(int i) => float.Parse(Arg(i), CultureInfo.InvariantCulture);
+        // The text after the first n words, with the spaces inside it kept (a path or typed text).
+        string Rest(int n) => line.Split(space, n + 1, StringSplitOptions.RemoveEmptyEntries) is var p && p.Length > n ? p[n] : "";
         try
         {
-            switch (parts[0].ToLowerInvariant())
+            switch (words[0].ToLowerInvariant())
             {
                 case "key": StandInInput.Press(Key(Arg(1))); break;
                 case "hold": StandInInput.Hold(Key(Arg(1))); break;
@@ -91,45 +94,36 @@ static class Program
                         default: throw new FormatException("mouse N down|up|click");
                     }
                     break;
-                case "look":
-                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    StandInInput.Look(Num(1), Num(2));
-                    break;
+                case "look": StandInInput.Look(Num(1), Num(2)); break;
                 case "scroll":
                     StandInInput.Scroll(Num(1));
-                    if (parts.Length > 2 && !StandInUi.Scroll(parts[2], Num(1))) Console.Error.WriteLine("scroll: nothing to scroll at " + parts[2]);
+                    if (words.Length > 2 && !StandInUi.Scroll(Rest(2), Num(1))) Console.Error.WriteLine("scroll: nothing to scroll at " + Rest(2));
                     break;
-                case "point":
-                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    StandInInput.Point(Num(1), Num(2));
-                    break;
+                case "point": StandInInput.Point(Num(1), Num(2)); break;
                 case "click":
-                    var path = line.Substring(parts[0].Length).Trim();
+                    var path = Rest(1);
                     if (!StandInUi.Click(path)) Console.Error.WriteLine("click: nothing active at " + path);
                     break;
                 case "rightclick":
                 case "doubleclick":
-                    path = line.Substring(parts[0].Length).Trim();
-                    bool right = parts[0].ToLowerInvariant() == "rightclick";
+                    path = Rest(1);
+                    bool right = words[0].ToLowerInvariant() == "rightclick";
                     if (!StandInUi.Click(path, right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, right ? 1 : 2))
-                        Console.Error.WriteLine(parts[0] + ": nothing active at " + path);
+                        Console.Error.WriteLine(words[0] + ": nothing active at " + path);
                     break;
                 case "drag":
-                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    string to = parts.Length > 2 ? parts[parts.Length - 1] : Arg(2);
-                    if (!StandInUi.Drag(Arg(1), to, parts.Skip(2).Take(parts.Length - 3).ToArray()))
-                        Console.Error.WriteLine("drag: no slot at one of " + string.Join(" ", parts.Skip(1)));
+                    string to = words.Length > 2 ? words[words.Length - 1] : Arg(2);
+                    if (!StandInUi.Drag(Arg(1), to, words.Skip(2).Take(words.Length - 3).ToArray()))
+                        Console.Error.WriteLine("drag: no slot at one of " + string.Join(" ", words.Skip(1)));
                     break;
                 case "pan":
-                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (!StandInUi.Pan(Arg(1), Num(2), Num(3))) Console.Error.WriteLine("pan: nothing to drag at " + Arg(1));
                     break;
                 case "slide":
-                    parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (!StandInUi.Slide(Arg(1), Num(2))) Console.Error.WriteLine("slide: no active slider at " + Arg(1));
                     break;
                 case "type":
-                    if (!StandInUi.Type(Arg(1), parts.Length > 2 ? parts[2] : "")) Console.Error.WriteLine("type: no active input field at " + Arg(1));
+                    if (!StandInUi.Type(Arg(1), Rest(2))) Console.Error.WriteLine("type: no active input field at " + Arg(1));
                     break;
                 case "screen": StandInUi.Screen(Console.Out); break;
                 case "wait": return Time.realtimeSinceStartupAsDouble + Num(1);
