@@ -275,6 +275,7 @@ public static class Building
     {
         // A NaN height would make every later Closest comparison false.
         if (!Finite(yHint)) return PlacementResult.Fail("Invalid position");
+        if (!Finite(player.X) || !Finite(player.Y) || !Finite(player.Z)) return PlacementResult.Fail("Invalid position");
         TerrainSampler terrain = ctx.Terrain;
         StructureIndex index = ctx.Index;
         StructureSpec spec;
