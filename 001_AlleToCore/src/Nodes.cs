@@ -12,7 +12,7 @@ namespace AlleTo.Core
     public sealed class NodeDef
     {
         public string id;     // "<kind>_<cx>_<cz>_<k>"
-        public string kind;   // pebble | rock
+        public string kind;   // pebble | rock | ore | iron
         public int cx;
         public int cz;
         public int k;
@@ -204,10 +204,10 @@ namespace AlleTo.Core
 
         // ---------- cell-id parse (node vs structure id) ----------
 
-        // Node cell ids are "pebble_CX_CZ_i"/"rock_CX_CZ_i" with possibly-negative
+        // Node cell ids are "<kind>_CX_CZ_i" (pebble, rock, ore, iron) with possibly-negative
         // CX/CZ; this recovers the cell from the id.
         private static readonly Regex CellRe =
-            new Regex(@"^(?:pebble|rock)_(-?\d+)_(-?\d+)_\d+$", RegexOptions.CultureInvariant);
+            new Regex(@"^(?:pebble|rock|ore|iron)_(-?\d+)_(-?\d+)_\d+$", RegexOptions.CultureInvariant);
 
         public static bool TryCell(string id, out int cx, out int cz)
         {
