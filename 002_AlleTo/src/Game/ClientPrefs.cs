@@ -42,11 +42,9 @@ namespace AlleTo.Game
         {
             // Opens the legacy key read-only under HKEY_CURRENT_USER; if it is missing or not on
             // Windows, there is nothing to import.
-            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-            {
-                return;
-            }
-            if (RegOpenKeyEx(new System.IntPtr(unchecked((int)0x80000001)), "Software\\Strait\\Strait", 0, 0x20019, out var key) != 0)
+            var key = System.IntPtr.Zero;
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                || RegOpenKeyEx(new System.IntPtr(unchecked((int)0x80000001)), "Software\\Strait\\Strait", 0, 0x20019, out key) != 0)
             {
                 return;
             }
