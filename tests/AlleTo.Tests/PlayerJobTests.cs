@@ -86,13 +86,16 @@ public class PlayerJobTests
         await using GameServer server = await GameServer.StartAsync();
         await using PlayerRun player = await PlayerRun.JoinAsync(server);
         await player.SendAsync("hold W", "wait 1", "hold LeftShift", "wait 1", "release W", "release LeftShift", "hold RightArrow", "wait 0.5",
-            "release RightArrow", "wait 0.5", "key Space", "wait 1", "key C", "wait 0.5", "key X", "wait 0.5");
+            "release RightArrow", "wait 0.5", "key Space", "wait 1", "hold Space", "wait 2", "release Space", "wait 0.5", "key C", "wait 0.5", "key X", "wait 0.5");
         await PlayerRun.WaitForLogAsync(server, l => l.Contains("\"stance\":\"prone\""));
         List<JObject> states = Received(server, "state");
         string[] anims = states.Select(s => (string)s["anim"]).Distinct().ToArray();
         Assert.Equal(new[] { "idle", "walk", "run", "jump" }, anims.Intersect(new[] { "idle", "walk", "run", "jump" }));
         Assert.Contains(states, s => (float)s["z"] < -5 && Math.Abs((float)s["x"]) > 1);
         Assert.Equal(new[] { "stand", "crouch", "prone" }, states.Select(s => (string)s["stance"]).Where(s => s != null));
+        // Standing still from the first jump on, a tap and a held Space each rise once.
+        float[] y = states.SkipWhile(s => (string)s["anim"] != "jump").Select(s => (float)s["y"]).ToArray();
+        Assert.Equal(2, Enumerable.Range(1, y.Length - 1).Count(i => y[i] > y[i - 1] && (i == 1 || y[i - 1] <= y[i - 2])));
     }
 
     [Fact]

@@ -328,6 +328,7 @@ namespace AlleTo.Game
                     // Jump speed 6 against gravity 20 gives a peak of about 0.9 m after 0.3 s.
                     VelY = 6.0f;
                     OnGround = false;
+                    _jumpLatched = true;
                 }
                 // Gravity applies only while airborne. A grounded body stays at VelY 0 unless a
                 // jump set it.
