@@ -65,8 +65,8 @@ namespace AlleTo.World.Characters
                 {
                     float u = x / (float)size, v = y / (float)size;
                     // weave term chosen per 2x2 block, alternating between a y-based and an x-based sine
-                    float warp = ((x >> 1) + (y >> 1)) % 2 == 0 ? 0.5f + 0.5f * Mathf.Sin(y % 2 * Mathf.PI) : 0.5f + 0.5f * Mathf.Sin(x % 2 * Mathf.PI);
-                    float fibres = Value(u, v * 0.25f, 24, 7) * 0.5f + Value(u * 0.25f, v, 24, 11) * 0.5f;       // long fabric fibres
+                    float warp = ((x >> 1) + (y >> 1)) % 2 == 0 ? 0.5f + 0.5f * Mathf.Sin((y % 2 + 0.5f) * Mathf.PI) : 0.5f + 0.5f * Mathf.Sin((x % 2 + 0.5f) * Mathf.PI);
+                    float fibres = Value(u * 4f, v, 6, 7) * 0.5f + Value(u, v * 4f, 6, 11) * 0.5f;       // long fabric fibres
                     float dust = Value(u, v, 6, 3);
                     float shade = Mathf.Clamp01(0.74f + 0.10f * warp + 0.12f * fibres + 0.06f * dust);
                     byte c = (byte)(shade * 255f);
