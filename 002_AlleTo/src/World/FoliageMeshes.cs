@@ -545,7 +545,7 @@ namespace AlleTo.World
                 Vector3 up = Vector3.Cross(n, RandomUnit(ref rnd)).normalized;
                 float w = size * (0.8f + rnd.NextFloat() * 0.3f);
                 // Cell 2 is reserved for the centred top card.
-                NeedleCard(g, an.Pos + Vector3.up * 0.05f, up, Vector3.Cross(up, n), w, w, 2, true,
+                NeedleCard(g, an.Pos + Vector3.up * 0.05f, up, n, w, w, 2, true,
                            crownN, Mathf.Min(1f, ao * 1.08f), an);
             }
         }
