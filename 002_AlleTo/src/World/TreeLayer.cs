@@ -137,8 +137,7 @@ namespace AlleTo.World
             for (int lod = 0; lod < 3; lod++)
             {
                 // Oak materials copy the needle LOD materials, so they must be made after those
-                // exist; the LOD ranges set later in ApplyTier reach only the needle and bark
-                // materials.
+                // exist; the LOD ranges set later in ApplyTier reach the oak materials as well.
                 _oakLod[lod] = OakCopy(_needleLod[lod]);
             }
             _oakSolo = OakCopy(_needleSolo);
@@ -353,6 +352,12 @@ namespace AlleTo.World
             SetLod(_barkShadow, _needleShadow,
                 new Vector4(_lod01, _lod01 + fade, _lod12, _lod12 + fade), 1f);
             SetLod(_barkLod[2], _needleLod[2],
+                new Vector4(_lod12, _lod12 + fade, 100000f, 100001f), 0f);
+            SetLod(_oakLod[0], null,
+                new Vector4(-2f, -1f, _lod01, _lod01 + fade), 0f);
+            SetLod(_oakLod[1], _oakShadow,
+                new Vector4(_lod01, _lod01 + fade, _lod12, _lod12 + fade), 1f);
+            SetLod(_oakLod[2], null,
                 new Vector4(_lod12, _lod12 + fade, 100000f, 100001f), 0f);
         }
 
