@@ -214,7 +214,7 @@ namespace AlleTo.Core
         {
             // Widened once; every later check runs in double on these copies.
             double sx = x, sz = z, syaw = yaw;
-            if (!Finite(sx) || !Finite(sz) || !Finite(syaw))
+            if (!Finite(sx) || !Finite(sz) || !Finite(syaw) || !Finite(player.X) || !Finite(player.Y) || !Finite(player.Z))
             {
                 return Fail("Invalid position");
             }
