@@ -100,8 +100,7 @@ public sealed partial class GameServer
                 me.x = s.x; me.y = s.y; me.z = s.z; me.yaw = s.yaw; me.anim = s.anim; me.stance = s.stance ?? me.stance;
                 break;
             case "chat" when me != null:
-                var chat = new ChatMsg { t = "chat", from = me.id, name = me.name, text = (string)m["text"], serverTime = Now };
-                foreach (Peer p in _peers.Keys) await Send(p, chat);
+                await SendAsync(new ChatMsg { t = "chat", from = me.id, name = me.name, text = (string)m["text"], serverTime = Now });
                 break;
             case "roster" when me != null:
                 await Send(peer, new RosterMsg { t = "roster",
@@ -145,7 +144,7 @@ public sealed partial class GameServer
         {
             t = "welcome", playerId = who.id, token = who.token, name = name, color = color,
             x = GameConfig.SpawnX, y = y, z = GameConfig.SpawnZ, hp = GameConfig.PlayerMaxHp, maxHp = GameConfig.PlayerMaxHp,
-            food = 100, water = 100, stamina = 200, slots = slots, serverTime = Now, tickRate = GameConfig.TickRate,
+            food = GameConfig.SurvivalMaxFood, water = GameConfig.SurvivalMaxWater, stamina = GameConfig.StaminaMax, slots = slots, serverTime = Now, tickRate = GameConfig.TickRate,
         });
         await Send(peer, new StructuresMsg { t = "structures", list = World.Structures });
         await Send(peer, new DeployablesMsg { t = "deployables", list = World.Deployables });

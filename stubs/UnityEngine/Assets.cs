@@ -103,8 +103,7 @@ public class Texture2D : Texture
         var z = new MemoryStream();
         z.WriteByte(0x78); z.WriteByte(0x9C);
         using (var d = new DeflateStream(z, CompressionLevel.Optimal, true)) raw.WriteTo(d);
-        var adler = Adler32(raw.ToArray());
-        z.Write(BigEndianBytes(adler), 0, 4);
+        z.Write(BigEndianBytes(Adler32(raw.ToArray())), 0, 4);
 
         var png = new MemoryStream();
         png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);

@@ -50,15 +50,14 @@ public struct Quaternion : IEquatable<Quaternion>
             var u = this * Vector3.up;
             var sx = Mathf.Clamp(-f.y, -1f, 1f);
             float ex = Mathf.Asin(sx) * Mathf.Rad2Deg, ey, ez;
+            var r = this * Vector3.right;
             if (Math.Abs(sx) < 0.9999f)
             {
                 ey = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                var r = this * Vector3.right;
                 ez = Mathf.Atan2(r.y, u.y) * Mathf.Rad2Deg;
             }
             else
             {
-                var r = this * Vector3.right;
                 ey = Mathf.Atan2(-r.z, r.x) * Mathf.Rad2Deg;
                 ez = 0;
             }

@@ -57,8 +57,7 @@ public static class StandInLoop
             if (!b._started && b._live)
             {
                 b._started = true;
-                var r = Send(b, "Start");
-                if (r is IEnumerator e && b is MonoBehaviour mb) StartCoroutine(mb, e);
+                if (Send(b, "Start") is IEnumerator e && b is MonoBehaviour mb) StartCoroutine(mb, e);
             }
         }
         foreach (var b in Snapshot()) if (b._live && b._started) Send(b, "Update");

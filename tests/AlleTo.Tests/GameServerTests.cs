@@ -34,7 +34,7 @@ public class GameServerTests
         var got = new List<string>();
         net.Connect(WorldClient.ToWebSocketUrl(server.Address));
         await Until(() => net.State == NetState.Connected);
-        net.Send(new HelloMsg { protocol = 12, name = "Tester" });
+        net.Send(new HelloMsg { protocol = GameConfig.ProtocolVersion, name = "Tester" });
         await Until(() => { net.Poll(m => got.Add(m.t)); return got.Contains("inventory"); });
         Assert.True(net.Welcomed);
         Assert.Equal(new[] { "welcome", "structures", "deployables", "treeStates", "bushStates", "nodeStates", "inventory" },

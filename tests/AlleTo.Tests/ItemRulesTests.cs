@@ -12,7 +12,7 @@ public class ItemRulesTests
         Assert.True(Items.MoveItem(slots, 0, 12));
         Assert.Null(slots[0]);
         Assert.Equal("hatchet", slots[12].id);
-        Assert.False(Items.MoveItem(slots, 12, 40));
+        Assert.False(Items.MoveItem(slots, 12, GameConfig.EquipSlotHead));
         Assert.Equal("hatchet", slots[12].id);
     }
 

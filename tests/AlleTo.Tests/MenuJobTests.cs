@@ -38,7 +38,7 @@ public class MenuJobTests
         await player.SendAsync("type Card/Email ada@example.com", "type Card/Password " + Password);
     }
 
-    // Jobs 1 and 7 (issue 11's "start to menu"): the menu shows, its account check fails here and it offers a
+    // Jobs 1 and 7: the menu shows, its account check fails here and it offers a
     // retry; its Quit button ends the program. (The retry form has no field for Tab to move to.)
     [Fact]
     public async Task StartShowsTheMenuWithRetryAndQuitEndsTheProgram()

@@ -67,7 +67,7 @@ public class WorldBuildTests
             // Straight down onto the wall: the ray stops on its top, 3 m above its base.
             Vector3 above = GameSpace.ToUnity(c.X, c.Y + 20f, c.Z);
             Assert.True(view.RaycastSolid(above, Vector3.down, 50f, out Vector3 hit));
-            Assert.Equal(wall.y + 3f, hit.y, 0.01f);
+            Assert.Equal(wall.y + GameConfig.WallHeight, hit.y, 0.01f);
 
             view.Structures.Remove("s1");
             view.Deployables.Remove("d1");

@@ -77,7 +77,7 @@ public static class StandInUi
     /// (onEndEdit, during which Input.GetKeyDown(KeyCode.Return) is true); false when none.</summary>
     public static bool Type(string path, string text)
     {
-        var field = Object.FindObjectsByType<InputField>().FirstOrDefault(f => Live(f) && Matches(f, path));
+        var field = Find<InputField>(path);
         return field != null && field.Type(text);
     }
 
