@@ -1,122 +1,190 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
-namespace AlleTo.Core
-{
-    /// <summary>An inventory stack: item id and count, with the optional water and fuel remainders.</summary>
-    [Serializable]
-    public sealed class ItemStack
-    {
-        public string id;
-        public int count;
+namespace AlleTo.Core {
+    public static class Items {
         /// <summary>
-        /// Null when the stack carries no water value; fuel below follows the same rule.
+        /// Each Id must be unique, since BuildIndex keys on it. Stack is the per-slot cap used by
+        /// every add and sanitize path. Armour Armor values must match keys of
+        /// GameConfig.EquipSlotIndex to be equippable.
         /// </summary>
-        public int? water;
-        public double? fuel;
-
-        public ItemStack()
-        {
-        }
-
-        public ItemStack(string id, int count)
-        {
-            this.id = id;
-            this.count = count;
-        }
-
-        public override string ToString()
-        {
-            return id + " x" + count;
-        }
-    }
-
-    /// <summary>What eating an item restores.</summary>
-    public sealed class FoodValue
-    {
-        public int Food;
-        public int Water;
-        public int Health;
-
-        public FoodValue()
-        {
-        }
-
-        public FoodValue(int food, int water, int health)
-        {
-            Food = food;
-            Water = water;
-            Health = health;
-        }
-    }
-
-    /// <summary>
-    /// One item definition (spec §4.15): drives inventory rendering, tooltips, resource
-    /// gathering and crafting. Item definitions are pure data.
-    /// </summary>
-    public sealed class ItemDef
-    {
-        public string Id;
-        public string Name;
-        public string Kind;                // "resource" | "tool" | "recipe"
-        public string Icon;
-        public string Structure;           // recipe output: structure type
-        public string Material;            // recipe output: structure material
-        public string Ranged;              // tool ranged mode: "sling" | "crossbow"
-        public string Vessel;              // recipe output: vessel kind
-        public string Deployable;          // recipe output: deployable type (spec §4.15c)
-        public string Armor;               // armour slot (spec §4.24): head | chest | legs | feet
-        public double ArmorReduction;      // per-piece damage reduction, full durability
-        public double ArmorSlow;           // per-piece move-speed penalty, full durability
-        public int Stack;                  // 0|1 = non-stacking
-        public double Damage;              // melee damage to players; 0 = fists
-        public float Reach;                // melee reach; 0 = unarmed reach
-        public bool HarvestsTrees;
-        public bool HarvestsRocks;
-        public bool Throwable;
-        public float GatherMultiplier;     // 0 → no tier differentiation
-        public double StructureDamage;
-        public FoodValue FoodValue;                // survival food/water/health restore; null = not food
-        public string CooksInto;                   // campfire (spec §4.17): cooked output stack id
-        public int CookSeconds;
-        public string SmeltsInto;          // furnace (spec §4.17d): smelted output stack id
-        public int FuelSeconds;
-        public bool Permanent;
-        public string Description;
-
-        /// <summary>Melee damage the held item deals; fists when nothing (or nothing damaging) is held.</summary>
-        public static double MeleeDamage(ItemDef held)
-        {
-            // !(Damage > 0) also treats negative and NaN as unset, so those fall back to
-            // FistDamage (4).
-            return held == null || !(held.Damage > 0) ? GameConfig.FistDamage : held.Damage;
-        }
-
-        public static float MeleeReach(ItemDef held)
-        {
-            // Same rule for reach: 0, negative or NaN gives MeleeRange (2.6).
-            return held == null || !(held.Reach > 0) ? GameConfig.MeleeRange : held.Reach;
-        }
-
-        /// <summary>Per-item gather multiplier (spec §4.15a): multiplies every yield of this hit; 1 when unset.</summary>
-        public static float Gather(ItemDef held)
-        {
-            return held == null || !(held.GatherMultiplier > 0) ? 1f : held.GatherMultiplier;
-        }
-    }
-
-
-
-    /// <summary>A crafting recipe: inputs are consumed, an output item is produced.</summary>
-    public sealed class Recipe
-    {
-        public string Id;
-        public string Output;
-        public int Count;
+        private static readonly ItemDef[] Defs = {
+            new ItemDef{Id="wooden_club",Name="Wooden Club",Kind="weapon",Stack=1,Icon="🪵",Description="A carved hardwood club. 12 damage; short reach.",Damage=12,Reach=1.8f,StructureDamage=3},new ItemDef{Id="stone_mace",Name="Stone Mace",Kind="weapon",Stack=1,Icon="🔨",Description="A lashed stone head on a wooden haft. 18 damage; short reach.",Damage=18,Reach=1.8f,StructureDamage=8},
+            new ItemDef{Id="copper_dagger",Name="Copper Dagger",Kind="weapon",Stack=1,Icon="🗡",Description="A short cast copper blade. 16 damage; 1.5 m reach.",Damage=16,Reach=1.5f,StructureDamage=1},new ItemDef{Id="iron_dagger",Name="Iron Dagger",Kind="weapon",Stack=1,Icon="🗡",Description="A forged iron blade. 22 damage; 1.5 m reach.",Damage=22,Reach=1.5f,StructureDamage=2},
+            new ItemDef{Id="iron_sword",Name="Iron Sword",Kind="weapon",Stack=1,Icon="⚔",Description="A straight double-edged sword. 32 damage; 2.5 m reach.",Damage=32,Reach=2.5f,StructureDamage=5},new ItemDef{Id="iron_battle_axe",Name="Iron Battle Axe",Kind="weapon",Stack=1,Icon="🪓",Description="A broad iron axe for combat and woodcutting. 30 damage; double wood yield.",Damage=30,Reach=2.2f,StructureDamage=20,HarvestsTrees=true,GatherMultiplier=2},
+            new ItemDef{Id="steel_sword",Name="Steel Sword",Kind="weapon",Stack=1,Icon="⚔",Description="A steel-edged sword made with early smithing technology. 40 damage; 2.5 m reach.",Damage=40,Reach=2.5f,StructureDamage=7},new ItemDef{Id="iron_javelin",Name="Iron Javelin",Kind="weapon",Stack=1,Icon="🔱",Description="A light iron-tipped throwing spear. 28 damage; 3 m reach. Hold right mouse to throw.",Damage=28,Reach=3,StructureDamage=3,Throwable=true},
+            new ItemDef{Id="leather_cap",Name="Leather Cap",Kind="armor",Stack=1,Icon="🪖",Description="Sewn leather head covering. Blocks 15% damage; costs 1.5% speed.",Armor="head",ArmorReduction=.15,ArmorSlow=.015},new ItemDef{Id="leather_trousers",Name="Leather Trousers",Kind="armor",Stack=1,Icon="👖",Description="Sewn leather trousers. Blocks 15% damage; costs 1.5% speed.",Armor="legs",ArmorReduction=.15,ArmorSlow=.015},new ItemDef{Id="leather_shoes",Name="Leather Shoes",Kind="armor",Stack=1,Icon="🥾",Description="Stitched leather shoes. Blocks 10% damage; costs 0.5% speed.",Armor="feet",ArmorReduction=.1,ArmorSlow=.005},
+            new ItemDef{Id="iron_helmet",Name="Iron Helmet",Kind="armor",Stack=1,Icon="⛑",Description="A riveted iron helmet with a cloth lining. Blocks 20% damage; costs 2.5% speed.",Armor="head",ArmorReduction=.2,ArmorSlow=.025},new ItemDef{Id="mail_shirt",Name="Mail Shirt",Kind="armor",Stack=1,Icon="🛡",Description="An interlinked, riveted iron mail shirt. Blocks 22% damage; costs 4% speed.",Armor="chest",ArmorReduction=.22,ArmorSlow=.04},new ItemDef{Id="woven_trousers",Name="Woven Trousers",Kind="armor",Stack=1,Icon="👖",Description="Simple woven plant-fiber trousers. Blocks 5% damage without a speed penalty.",Armor="legs",ArmorReduction=.05,ArmorSlow=0},new ItemDef{Id="leather_sandals",Name="Leather Sandals",Kind="armor",Stack=1,Icon="👡",Description="Leather soles tied with cord. Blocks 5% damage without a speed penalty.",Armor="feet",ArmorReduction=.05,ArmorSlow=0},
+            new ItemDef{Id="wooden_plank",Name="Wooden Plank",Kind="resource",Stack=100,Icon="🪵",Description="Split and dressed timber. Workbench joinery offers alternate building recipes.",FuelSeconds=60},new ItemDef{Id="wooden_peg",Name="Wooden Peg",Kind="resource",Stack=100,Icon="│",Description="Carved timber fasteners for plank buildings."},new ItemDef{Id="iron_nail",Name="Iron Nail",Kind="resource",Stack=100,Icon="⌝",Description="Forged iron fasteners for plank storage boxes and staircases."},new ItemDef{Id="iron_rivet",Name="Iron Rivet",Kind="resource",Stack=100,Icon="●",Description="Small iron fasteners for mail, helmets and axe heads."},
+            new ItemDef{Id="raw_pork_skewer",Name="Raw Meat Skewer",Kind="food",Stack=40,Icon="🍢",Description="Meat threaded on a wooden stick. Cook on a campfire for 15 seconds; raw meat hurts.",FoodValue=new FoodValue(5,0,-2),CooksInto="cooked_pork_skewer",CookSeconds=15},new ItemDef{Id="cooked_pork_skewer",Name="Cooked Meat Skewer",Kind="food",Stack=40,Icon="🍢",Description="Campfire-roasted meat. Restores 20 food and 4 health.",FoodValue=new FoodValue(20,0,4)},
+            new ItemDef{Id="raw_fish_skewer",Name="Raw Fish Skewer",Kind="food",Stack=40,Icon="🍡",Description="Fish threaded on a wooden stick. Cook on a campfire for 15 seconds; raw fish hurts.",FoodValue=new FoodValue(4,1,-2),CooksInto="cooked_fish_skewer",CookSeconds=15},new ItemDef{Id="cooked_fish_skewer",Name="Cooked Fish Skewer",Kind="food",Stack=40,Icon="🍡",Description="Campfire-roasted fish. Restores 15 food, 2 water and 1 health.",FoodValue=new FoodValue(15,2,1)},new ItemDef{Id="woven_cloth",Name="Woven Cloth",Kind="resource",Stack=100,Icon="▧",Description="Hand-woven plant fiber. Used for clothing and armor linings."},new ItemDef{Id="leather_tunic",Name="Leather Tunic",Kind="armor",Stack=1,Icon="🧥",Armor="chest",ArmorReduction=.15,ArmorSlow=.015,Description="A sewn leather tunic with a cloth lining. Blocks 15% damage; costs 1.5% speed."},new ItemDef{Id="raft",Name="Sailed Raft",Kind="tool",Stack=1,Icon="⛵",Vessel="raft",Description="Launch in deep clear water. E to board and take the helm; W/S sail, A/D steer, Space leave. Only campfire, furnace and storage may go aboard."},new ItemDef{Id="hatchet",Name="Hatchet",Kind="tool",Stack=1,Icon="🪓",Damage=10,HarvestsTrees=true,StructureDamage=10,Permanent=true,Description="Chops trees for wood. 10 damage; breaks a wooden wall in 10 hits."},new ItemDef{Id="spear",Name="Wooden Spear",Kind="weapon",Stack=1,Icon="🗡\uFE0F",Damage=20,Reach=3.2f,Throwable=true,StructureDamage=2,Description="20 damage and a longer reach. Cannot chop trees; useless against walls."},new ItemDef{Id="crossbow",Name="Crossbow",Kind="weapon",Stack=1,Icon="🏹",Ranged="crossbow",Damage=0,Description="Click to fire a loaded arrow instantly. Automatically reloads in 1.5 seconds, then stays ready. 45 damage, half the bow arrow drop."},new ItemDef{Id="bow",Name="Bow",Kind="weapon",Stack=1,Icon="🏹",Ranged="bow",Damage=0,Description="Right mouse aims; hold left mouse to draw, release to fire. Full draw: 1 second, 25 damage, 1 arrow and 10 stamina."},new ItemDef{Id="fishing_rod",Name="Fishing Rod",Kind="tool",Stack=1,Icon="🎣",Damage=0,Description="Craft at a workbench. Aim at water and click to cast; click again when a fish bites. Moving or changing tools loses the line."},
+            new ItemDef{Id="sling",Name="Sling",Kind="weapon",Stack=1,Icon="◉",Ranged="sling",Damage=0,Description="Right mouse aims; hold left mouse to wind up, release to fire. Full draw: 1 second, 15 damage, 1 stone and 10 stamina."},new ItemDef{Id="arrow",Name="Stone Arrow",Kind="resource",Stack=100,Icon="➶",Description="Bow ammunition. Half of missed arrows can be recovered on dry ground."},new ItemDef{Id="flint",Name="Flint",Kind="resource",Stack=100,Icon="◆",Description="Chert from hillside stone rocks. Makes a flint knife."},new ItemDef{Id="resin",Name="Pine Resin",Kind="resource",Stack=100,Icon="💧",Description="Tap a standing pine with a flint knife. The tree replenishes resin in two minutes."},new ItemDef{Id="bark",Name="Bark",Kind="resource",Stack=100,Icon="🪵",Description="Two bark from each felled pine."},new ItemDef{Id="bone",Name="Bone",Kind="resource",Stack=100,Icon="🦴",Description="Skin a boar with a flint knife. Useful for hooks and primitive equipment."},
+            new ItemDef{Id="sinew",Name="Sinew",Kind="resource",Stack=100,Icon="〰",Description="Strong animal tendon from skinning a boar."},new ItemDef{Id="fat",Name="Boar Fat",Kind="resource",Stack=100,Icon="🟡",Description="From skinning a boar. A primitive source of torch fuel."},new ItemDef{Id="bladder",Name="Boar Bladder",Kind="resource",Stack=20,Icon="💧",Description="From skinning a boar. Makes a waterskin."},new ItemDef{Id="cordage",Name="Cordage",Kind="resource",Stack=100,Icon="➰",Description="Twisted fiber rope for lashing primitive equipment."},new ItemDef{Id="flint_knife",Name="Flint Knife",Kind="tool",Stack=1,Icon="🔪",Damage=6,Description="E on a dead boar skins it; E on a standing pine taps resin. Six melee damage."},new ItemDef{Id="waterskin",Name="Waterskin",Kind="tool",Stack=1,Icon="💧",Description="Carries five drinks. E near water fills it; LMB drinks one charge for 25 thirst."},
+            new ItemDef{Id="leather",Name="Leather",Kind="resource",Stack=100,Icon="🟫",Description="From hunted animals. Used for equipment, structures and bedding."},new ItemDef{Id="tanning_rack",Name="Small Storage Box",Kind="deployable",Stack=1,Icon="▱",Deployable="storage_box",Description="Storage recovered from a retired tanning rack. F to open."},new ItemDef{Id="workbench",Name="Workbench",Kind="deployable",Stack=1,Icon="🛠",Deployable="workbench",Description="A primitive crafting station with four storage slots. F to open."},new ItemDef{Id="torch",Name="Torch",Kind="tool",Stack=1,Icon="🔥",Damage=0,Description="Five minutes of light while held. Stowing or submerging pauses its remaining fuel."},new ItemDef{Id="wood",Name="Wood",Kind="resource",Stack=100,Icon="🪵",FuelSeconds=60,Description="Building material and campfire fuel (burns 1 minute)."},new ItemDef{Id="hide",Name="Hide",Kind="resource",Stack=100,Icon="🟫",Description="Saved hide. Can be used in any recipe requiring leather."},new ItemDef{Id="fiber",Name="Fiber",Kind="resource",Stack=300,Icon="🌾",Description="Gathered from bushes with E."},
+            new ItemDef{Id="meat",Name="Raw Meat",Kind="food",Stack=40,Icon="🥩",FoodValue=new FoodValue(5,0,-2),CooksInto="cooked_meat",CookSeconds=15,Description="From hunted animals. Cooks in 15 seconds on a campfire; eating it raw hurts."},new ItemDef{Id="cooked_meat",Name="Cooked Meat",Kind="food",Stack=40,Icon="🍖",FoodValue=new FoodValue(20,0,4),Description="Restores 20 food and 4 health."},new ItemDef{Id="fish",Name="Raw Fish",Kind="food",Stack=40,Icon="🐟",FoodValue=new FoodValue(4,1,-2),CooksInto="cooked_fish",Description="Cook it on a campfire."},new ItemDef{Id="cooked_fish",Name="Cooked Fish",Kind="food",Stack=40,Icon="🍣",FoodValue=new FoodValue(15,2,1),Description="Restores 15 food and 1 health."},new ItemDef{Id="berries",Name="Wild Berries",Kind="food",Stack=100,Icon="🫐",FoodValue=new FoodValue(4,3,0),Description="A small snack from bushes."},
+            new ItemDef{Id="wood_foundation",Name="Wooden Foundation",Kind="structure",Stack=20,Icon="⬛",Structure="foundation",Description="The base of every building."},new ItemDef{Id="stone_foundation",Name="Stone Foundation",Kind="structure",Stack=20,Icon="⬛",Structure="foundation",Material="stone",Description="A masonry foundation with 2000 health."},new ItemDef{Id="stone_wall",Name="Stone Wall",Kind="structure",Stack=20,Icon="🧱",Structure="wall",Material="stone",Description="A masonry wall with 1000 health."},new ItemDef{Id="stone_ceiling",Name="Stone Ceiling",Kind="structure",Stack=20,Icon="⬜",Structure="ceiling",Material="stone",Description="A masonry ceiling with 800 health."},new ItemDef{Id="stone_doorframe",Name="Stone Doorway",Kind="structure",Stack=20,Icon="🚪",Structure="doorframe",Material="stone",Description="A masonry doorway and reinforced door with 1000 health."},new ItemDef{Id="wood_wall",Name="Wooden Wall",Kind="structure",Stack=20,Icon="🧱",Structure="wall",Description="Snaps to foundation and ceiling edges."},
+            new ItemDef{Id="wood_ceiling",Name="Wooden Ceiling",Kind="structure",Stack=20,Icon="🔲",Structure="ceiling",Description="Rests on wall tops. Doubles as a second floor."},new ItemDef{Id="wood_doorframe",Name="Wooden Doorway",Kind="structure",Stack=20,Icon="🚪",Structure="doorframe",Description="A wall with a door in it. E opens and closes your door."},new ItemDef{Id="campfire",Name="Campfire",Kind="deployable",Stack=5,Icon="🔥",Deployable="campfire",Description="Burns wood. Cooks raw meat and fish. F to open, E to light."},new ItemDef{Id="large_storage_box",Name="Large Storage Chest",Kind="deployable",Stack=1,Icon="📦",Deployable="large_storage_box",Description="Holds 100 stacks, five times a small storage box. F to open."},new ItemDef{Id="storage_box",Name="Small Storage Box",Kind="deployable",Stack=5,Icon="📦",Deployable="storage_box",Description="Holds 20 stacks. F to open."},new ItemDef{Id="sleeping_bag",Name="Sleeping Bag",Kind="deployable",Stack=3,Icon="🛏\uFE0F",Deployable="sleeping_bag",Description="Your respawn point. The newest one you place wins."},
+            new ItemDef{Id="hide_helmet",Name="Hide Hood",Kind="armor",Stack=1,Icon="🪖",Armor="head",ArmorReduction=.125,ArmorSlow=.0125,Description="-12.5% damage taken, -1.25% speed."},new ItemDef{Id="hide_shirt",Name="Hide Shirt",Kind="armor",Stack=1,Icon="🧥",Armor="chest",ArmorReduction=.125,ArmorSlow=.0125,Description="-12.5% damage taken, -1.25% speed."},new ItemDef{Id="hide_pants",Name="Hide Pants",Kind="armor",Stack=1,Icon="👖",Armor="legs",ArmorReduction=.125,ArmorSlow=.0125,Description="-12.5% damage taken, -1.25% speed."},new ItemDef{Id="stone",Name="Stone",Kind="resource",Stack=200,Icon="🪨",Description="From beach pebbles (E) and rocks (pickaxe). Tools, furnaces."},new ItemDef{Id="copper_ore",Name="Copper Ore",Kind="resource",Stack=100,Icon="🟠",SmeltsInto="copper_ingot",Description="Mined from copper-veined rocks. Smelt it in a furnace."},new ItemDef{Id="copper_ingot",Name="Copper Ingot",Kind="resource",Stack=100,Icon="🟧",Description="Smelted copper. Crafted into copper gear at a furnace."},new ItemDef{Id="stone_pickaxe",Name="Stone Pickaxe",Kind="tool",Stack=1,Icon="⛏\uFE0F",Damage=8,HarvestsRocks=true,StructureDamage=5,Description="Mines rocks for stone and copper ore. 8 damage."},
+            new ItemDef{Id="copper_pickaxe",Name="Copper Pickaxe",Kind="tool",Stack=1,Icon="⛏\uFE0F",Damage=12,HarvestsRocks=true,GatherMultiplier=2,StructureDamage=8,Description="Mines twice as much stone and ore. 12 damage."},new ItemDef{Id="copper_hatchet",Name="Copper Hatchet",Kind="tool",Stack=1,Icon="🪓",Damage=15,HarvestsTrees=true,GatherMultiplier=2,StructureDamage=15,Description="Twice the wood per swing. 15 damage; breaks a wooden wall in 7 hits."},new ItemDef{Id="copper_spear",Name="Copper Spear",Kind="weapon",Stack=1,Icon="🔱",Damage=30,Reach=3.2f,Throwable=true,StructureDamage=3,Description="30 damage (50% more than the wooden spear), long reach. Cannot chop trees."},new ItemDef{Id="furnace",Name="Furnace",Kind="deployable",Stack=1,Icon="🧱",Deployable="furnace",Description="Burns wood to smelt copper ore into ingots. Copper gear is crafted next to one. F to open, E to light."},
+            new ItemDef{Id="copper_helmet",Name="Copper Helmet",Kind="armor",Stack=1,Icon="⛑\uFE0F",Armor="head",ArmorReduction=.1875,ArmorSlow=.025,Description="-18.75% damage taken, -2.5% speed (twice hide)."},new ItemDef{Id="copper_chest",Name="Copper Chestplate",Kind="armor",Stack=1,Icon="🛡\uFE0F",Armor="chest",ArmorReduction=.1875,ArmorSlow=.025,Description="-18.75% damage taken, -2.5% speed (twice hide)."},new ItemDef{Id="copper_pants",Name="Copper Greaves",Kind="armor",Stack=1,Icon="🦿",Armor="legs",ArmorReduction=.1875,ArmorSlow=.025,Description="-18.75% damage taken, -2.5% speed (twice hide)."},new ItemDef{Id="copper_boots",Name="Copper Boots",Kind="armor",Stack=1,Icon="🥾",Armor="feet",ArmorReduction=.1875,ArmorSlow=.025,Description="-18.75% damage taken, -2.5% speed (twice hide)."},new ItemDef{Id="hide_boots",Name="Hide Boots",Kind="armor",Stack=1,Icon="🥾",Armor="feet",ArmorReduction=.125,ArmorSlow=.0125,Description="-12.5% damage taken, -1.25% speed."},
+            new ItemDef{Id="oak_wood",Name="Oak Wood (High Quality)",Kind="resource",Stack=100,Icon="◆",Description="Mainland oak. Smelts copper and turns iron ore into steel; also construction and cooking fuel.",FuelSeconds=60},new ItemDef{Id="pine_wood",Name="Pine Wood (Low Quality)",Kind="resource",Stack=100,Icon="◆",Description="Sicilian pine. Smelts iron into iron ingots; also construction and cooking fuel.",FuelSeconds=60},new ItemDef{Id="iron_ore",Name="Iron Ore",Kind="resource",Stack=100,Icon="◆",Description="Sicilian ore. Pine fuel makes iron; oak fuel makes steel.",SmeltsInto="iron_ingot"},new ItemDef{Id="iron_ingot",Name="Iron Ingot",Kind="resource",Stack=100,Icon="◆",Description="Iron Ingot"},new ItemDef{Id="steel_ingot",Name="Steel Ingot",Kind="resource",Stack=100,Icon="◆",Description="Steel Ingot"},new ItemDef{Id="hammer",Name="Repair Hammer",Kind="tool",Stack=1,Icon="◆",Description="LMB repairs a damaged structure using proportional construction materials."},new ItemDef{Id="wood_stairs",Name="Wood Stairs",Kind="structure",Stack=20,Icon="◆",Description="Walkable staircase connecting adjacent floors.",Structure="stairs",Material="wood"},
+            new ItemDef{Id="stone_stairs",Name="Stone Stairs",Kind="structure",Stack=20,Icon="◆",Description="Walkable staircase connecting adjacent floors.",Structure="stairs",Material="stone"},new ItemDef{Id="reinforced_stone_foundation",Name="Reinforced Stone Foundation",Kind="structure",Stack=20,Icon="◆",Structure="foundation",Material="reinforced_stone",Description="Reinforced stone: twice ordinary stone health."},new ItemDef{Id="reinforced_stone_wall",Name="Reinforced Stone Wall",Kind="structure",Stack=20,Icon="◆",Structure="wall",Material="reinforced_stone",Description="Reinforced stone: twice ordinary stone health."},new ItemDef{Id="reinforced_stone_ceiling",Name="Reinforced Stone Ceiling",Kind="structure",Stack=20,Icon="◆",Structure="ceiling",Material="reinforced_stone",Description="Reinforced stone: twice ordinary stone health."},new ItemDef{Id="reinforced_stone_doorframe",Name="Reinforced Stone Doorframe",Kind="structure",Stack=20,Icon="◆",Structure="doorframe",Material="reinforced_stone",Description="Reinforced stone: twice ordinary stone health."},new ItemDef{Id="reinforced_stone_stairs",Name="Reinforced Stone Stairs",Kind="structure",Stack=20,Icon="◆",Description="Walkable staircase connecting adjacent floors.",Structure="stairs",Material="reinforced_stone"},new ItemDef{Id="iron_hatchet",Name="Iron Hatchet",Kind="tool",Stack=1,Icon="◆",Damage=15,StructureDamage=15,GatherMultiplier=2,HarvestsTrees=true,Description="Iron hatchet: 15 damage. Same ratings as copper."},
+            new ItemDef{Id="iron_pickaxe",Name="Iron Pickaxe",Kind="tool",Stack=1,Icon="◆",Damage=12,StructureDamage=8,GatherMultiplier=2,HarvestsRocks=true,Description="Iron pickaxe: 12 damage. Same ratings as copper."},new ItemDef{Id="iron_spear",Name="Iron Spear",Kind="weapon",Stack=1,Icon="◆",Damage=30,StructureDamage=3,Reach=3.2f,Throwable=true,Description="Iron spear: 30 damage. Same ratings as copper."},new ItemDef{Id="steel_hatchet",Name="Steel Hatchet",Kind="tool",Stack=1,Icon="◆",Damage=22.5,StructureDamage=22.5,GatherMultiplier=3,HarvestsTrees=true,Description="Steel hatchet: 22.5 damage. 50% stronger damage and gathering; same reach."},new ItemDef{Id="steel_pickaxe",Name="Steel Pickaxe",Kind="tool",Stack=1,Icon="◆",Damage=18,StructureDamage=12,GatherMultiplier=3,HarvestsRocks=true,Description="Steel pickaxe: 18 damage. 50% stronger damage and gathering; same reach."},new ItemDef{Id="steel_spear",Name="Steel Spear",Kind="weapon",Stack=1,Icon="◆",Damage=45,StructureDamage=4.5,Reach=3.2f,Throwable=true,Description="Steel spear: 45 damage. 50% stronger damage and gathering; same reach."},new ItemDef{Id="steel_helmet",Name="Steel Helmet",Kind="armor",Stack=1,Icon="◆",Armor="head",ArmorReduction=.1875,ArmorSlow=.0625,Description="Blocks 18.75% incoming damage; costs 6.25% movement speed. Full set: 75% protection, 25% slower."},new ItemDef{Id="steel_chest",Name="Steel Chest",Kind="armor",Stack=1,Icon="◆",Armor="chest",ArmorReduction=.1875,ArmorSlow=.0625,Description="Blocks 18.75% incoming damage; costs 6.25% movement speed. Full set: 75% protection, 25% slower."},new ItemDef{Id="steel_pants",Name="Steel Pants",Kind="armor",Stack=1,Icon="◆",Armor="legs",ArmorReduction=.1875,ArmorSlow=.0625,Description="Blocks 18.75% incoming damage; costs 6.25% movement speed. Full set: 75% protection, 25% slower."},new ItemDef{Id="steel_boots",Name="Steel Boots",Kind="armor",Stack=1,Icon="◆",Armor="feet",ArmorReduction=.1875,ArmorSlow=.0625,Description="Blocks 18.75% incoming damage; costs 6.25% movement speed. Full set: 75% protection, 25% slower."},
+        };
         /// <summary>
-        /// Ingredient item id → count consumed.
+        /// Cost keys are ingredient ids matched through IngredientMatches. Count is the number of
+        /// Output items produced per craft.
         /// </summary>
-        public IReadOnlyDictionary<string, int> Cost;
-        public string Station;             // required crafting station, if any
+        private static readonly Recipe[] RecipeDefs={new Recipe{Id="wooden_club",Output="wooden_club",Count=1,Cost=new Dictionary<string,int>{{"wood",4}}},new Recipe{Id="stone_mace",Output="stone_mace",Count=1,Cost=new Dictionary<string,int>{{"stone",6},{"wood",3},{"cordage",2}}},new Recipe{Id="copper_dagger",Output="copper_dagger",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",3},{"wood",1},{"leather",1}},Station="furnace"},new Recipe{Id="iron_dagger",Output="iron_dagger",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",3},{"wood",1},{"leather",1}},Station="furnace"},new Recipe{Id="iron_sword",Output="iron_sword",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",10},{"wood",2},{"leather",2}},Station="furnace"},new Recipe{Id="iron_battle_axe",Output="iron_battle_axe",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",8},{"wood",4},{"leather",1}},Station="furnace"},new Recipe{Id="steel_sword",Output="steel_sword",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",12},{"wood",2},{"leather",2}},Station="furnace"},new Recipe{Id="iron_javelin",Output="iron_javelin",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",3},{"wood",3},{"cordage",1}},Station="furnace"},new Recipe{Id="leather_cap",Output="leather_cap",Count=1,Cost=new Dictionary<string,int>{{"leather",3},{"cordage",1}},Station="workbench"},new Recipe{Id="leather_trousers",Output="leather_trousers",Count=1,Cost=new Dictionary<string,int>{{"leather",6},{"woven_cloth",1},{"cordage",2}},Station="workbench"},new Recipe{Id="leather_shoes",Output="leather_shoes",Count=1,Cost=new Dictionary<string,int>{{"leather",3},{"cordage",1}},Station="workbench"},new Recipe{Id="iron_helmet",Output="iron_helmet",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",8},{"woven_cloth",1}},Station="furnace"},new Recipe{Id="mail_shirt",Output="mail_shirt",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",20},{"woven_cloth",2}},Station="furnace"},new Recipe{Id="woven_trousers",Output="woven_trousers",Count=1,Cost=new Dictionary<string,int>{{"woven_cloth",2},{"cordage",1}}},new Recipe{Id="leather_sandals",Output="leather_sandals",Count=1,Cost=new Dictionary<string,int>{{"leather",1},{"cordage",2}}},new Recipe{Id="wooden_plank",Output="wooden_plank",Count=2,Cost=new Dictionary<string,int>{{"wood",2}},Station="workbench"},new Recipe{Id="raw_pork_skewer",Output="raw_pork_skewer",Count=1,Cost=new Dictionary<string,int>{{"meat",1},{"wood",1}}},new Recipe{Id="raw_fish_skewer",Output="raw_fish_skewer",Count=1,Cost=new Dictionary<string,int>{{"fish",1},{"wood",1}}},new Recipe{Id="woven_cloth",Output="woven_cloth",Count=1,Cost=new Dictionary<string,int>{{"fiber",12}}},new Recipe{Id="leather_tunic",Output="leather_tunic",Count=1,Cost=new Dictionary<string,int>{{"leather",8},{"woven_cloth",1},{"cordage",2}},Station="workbench"},new Recipe{Id="raft",Output="raft",Count=1,Cost=new Dictionary<string,int>{{"wood",200},{"fiber",100},{"leather",10},{"cordage",10}},Station="workbench"},
+            new Recipe{Id="cordage",Output="cordage",Count=1,Cost=new Dictionary<string,int>{{"fiber",4}}},new Recipe{Id="flint_knife",Output="flint_knife",Count=1,Cost=new Dictionary<string,int>{{"flint",2},{"wood",1},{"cordage",1}}},new Recipe{Id="waterskin",Output="waterskin",Count=1,Cost=new Dictionary<string,int>{{"bladder",1},{"cordage",2}}},new Recipe{Id="workbench",Output="workbench",Count=1,Cost=new Dictionary<string,int>{{"wood",40},{"stone",10},{"cordage",4}}},new Recipe{Id="torch",Output="torch",Count=1,Cost=new Dictionary<string,int>{{"wood",1},{"resin",1}}},new Recipe{Id="torch_fat",Output="torch",Count=1,Cost=new Dictionary<string,int>{{"wood",1},{"fat",1}}},new Recipe{Id="spear",Output="spear",Count=1,Cost=new Dictionary<string,int>{{"wood",3}}},new Recipe{Id="fishing_rod",Output="fishing_rod",Count=1,Cost=new Dictionary<string,int>{{"wood",1},{"cordage",3},{"bone",1}},Station="workbench"},new Recipe{Id="sling",Output="sling",Count=1,Cost=new Dictionary<string,int>{{"leather",1},{"cordage",4}}},
+            new Recipe{Id="crossbow",Output="crossbow",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",4},{"iron_ingot",10}},Station="workbench"},new Recipe{Id="bow",Output="bow",Count=1,Cost=new Dictionary<string,int>{{"wood",20},{"fiber",15}}},new Recipe{Id="arrows",Output="arrow",Count=5,Cost=new Dictionary<string,int>{{"wood",5},{"fiber",5},{"stone",5}}},new Recipe{Id="campfire",Output="campfire",Count=1,Cost=new Dictionary<string,int>{{"wood",5}}},new Recipe{Id="wood_foundation",Output="wood_foundation",Count=1,Cost=new Dictionary<string,int>{{"wood",15},{"fiber",1}}},new Recipe{Id="stone_foundation",Output="stone_foundation",Count=1,Cost=new Dictionary<string,int>{{"stone",100}}},new Recipe{Id="stone_wall",Output="stone_wall",Count=1,Cost=new Dictionary<string,int>{{"stone",60}}},new Recipe{Id="stone_ceiling",Output="stone_ceiling",Count=1,Cost=new Dictionary<string,int>{{"stone",50}}},new Recipe{Id="stone_doorframe",Output="stone_doorframe",Count=1,Cost=new Dictionary<string,int>{{"stone",80}}},new Recipe{Id="wood_wall",Output="wood_wall",Count=1,Cost=new Dictionary<string,int>{{"wood",10},{"fiber",1}}},new Recipe{Id="wood_doorframe",Output="wood_doorframe",Count=1,Cost=new Dictionary<string,int>{{"wood",15},{"fiber",1}}},
+            new Recipe{Id="wood_ceiling",Output="wood_ceiling",Count=1,Cost=new Dictionary<string,int>{{"wood",8},{"fiber",1}}},new Recipe{Id="large_storage_box",Output="large_storage_box",Count=1,Cost=new Dictionary<string,int>{{"wood",100},{"iron_ingot",5}},Station="workbench"},new Recipe{Id="storage_box",Output="storage_box",Count=1,Cost=new Dictionary<string,int>{{"wood",20},{"fiber",6}}},new Recipe{Id="sleeping_bag",Output="sleeping_bag",Count=1,Cost=new Dictionary<string,int>{{"fiber",15},{"leather",2}}},new Recipe{Id="hide_helmet",Output="hide_helmet",Count=1,Cost=new Dictionary<string,int>{{"leather",3},{"fiber",1}}},new Recipe{Id="hide_shirt",Output="hide_shirt",Count=1,Cost=new Dictionary<string,int>{{"leather",10},{"fiber",1}}},new Recipe{Id="hide_pants",Output="hide_pants",Count=1,Cost=new Dictionary<string,int>{{"leather",10},{"fiber",1}}},new Recipe{Id="hide_boots",Output="hide_boots",Count=1,Cost=new Dictionary<string,int>{{"leather",4},{"fiber",1}}},new Recipe{Id="stone_pickaxe",Output="stone_pickaxe",Count=1,Cost=new Dictionary<string,int>{{"stone",10}}},new Recipe{Id="furnace",Output="furnace",Count=1,Cost=new Dictionary<string,int>{{"stone",100},{"wood",20}}},new Recipe{Id="copper_spear",Output="copper_spear",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",6},{"wood",4},{"leather",1}},Station="furnace"},
+            new Recipe{Id="copper_hatchet",Output="copper_hatchet",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",8},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="copper_pickaxe",Output="copper_pickaxe",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",10},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="copper_helmet",Output="copper_helmet",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",10},{"leather",2},{"fiber",2}},Station="furnace"},new Recipe{Id="copper_chest",Output="copper_chest",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",25},{"leather",5},{"fiber",3}},Station="furnace"},new Recipe{Id="copper_pants",Output="copper_pants",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",20},{"leather",4},{"fiber",3}},Station="furnace"},new Recipe{Id="copper_boots",Output="copper_boots",Count=1,Cost=new Dictionary<string,int>{{"copper_ingot",12},{"leather",3},{"fiber",2}},Station="furnace"},
+            new Recipe{Id="hammer",Output="hammer",Count=1,Cost=new Dictionary<string,int>{{"wood",5},{"stone",5},{"fiber",3}}},new Recipe{Id="wood_stairs",Output="wood_stairs",Count=1,Cost=new Dictionary<string,int>{{"wood",20},{"fiber",5}}},new Recipe{Id="stone_stairs",Output="stone_stairs",Count=1,Cost=new Dictionary<string,int>{{"stone",100}}},new Recipe{Id="reinforced_stone_foundation",Output="reinforced_stone_foundation",Count=1,Cost=new Dictionary<string,int>{{"stone",100},{"cordage",20},{"wood",10}}},new Recipe{Id="reinforced_stone_wall",Output="reinforced_stone_wall",Count=1,Cost=new Dictionary<string,int>{{"stone",60},{"cordage",12},{"wood",6}}},new Recipe{Id="reinforced_stone_ceiling",Output="reinforced_stone_ceiling",Count=1,Cost=new Dictionary<string,int>{{"stone",50},{"cordage",10},{"wood",5}}},new Recipe{Id="reinforced_stone_doorframe",Output="reinforced_stone_doorframe",Count=1,Cost=new Dictionary<string,int>{{"stone",80},{"cordage",12},{"wood",6}}},new Recipe{Id="reinforced_stone_stairs",Output="reinforced_stone_stairs",Count=1,Cost=new Dictionary<string,int>{{"stone",100},{"cordage",20},{"wood",10}}},new Recipe{Id="iron_spear",Output="iron_spear",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",6},{"wood",4},{"leather",1}},Station="furnace"},
+            new Recipe{Id="iron_hatchet",Output="iron_hatchet",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",8},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="iron_pickaxe",Output="iron_pickaxe",Count=1,Cost=new Dictionary<string,int>{{"iron_ingot",10},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="steel_spear",Output="steel_spear",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",6},{"wood",4},{"leather",1}},Station="furnace"},new Recipe{Id="steel_hatchet",Output="steel_hatchet",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",8},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="steel_pickaxe",Output="steel_pickaxe",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",10},{"wood",5},{"leather",1}},Station="furnace"},new Recipe{Id="steel_helmet",Output="steel_helmet",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",10},{"leather",2},{"fiber",2}},Station="furnace"},new Recipe{Id="steel_chest",Output="steel_chest",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",25},{"leather",5},{"fiber",3}},Station="furnace"},new Recipe{Id="steel_pants",Output="steel_pants",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",20},{"leather",4},{"fiber",3}},Station="furnace"},new Recipe{Id="steel_boots",Output="steel_boots",Count=1,Cost=new Dictionary<string,int>{{"steel_ingot",12},{"leather",3},{"fiber",2}},Station="furnace"},
+            new Recipe{Id="wood_foundation_joinery",Output="wood_foundation",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",15}},Station="workbench"},new Recipe{Id="wood_wall_joinery",Output="wood_wall",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",10}},Station="workbench"},new Recipe{Id="wood_ceiling_joinery",Output="wood_ceiling",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",8}},Station="workbench"},new Recipe{Id="wood_doorframe_joinery",Output="wood_doorframe",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",15}},Station="workbench"},new Recipe{Id="wood_stairs_joinery",Output="wood_stairs",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",20}},Station="workbench"},new Recipe{Id="storage_box_joinery",Output="storage_box",Count=1,Cost=new Dictionary<string,int>{{"wooden_plank",20}},Station="workbench"}};
+        /// <summary>
+        /// These lists are read-only views over the arrays above, and the arrays stay private.
+        /// </summary>
+        public static readonly IReadOnlyList<ItemDef> All=Array.AsReadOnly(Defs);
+        public static readonly IReadOnlyList<Recipe> Recipes=Array.AsReadOnly(RecipeDefs);
+        private static readonly Dictionary<string,ItemDef> ById=BuildIndex();
+        /// <summary>
+        /// Order matters here. Id and Ranged/Vessel checks come before Kind, so the waterskin (a
+        /// tool) stays in survival, arrows (a resource) go to ammunition, and bows go to ranged
+        /// rather than weapons. Structures split by Material, and anything without stone or
+        /// reinforced_stone is treated as wood.
+        /// </summary>
+        public static string CraftCategory(ItemDef def){if(def==null)return "survival";if(def.Id=="waterskin")return "survival";if(def.Id=="arrow")return "ammunition";if(!string.IsNullOrEmpty(def.Ranged))return "ranged";if(!string.IsNullOrEmpty(def.Vessel))return "transport";if(def.Kind=="structure")return def.Material=="reinforced_stone"?"reinforced_building":def.Material=="stone"?"stone_building":"wood_building";if(def.Id=="campfire"||def.Id=="furnace")return "cooking";if(def.Id=="storage_box"||def.Id=="large_storage_box")return "storage";if(def.Kind=="weapon")return "weapons";if(def.Id=="wooden_plank"||def.Id=="wooden_peg"||def.Id=="iron_nail")return "components";switch(def.Kind){case "armor":return "armor";case "tool":return "tools";case "resource":return "materials";case "food":return "food";default:return "survival";}}
+        /// <summary>
+        /// Lookups are ordinal and case-sensitive. If two defs share an Id, the later one wins.
+        /// </summary>
+        private static Dictionary<string,ItemDef> BuildIndex(){var d=new Dictionary<string,ItemDef>(StringComparer.Ordinal);foreach(var def in Defs)d[def.Id]=def;return d;}
+        private static readonly int[] PlayerFill=MakePlayerFill(true),PlayerTake=MakePlayerFill(false);
+        /// <summary>
+        /// MakePlayerFill builds the visit order for player slots 0–39. With hotbarFirst it is 0..9
+        /// then 10..39, used for adding. Without it, the order is 10..39 then 0..9, used for
+        /// taking. Only 40 entries exist, so equip slots 40–43 are never filled or emptied by
+        /// AddItem, SpaceFor or RemoveItem.
+        /// </summary>
+        private static int[] MakePlayerFill(bool hotbarFirst=true){var o=new int[40];int n=0;if(hotbarFirst)for(int i=0;i<10;i++)o[n++]=i;for(int i=10;i<40;i++)o[n++]=i;if(!hotbarFirst)for(int i=0;i<10;i++)o[n++]=i;return o;}
+        /// <summary>
+        /// For a player the order is always the fixed 40-slot table, whatever count is. Callers
+        /// must bound-check each index against the real list length; At does this for reads.
+        /// </summary>
+        private static IEnumerable<int> OrderFor(int count,bool isPlayer,bool hotbarFirst=true){if(isPlayer)foreach(var i in hotbarFirst?PlayerFill:PlayerTake)yield return i;else for(int i=0;i<count;i++)yield return i;}
+        /// <summary>
+        /// RecipeById scans linearly and returns the first recipe with that Id. Several recipes can
+        /// share an Output, such as torch and torch_fat or the joinery variants, so look recipes up
+        /// by Id, not by Output.
+        /// </summary>
+        public static ItemDef Get(string id){ItemDef d;return id!=null&&ById.TryGetValue(id,out d)?d:null;}public static bool IsItemId(string id){return id!=null&&ById.ContainsKey(id);}public static Recipe RecipeById(string id){foreach(var r in RecipeDefs)if(r.Id==id)return r;return null;}
+        /// <summary>
+        /// The default size of 44 is hotbar 0–9, main 10–39 and equip 40–43. A negative size yields
+        /// an empty list.
+        /// </summary>
+        public static List<ItemStack> EmptySlots(){return EmptySlots(44);}public static List<ItemStack> EmptySlots(int size){var l=new List<ItemStack>(Math.Max(0,size));for(int i=0;i<size;i++)l.Add(null);return l;}
+        /// <summary>
+        /// CopyStack clamps waterskin water to 0–5 charges, and a missing value becomes 0. Torch
+        /// fuel is clamped to 0–300 seconds. A missing, NaN or infinite value becomes a full 300.
+        /// Other ids carry no water or fuel.
+        /// </summary>
+        public static ItemStack CopyStack(ItemStack s){var q=new ItemStack(s.id,s.count);if(s.id=="waterskin")q.water=Math.Max(0,Math.Min(5,s.water.GetValueOrDefault()));if(s.id=="torch")q.fuel=s.fuel.HasValue&&!double.IsNaN(s.fuel.Value)&&!double.IsInfinity(s.fuel.Value)?Math.Max(0d,Math.Min(300d,s.fuel.Value)):300d;return q;}public static List<ItemStack> Clone(IReadOnlyList<ItemStack> slots){var l=new List<ItemStack>(slots?.Count??0);if(slots==null)return l;for(int i=0;i<slots.Count;i++){var s=slots[i];l.Add(s!=null?CopyStack(s):null);}return l;}public static bool IsHotbar(int index){return index>=0&&index<10;}public static bool IsEquipSlot(int index){return index>=40&&index<44;}public static string EquipSlotType(int index){foreach(var kv in GameConfig.EquipSlotIndex)if(kv.Value==index)return kv.Key;return null;}public static int EquipSlotIndex(string armorSlot){int index;return armorSlot!=null&&GameConfig.EquipSlotIndex.TryGetValue(armorSlot,out index)?index:-1;}public static bool ValidSlotIndex(int index){return ValidSlotIndex(index,44);}public static bool ValidSlotIndex(int index,int size){return index>=0&&index<size;}public static bool SlotAccepts(int index,string id,bool isPlayer){if(!isPlayer||!IsEquipSlot(index))return true;var d=Get(id);return d!=null&&d.Armor!=null&&d.Armor==EquipSlotType(index);}
+        /// <summary>
+        /// Count includes substitutes through IngredientMatches, so Count(slots, "leather") also
+        /// adds hide.
+        /// </summary>
+        public static int Count(IReadOnlyList<ItemStack> slots,string id){int n=0;if(slots==null)return 0;for(int i=0;i<slots.Count;i++){var s=slots[i];if(s!=null&&IngredientMatches(id,s.id))n+=s.count;}return n;}
+        /// <summary>
+        /// Totals groups by exact id with no substitution, unlike Count.
+        /// </summary>
+        public static Dictionary<string,int> Totals(IReadOnlyList<ItemStack> slots){var d=new Dictionary<string,int>(StringComparer.Ordinal);if(slots==null)return d;for(int i=0;i<slots.Count;i++){var s=slots[i];if(s==null)continue;int n;d.TryGetValue(s.id,out n);d[s.id]=n+s.count;}return d;}
+        /// <summary>
+        /// At only guards the upper bound. Indices from OrderFor are never negative.
+        /// </summary>
+        static ItemStack At(IReadOnlyList<ItemStack> slots,int i){return i<slots.Count?slots[i]:null;}
+        static ItemStack At(IList<ItemStack> slots,int i){return i<slots.Count?slots[i]:null;}
+        /// <summary>
+        /// SpaceFor follows the same order and rules as AddItem. An empty slot offers a full stack
+        /// cap and a partial stack offers cap minus count. The result is capped at count and
+        /// returns as soon as that is reached. Example: wood with cap 100, one stack of 70 and one
+        /// empty slot gives 30 + 100 = 130, so a request for 50 returns 50.
+        /// </summary>
+        public static int SpaceFor(IReadOnlyList<ItemStack> slots,string id,int count,bool isPlayer=true){var def=Get(id);if(def==null||slots==null)return 0;int cap=def.Stack;int space=0;foreach(var p in OrderFor(slots.Count,isPlayer)){var s=At(slots,p);if(s==null)space+=cap;else if(s.id==id)space+=Math.Max(0,cap-s.count);if(space>=count)return count;}return Math.Min(space,count);}
+        /// <summary>
+        /// AddItem runs in two passes. The first tops up existing stacks of the same id, and the
+        /// second fills empty slots. This keeps items from spreading into new slots while partial
+        /// stacks have room. It returns the amount that did not fit. An unknown id or a null list
+        /// returns the whole count unchanged.
+        /// </summary>
+        public static int AddItem(IList<ItemStack> slots,string id,int count,bool isPlayer=true){var def=Get(id);if(def==null||slots==null)return count;int cap=def.Stack;int remaining=count;foreach(var p in OrderFor(slots.Count,isPlayer)){if(remaining<=0)break;if(p<slots.Count){var s=slots[p];if(s!=null&&s.id==id&&s.count<cap){int add=Math.Min(cap-s.count,remaining);s.count+=add;remaining-=add;}}}foreach(var p in OrderFor(slots.Count,isPlayer)){if(remaining<=0)break;if(p<slots.Count&&slots[p]==null){int add=Math.Min(cap,remaining);slots[p]=CopyStack(new ItemStack(id,add));remaining-=add;}}return remaining;}
+        /// <summary>
+        /// Items with a stack cap of 1 go one per empty slot as copies of the given stack. This
+        /// keeps water and fuel values that AddItem would reset. Stackable items fall through to
+        /// AddItem. Unknown ids return the full count. A null slots list is not guarded here.
+        /// </summary>
+        public static int AddStack(IList<ItemStack> slots,ItemStack stack,bool isPlayer=true){var def=Get(stack.id);if(def==null)return stack.count;if(def.Stack>1)return AddItem(slots,stack.id,stack.count,isPlayer);int remaining=stack.count;foreach(var p in OrderFor(slots.Count,isPlayer)){if(remaining<=0)break;if(p<slots.Count&&slots[p]==null){var s=CopyStack(stack);s.count=1;slots[p]=s;remaining--;}}return remaining;}
+        /// <summary>
+        /// RemoveItem is all-or-nothing. It totals every matching stack first and changes nothing
+        /// if the total is short. For a player it takes from the main grid (10–39) before the
+        /// hotbar, so held items are spent last. Stacks that reach zero become null. Equip slots
+        /// are never touched.
+        /// </summary>
+        public static bool RemoveItem(IList<ItemStack> slots,string id,int count,bool isPlayer=true){if(slots==null)return false;int have=0;foreach(var p in OrderFor(slots.Count,isPlayer,false)){var s=At(slots,p);if(s!=null&&IngredientMatches(id,s.id))have+=s.count;}if(have<count)return false;int remaining=count;foreach(var p in OrderFor(slots.Count,isPlayer,false)){var s=At(slots,p);if(s!=null&&IngredientMatches(id,s.id)&&remaining>0){int take=Math.Min(s.count,remaining);s.count-=take;remaining-=take;if(s.count==0)slots[p]=null;}}return true;}public static bool RemoveFromSlot(IList<ItemStack> slots,int index,int count){if(slots==null||index<0||index>=slots.Count)return false;var s=slots[index];if(s==null||s.count<count)return false;s.count-=count;if(s.count==0)slots[index]=null;return true;}
+        /// <summary>
+        /// Transfer is a swap, not a merge, so two partial stacks of the same id stay separate.
+        /// Both directions must pass SlotAccepts: the mover into the target slot, and whatever was
+        /// there back into the source slot. Equipping over a mismatched item therefore fails.
+        /// Moving a slot onto itself and moving from an empty slot both return false.
+        /// </summary>
+        public static bool Transfer(IList<ItemStack> a,int from,bool aPlayer,IList<ItemStack> b,int to,bool bPlayer){if(a==null||b==null)return false;if(!ValidSlotIndex(from,a.Count)||!ValidSlotIndex(to,b.Count)||(a==b&&from==to))return false;var moving=a[from];if(moving==null)return false;var replacing=b[to];if(!SlotAccepts(to,moving.id,bPlayer)||(replacing!=null&&!SlotAccepts(from,replacing.id,aPlayer)))return false;a[from]=replacing;b[to]=moving;return true;}public static bool MoveItem(IList<ItemStack> slots,int from,int to){return Transfer(slots,from,true,slots,to,true);}
+        /// <summary>
+        /// Only items whose id starts with "steel_" count here, and the floor is 0.25. A full steel
+        /// set gives 4 × 0.1875 = 0.75, so 1 − 0.75 = 0.25, which lands exactly on the floor. Other
+        /// armour leaves this multiplier at 1.
+        /// </summary>
+        public static double EnvironmentalDamageMultiplier(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))if(d.Id.StartsWith("steel_",StringComparison.Ordinal))r+=d.ArmorReduction;return Math.Max(.25,1-r);}public static bool IngredientMatches(string required,string actual){return actual==required||(required=="leather"&&actual=="hide")||(required=="wood"&&(actual=="oak_wood"||actual=="pine_wood"));}public static bool CanCraft(IReadOnlyList<ItemStack> slots,Recipe r){if(r==null||slots==null)return false;foreach(var kv in r.Cost)if(Count(slots,kv.Key)<kv.Value)return false;var c=Clone(slots); foreach(var kv in r.Cost)RemoveItem(c,kv.Key,kv.Value);return SpaceFor(c,r.Output,r.Count)==r.Count;}
+        /// <summary>
+        /// ArmorPieces counts any armour in slots 40–43, even in the wrong slot type. ArmorMask
+        /// sets bit i only when the piece matches GameConfig.ArmorSlots[i]. The two can therefore
+        /// disagree on unsanitized data.
+        /// </summary>
+        public static bool Craft(List<ItemStack> slots,Recipe r){if(!CanCraft(slots,r))return false;foreach(var kv in r.Cost)RemoveItem(slots,kv.Key,kv.Value);AddItem(slots,r.Output,r.Count);return true;}public static List<ItemStack> StarterSlots(){var s=EmptySlots();s[0]=new ItemStack("hatchet",1);return s;}public static ItemDef Held(IReadOnlyList<ItemStack> slots,int selected){if(!IsHotbar(selected)||slots==null||selected>=slots.Count)return null;var s=slots[selected];return s!=null?Get(s.id):null;}public static bool IsEdible(IReadOnlyList<ItemStack> slots,int slot){if(slots==null||slot<0||slot>=slots.Count||slots[slot]==null)return false;var d=Get(slots[slot].id);return d!=null&&d.FoodValue!=null;}public static int ArmorPieces(IReadOnlyList<ItemStack> slots){int n=0;if(slots==null)return 0;for(int i=40;i<44;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)n++;}return n;}public static int ArmorMask(IReadOnlyList<ItemStack> slots){int m=0;if(slots==null)return 0;for(int i=0;i<GameConfig.ArmorSlots.Length;i++){string k=GameConfig.ArmorSlots[i];var s=At(slots,GameConfig.EquipSlotIndex[k]);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor==k)m|=1<<i;}return m;}static IEnumerable<ItemDef> WornArmor(IReadOnlyList<ItemStack> slots){if(slots==null)yield break;for(int i=40;i<44;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)yield return d;}}
+        /// <summary>
+        /// Empty or mismatched slots give "", not null. The array follows GameConfig.ArmorSlots
+        /// order.
+        /// </summary>
+        public static string[] ArmorItems(IReadOnlyList<ItemStack> slots){var o=new string[GameConfig.ArmorSlots.Length];for(int i=0;i<GameConfig.ArmorSlots.Length;i++){string k=GameConfig.ArmorSlots[i];var s=slots!=null?At(slots,GameConfig.EquipSlotIndex[k]):null;var d=s!=null?Get(s.id):null;o[i]=d!=null&&d.Armor==k?s.id:"";}return o;}
+        /// <summary>
+        /// Armour with no positive reduction is treated as 0.125.
+        /// </summary>
+        public static double ArmorReductionOf(ItemDef d){return d!=null&&d.ArmorReduction>0?d.ArmorReduction:0.125;}
+        /// <summary>
+        /// A def with no Armor value is treated as a slow of 0.0125. Armour with ArmorSlow 0, such
+        /// as woven trousers, keeps 0.
+        /// </summary>
+        public static double ArmorSlowOf(ItemDef d){return d!=null&&d.Armor!=null?d.ArmorSlow:0.0125;}
+        /// <summary>
+        /// Reductions add up linearly and are floored at 0.2, so damage taken never drops below
+        /// 20%. Example: leather cap 0.15 + mail shirt 0.22 = 0.37, giving a multiplier of 0.63.
+        /// </summary>
+        public static double DamageMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorReductionOf(d);return Math.Max(.2,1-r);}
+        /// <summary>
+        /// Speed penalties add up and are floored at 0.5. Example: full steel is 4 × 0.0625 = 0.25,
+        /// giving a multiplier of 0.75.
+        /// </summary>
+        public static double SpeedMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorSlowOf(d);return Math.Max(.5,1-r);}
+        public static float DamageMultiplier(IReadOnlyList<ItemStack> slots){return (float)DamageMultiplierD(slots);}
+        public static float SpeedMultiplier(IReadOnlyList<ItemStack> slots){return (float)SpeedMultiplierD(slots);}
+        /// <summary>
+        /// Rebuilds a saved inventory into a fresh list of exactly size slots. Entries past size,
+        /// unknown ids and counts of zero or less are dropped. Counts above the item's stack cap
+        /// are cut to the cap, and the excess is discarded rather than split. Water and fuel are
+        /// carried over and then clamped by CopyStack. In a player inventory, an item sitting in an
+        /// equip slot it does not fit is set aside and re-added through AddStack after every
+        /// fitting slot has been placed. If no room is left for it, it is lost.
+        /// </summary>
+        public static List<ItemStack> Sanitize(IReadOnlyList<ItemStack> raw,int size=44,bool isPlayer=true){var n=EmptySlots(size);if(raw==null)return n;var loose=new List<ItemStack>();for(int i=0;i<Math.Min(raw.Count,size);i++){var r=raw[i];var d=r!=null?Get(r.id):null;if(d==null||r.count<=0)continue;var s=CopyStack(new ItemStack(r.id,Math.Min(r.count,d.Stack)){water=r.water,fuel=r.fuel});if(SlotAccepts(i,s.id,isPlayer))n[i]=s;else loose.Add(s);}foreach(var s in loose)AddStack(n,s,isPlayer);return n;}
     }
 }
