@@ -9,8 +9,8 @@ public static class Building
 {
     static readonly int[,] Dirs4 = { { 1, 0 }, { -1, 0 }, { 0, 1 }, { 0, -1 } };
 
-    private const double C = 3.0;                 // cell size, metres
-    private const double H = 3.0;                 // wall height
+    private const double C = GameConfig.BuildCell;                 // cell size, metres
+    private const double H = GameConfig.WallHeight;                 // wall height
     /// <summary>
     /// 0.05 written as a float, so it is slightly off 0.05 as a double. It is the tolerance for
     /// "same height".
@@ -18,11 +18,11 @@ public static class Building
     private const double EPS = 0.05f;
     private const double WallThicknessD = 0.2;
     private const double CeilingThicknessD = 0.2;
-    private const double FoundationThicknessD = 0.5;
-    private const double FoundationClearanceD = 0.25;
-    private const double FoundationMaxSlopeD = 2.0;
-    private const double FoundationSnapHeightD = 2.0;
-    private const double ReachD = 8.0;
+    private const double FoundationThicknessD = GameConfig.FoundationThickness;
+    private const double FoundationClearanceD = GameConfig.FoundationClearance;
+    private const double FoundationMaxSlopeD = GameConfig.FoundationMaxSlope;
+    private const double FoundationSnapHeightD = GameConfig.FoundationSnapHeight;
+    private const double ReachD = GameConfig.BuildReach;
     private const double StepHeightD = 0.6;
     private const double TrunkRadiusD = 0.35;
     private const double DoorWidthD = 1.2;
@@ -221,7 +221,7 @@ public static class Building
     static System.Collections.Generic.IEnumerable<TreeDef> TreesNear(BuildContext ctx, double x, double z, double radius)
         => ctx.StandingTreesNear == null
             ? System.Array.Empty<TreeDef>()
-            : ctx.StandingTreesNear((float)x, (float)z, (float)radius) ?? (System.Collections.Generic.IEnumerable<TreeDef>)System.Array.Empty<TreeDef>();
+            : ctx.StandingTreesNear((float)x, (float)z, (float)radius) ?? System.Array.Empty<TreeDef>();
 
     struct Obstacle { public double X, Z, R; public string What; }
 

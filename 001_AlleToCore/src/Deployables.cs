@@ -108,7 +108,7 @@ namespace AlleTo.Core
         /// float 0.8f would give 0.800000011920929.
         /// </summary>
         private const double MaxSlopeD = 0.8;
-        private const double TrunkRadiusD = 0.35; // standing trunk, TreeRules.TrunkRadius as double
+        private const double TrunkRadiusD = 0.35; // standing trunk, GameConfig.TreeTrunkRadius as double
 
         /// <summary>
         /// useRange defaults to GameConfig.DeployUseRange (3); only the workbench passes its own

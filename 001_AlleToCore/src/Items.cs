@@ -68,7 +68,7 @@ namespace AlleTo.Core {
         /// taking. Only 40 entries exist, so equip slots 40–43 are never filled or emptied by
         /// AddItem, SpaceFor or RemoveItem.
         /// </summary>
-        private static int[] MakePlayerFill(bool hotbarFirst=true){var o=new int[40];int n=0;if(hotbarFirst)for(int i=0;i<10;i++)o[n++]=i;for(int i=10;i<40;i++)o[n++]=i;if(!hotbarFirst)for(int i=0;i<10;i++)o[n++]=i;return o;}
+        private static int[] MakePlayerFill(bool hotbarFirst=true){var o=new int[GameConfig.InventoryEquipStart];int n=0;if(hotbarFirst)for(int i=0;i<GameConfig.InventoryHotbarSlots;i++)o[n++]=i;for(int i=GameConfig.InventoryHotbarSlots;i<GameConfig.InventoryEquipStart;i++)o[n++]=i;if(!hotbarFirst)for(int i=0;i<GameConfig.InventoryHotbarSlots;i++)o[n++]=i;return o;}
         /// <summary>
         /// For a player the order is always the fixed 40-slot table, whatever count is. Callers
         /// must bound-check each index against the real list length; At does this for reads.
@@ -84,13 +84,13 @@ namespace AlleTo.Core {
         /// The default size of 44 is hotbar 0–9, main 10–39 and equip 40–43. A negative size yields
         /// an empty list.
         /// </summary>
-        public static List<ItemStack> EmptySlots(){return EmptySlots(44);}public static List<ItemStack> EmptySlots(int size){var l=new List<ItemStack>(Math.Max(0,size));for(int i=0;i<size;i++)l.Add(null);return l;}
+        public static List<ItemStack> EmptySlots(){return EmptySlots(GameConfig.InventoryTotalSlots);}public static List<ItemStack> EmptySlots(int size){var l=new List<ItemStack>(Math.Max(0,size));for(int i=0;i<size;i++)l.Add(null);return l;}
         /// <summary>
         /// CopyStack clamps waterskin water to 0–5 charges, and a missing value becomes 0. Torch
         /// fuel is clamped to 0–300 seconds. A missing, NaN or infinite value becomes a full 300.
         /// Other ids carry no water or fuel.
         /// </summary>
-        public static ItemStack CopyStack(ItemStack s){var q=new ItemStack(s.id,s.count);if(s.id=="waterskin")q.water=Math.Max(0,Math.Min(5,s.water.GetValueOrDefault()));if(s.id=="torch")q.fuel=s.fuel.HasValue&&!double.IsNaN(s.fuel.Value)&&!double.IsInfinity(s.fuel.Value)?Math.Max(0d,Math.Min(300d,s.fuel.Value)):300d;return q;}public static List<ItemStack> Clone(IReadOnlyList<ItemStack> slots){var l=new List<ItemStack>(slots?.Count??0);if(slots==null)return l;for(int i=0;i<slots.Count;i++){var s=slots[i];l.Add(s!=null?CopyStack(s):null);}return l;}public static bool IsHotbar(int index){return index>=0&&index<10;}public static bool IsEquipSlot(int index){return index>=40&&index<44;}public static string EquipSlotType(int index){foreach(var kv in GameConfig.EquipSlotIndex)if(kv.Value==index)return kv.Key;return null;}public static int EquipSlotIndex(string armorSlot){int index;return armorSlot!=null&&GameConfig.EquipSlotIndex.TryGetValue(armorSlot,out index)?index:-1;}public static bool ValidSlotIndex(int index){return ValidSlotIndex(index,44);}public static bool ValidSlotIndex(int index,int size){return index>=0&&index<size;}public static bool SlotAccepts(int index,string id,bool isPlayer){if(!isPlayer||!IsEquipSlot(index))return true;var d=Get(id);return d!=null&&d.Armor!=null&&d.Armor==EquipSlotType(index);}
+        public static ItemStack CopyStack(ItemStack s){var q=new ItemStack(s.id,s.count);if(s.id=="waterskin")q.water=Math.Max(0,Math.Min(GameConfig.PrimitiveWaterCapacity,s.water.GetValueOrDefault()));if(s.id=="torch")q.fuel=s.fuel.HasValue&&!double.IsNaN(s.fuel.Value)&&!double.IsInfinity(s.fuel.Value)?Math.Max(0d,Math.Min(GameConfig.PrimitiveTorchSeconds,s.fuel.Value)):GameConfig.PrimitiveTorchSeconds;return q;}public static List<ItemStack> Clone(IReadOnlyList<ItemStack> slots){var l=new List<ItemStack>(slots?.Count??0);if(slots==null)return l;for(int i=0;i<slots.Count;i++){var s=slots[i];l.Add(s!=null?CopyStack(s):null);}return l;}public static bool IsHotbar(int index){return index>=0&&index<GameConfig.InventoryHotbarSlots;}public static bool IsEquipSlot(int index){return index>=GameConfig.InventoryEquipStart&&index<GameConfig.InventoryTotalSlots;}public static string EquipSlotType(int index){foreach(var kv in GameConfig.EquipSlotIndex)if(kv.Value==index)return kv.Key;return null;}public static int EquipSlotIndex(string armorSlot){int index;return armorSlot!=null&&GameConfig.EquipSlotIndex.TryGetValue(armorSlot,out index)?index:-1;}public static bool ValidSlotIndex(int index){return ValidSlotIndex(index,GameConfig.InventoryTotalSlots);}public static bool ValidSlotIndex(int index,int size){return index>=0&&index<size;}public static bool SlotAccepts(int index,string id,bool isPlayer){if(!isPlayer||!IsEquipSlot(index))return true;var d=Get(id);return d!=null&&d.Armor!=null&&d.Armor==EquipSlotType(index);}
         /// <summary>
         /// Count includes substitutes through IngredientMatches, so Count(slots, "leather") also
         /// adds hide.
@@ -150,7 +150,7 @@ namespace AlleTo.Core {
         /// sets bit i only when the piece matches GameConfig.ArmorSlots[i]. The two can therefore
         /// disagree on unsanitized data.
         /// </summary>
-        public static bool Craft(List<ItemStack> slots,Recipe r){if(!CanCraft(slots,r))return false;foreach(var kv in r.Cost)RemoveItem(slots,kv.Key,kv.Value);AddItem(slots,r.Output,r.Count);return true;}public static List<ItemStack> StarterSlots(){var s=EmptySlots();s[0]=new ItemStack("hatchet",1);return s;}public static ItemDef Held(IReadOnlyList<ItemStack> slots,int selected){if(!IsHotbar(selected)||slots==null||selected>=slots.Count)return null;var s=slots[selected];return s!=null?Get(s.id):null;}public static bool IsEdible(IReadOnlyList<ItemStack> slots,int slot){if(slots==null||slot<0||slot>=slots.Count||slots[slot]==null)return false;var d=Get(slots[slot].id);return d!=null&&d.FoodValue!=null;}public static int ArmorPieces(IReadOnlyList<ItemStack> slots){int n=0;if(slots==null)return 0;for(int i=40;i<44;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)n++;}return n;}public static int ArmorMask(IReadOnlyList<ItemStack> slots){int m=0;if(slots==null)return 0;for(int i=0;i<GameConfig.ArmorSlots.Length;i++){string k=GameConfig.ArmorSlots[i];var s=At(slots,GameConfig.EquipSlotIndex[k]);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor==k)m|=1<<i;}return m;}static IEnumerable<ItemDef> WornArmor(IReadOnlyList<ItemStack> slots){if(slots==null)yield break;for(int i=40;i<44;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)yield return d;}}
+        public static bool Craft(List<ItemStack> slots,Recipe r){if(!CanCraft(slots,r))return false;foreach(var kv in r.Cost)RemoveItem(slots,kv.Key,kv.Value);AddItem(slots,r.Output,r.Count);return true;}public static List<ItemStack> StarterSlots(){var s=EmptySlots();s[0]=new ItemStack("hatchet",1);return s;}public static ItemDef Held(IReadOnlyList<ItemStack> slots,int selected){if(!IsHotbar(selected)||slots==null||selected>=slots.Count)return null;var s=slots[selected];return s!=null?Get(s.id):null;}public static bool IsEdible(IReadOnlyList<ItemStack> slots,int slot){if(slots==null||slot<0||slot>=slots.Count||slots[slot]==null)return false;var d=Get(slots[slot].id);return d!=null&&d.FoodValue!=null;}public static int ArmorPieces(IReadOnlyList<ItemStack> slots){int n=0;if(slots==null)return 0;for(int i=GameConfig.InventoryEquipStart;i<GameConfig.InventoryTotalSlots;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)n++;}return n;}public static int ArmorMask(IReadOnlyList<ItemStack> slots){int m=0;if(slots==null)return 0;for(int i=0;i<GameConfig.ArmorSlots.Length;i++){string k=GameConfig.ArmorSlots[i];var s=At(slots,GameConfig.EquipSlotIndex[k]);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor==k)m|=1<<i;}return m;}static IEnumerable<ItemDef> WornArmor(IReadOnlyList<ItemStack> slots){if(slots==null)yield break;for(int i=GameConfig.InventoryEquipStart;i<GameConfig.InventoryTotalSlots;i++){var s=At(slots,i);var d=s!=null?Get(s.id):null;if(d!=null&&d.Armor!=null)yield return d;}}
         /// <summary>
         /// Empty or mismatched slots give "", not null. The array follows GameConfig.ArmorSlots
         /// order.
@@ -159,22 +159,22 @@ namespace AlleTo.Core {
         /// <summary>
         /// Armour with no positive reduction is treated as 0.125.
         /// </summary>
-        public static double ArmorReductionOf(ItemDef d){return d!=null&&d.ArmorReduction>0?d.ArmorReduction:0.125;}
+        public static double ArmorReductionOf(ItemDef d){return d!=null&&d.ArmorReduction>0?d.ArmorReduction:GameConfig.ArmorDamageReductionPerPiece;}
         /// <summary>
         /// A def with no Armor value is treated as a slow of 0.0125. Armour with ArmorSlow 0, such
         /// as woven trousers, keeps 0.
         /// </summary>
-        public static double ArmorSlowOf(ItemDef d){return d!=null&&d.Armor!=null?d.ArmorSlow:0.0125;}
+        public static double ArmorSlowOf(ItemDef d){return d!=null&&d.Armor!=null?d.ArmorSlow:GameConfig.ArmorSpeedPenaltyPerPiece;}
         /// <summary>
         /// Reductions add up linearly and are floored at 0.2, so damage taken never drops below
         /// 20%. Example: leather cap 0.15 + mail shirt 0.22 = 0.37, giving a multiplier of 0.63.
         /// </summary>
-        public static double DamageMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorReductionOf(d);return Math.Max(.2,1-r);}
+        public static double DamageMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorReductionOf(d);return Math.Max(GameConfig.ArmorMinDamageMultiplier,1-r);}
         /// <summary>
         /// Speed penalties add up and are floored at 0.5. Example: full steel is 4 × 0.0625 = 0.25,
         /// giving a multiplier of 0.75.
         /// </summary>
-        public static double SpeedMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorSlowOf(d);return Math.Max(.5,1-r);}
+        public static double SpeedMultiplierD(IReadOnlyList<ItemStack> slots){double r=0;foreach(var d in WornArmor(slots))r+=ArmorSlowOf(d);return Math.Max(GameConfig.ArmorMinSpeedMultiplier,1-r);}
         public static float DamageMultiplier(IReadOnlyList<ItemStack> slots){return (float)DamageMultiplierD(slots);}
         public static float SpeedMultiplier(IReadOnlyList<ItemStack> slots){return (float)SpeedMultiplierD(slots);}
         /// <summary>
@@ -185,6 +185,6 @@ namespace AlleTo.Core {
         /// equip slot it does not fit is set aside and re-added through AddStack after every
         /// fitting slot has been placed. If no room is left for it, it is lost.
         /// </summary>
-        public static List<ItemStack> Sanitize(IReadOnlyList<ItemStack> raw,int size=44,bool isPlayer=true){var n=EmptySlots(size);if(raw==null)return n;var loose=new List<ItemStack>();for(int i=0;i<Math.Min(raw.Count,size);i++){var r=raw[i];var d=r!=null?Get(r.id):null;if(d==null||r.count<=0)continue;var s=CopyStack(new ItemStack(r.id,Math.Min(r.count,d.Stack)){water=r.water,fuel=r.fuel});if(SlotAccepts(i,s.id,isPlayer))n[i]=s;else loose.Add(s);}foreach(var s in loose)AddStack(n,s,isPlayer);return n;}
+        public static List<ItemStack> Sanitize(IReadOnlyList<ItemStack> raw,int size=GameConfig.InventoryTotalSlots,bool isPlayer=true){var n=EmptySlots(size);if(raw==null)return n;var loose=new List<ItemStack>();for(int i=0;i<Math.Min(raw.Count,size);i++){var r=raw[i];var d=r!=null?Get(r.id):null;if(d==null||r.count<=0)continue;var s=CopyStack(new ItemStack(r.id,Math.Min(r.count,d.Stack)){water=r.water,fuel=r.fuel});if(SlotAccepts(i,s.id,isPlayer))n[i]=s;else loose.Add(s);}foreach(var s in loose)AddStack(n,s,isPlayer);return n;}
     }
 }

@@ -179,7 +179,7 @@ namespace AlleTo.Core
             if (breaking) Add(output, d.OnBreak, multiplier);
 
             // Breaking Rock on a slope of 0.08 or more uncovers flint.
-            if (kind == Rock && breaking && slope >= 0.08) output["flint"] = 1;
+            if (kind == Rock && breaking && slope >= GameConfig.PrimitiveFlintMinSlope) output["flint"] = 1;
             return output;
         }
 

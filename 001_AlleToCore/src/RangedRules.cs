@@ -12,9 +12,9 @@ namespace AlleTo.Core
             internal Definition(string ammo, float seconds, float damage, float minSpeed, float maxSpeed, float stamina, int cooldown, float minCharge)
             { Ammo = ammo; ChargeSeconds = seconds; FullDamage = damage; MinSpeed = minSpeed; MaxSpeed = maxSpeed; StaminaCost = stamina; CooldownMs = cooldown; MinCharge = minCharge; }
         }
-        static readonly Definition Bow = new Definition("arrow", 1f, 25f, 16.970562f, 63.63961f, 10f, 800, .1f);
-        static readonly Definition Sling = new Definition("stone", 1f, 15f, 10f, 30f, 10f, 1000, .1f);
-        static readonly Definition Crossbow = new Definition("arrow", 1.5f, 45f, 16.970562f, 63.63961f, 10f, 1500, .1f);
+        static readonly Definition Bow = new Definition("arrow", GameConfig.BowChargeSeconds, GameConfig.BowFullDamage, GameConfig.BowMinSpeed, GameConfig.BowMaxSpeed, GameConfig.BowStaminaCost, GameConfig.BowCooldownMs, GameConfig.BowMinCharge);
+        static readonly Definition Sling = new Definition("stone", GameConfig.SlingChargeSeconds, GameConfig.SlingFullDamage, GameConfig.SlingMinSpeed, GameConfig.SlingMaxSpeed, GameConfig.SlingStaminaCost, GameConfig.SlingCooldownMs, GameConfig.SlingMinCharge);
+        static readonly Definition Crossbow = new Definition("arrow", 1.5f, GameConfig.CrossbowFullDamage, 16.970562f, 63.63961f, 10f, 1500, .1f);
         /// <summary>
         /// Any id other than "crossbow" or "sling", including null, gets the bow.
         /// </summary>

@@ -5,14 +5,14 @@ namespace AlleTo.Core
     public static class StaminaRules
     {
         // Horizontal metres -> stamina.
-        const double SprintCostPerM = 0.5;
-        const double StepUpCostPerM = 1.0;
-        const double StepDownCostPerM = 0.5;      // factor on the horizontal cost when descending past a 3% grade
-        const double StepDownThresholdKeep = 0.03;
+        const double SprintCostPerM = GameConfig.StaminaSprintCostPerMeter;
+        const double StepUpCostPerM = GameConfig.StaminaClimbCostPerMeter;
+        const double StepDownFactor = GameConfig.StaminaDownhillMultiplier;      // factor on the horizontal cost when descending past a 3% grade
+        const double StepDownMinGrade = GameConfig.StaminaDownhillMinGrade;
 
         // Every move debits horizontal distance * SprintCostPerM, plus climbed
         // ground * StepUpCostPerM; descending steeper than a 3% grade scales the
-        // horizontal cost by StepDownCostPerM. groundRise is the elevation gain
+        // horizontal cost by StepDownFactor. groundRise is the elevation gain
         // over horizontalDist horizontal metres; 0 or negative means level or
         // downhill.
         public static float SprintCost(float horizontalDist, float groundRise)
@@ -26,8 +26,8 @@ namespace AlleTo.Core
             if (groundRise > 0) return cost + groundRise * (float)StepUpCostPerM;
             // Descending only halves the cost past a 3% grade: 10 m with a 0.5 m drop costs 2.5; a
             // 0.2 m drop still costs 5.
-            return -groundRise > horizontalDist * (float)StepDownThresholdKeep
-                ? cost * (float)StepDownCostPerM
+            return -groundRise > horizontalDist * (float)StepDownMinGrade
+                ? cost * (float)StepDownFactor
                 : cost;
         }
     }

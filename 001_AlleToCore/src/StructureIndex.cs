@@ -138,7 +138,7 @@ namespace AlleTo.Core
             into.Clear();
             if (_byCell.Count == 0) return;
             // With x=4, z=0, radius=1 this scans gx 0..2 and gz -2..1, which is twelve cells.
-            const double c = 3.0; // cell footprints are 3 m squares
+            const double c = GameConfig.BuildCell; // cell footprints are 3 m squares
             int gx0 = (int)Math.Floor((x - radius) / c) - 1;
             int gx1 = (int)Math.Floor((x + radius) / c) + 1;
             int gz0 = (int)Math.Floor((z - radius) / c) - 1;

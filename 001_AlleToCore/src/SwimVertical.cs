@@ -27,11 +27,11 @@ namespace AlleTo.Core {
         public static float Height(float x, float z, double nowMs, float sea, float depth) {
             // Wraps seconds into [0,1000) even for negative input, so large timestamps keep float
             // precision; the wave pattern jumps once every 1000 s.
-            double t = ((nowMs / 1000.0) % 1000 + 1000) % 1000;
+            double t = ((nowMs / 1000.0) % GameConfig.WaterLoopSeconds + GameConfig.WaterLoopSeconds) % GameConfig.WaterLoopSeconds;
             // Waves fade in with water depth: flat at 0.05 or shallower, full height from 2.5 on.
             double f = Smooth(.05, 2.5, depth), o = 0, a = .006283185307179587;
             for (int i = 0; i < Wavelength.Length; i++) {
-                double k = 2 * Math.PI / Wavelength[i], ideal = Math.Sqrt(9.8100004196167 * k);
+                double k = 2 * Math.PI / Wavelength[i], ideal = Math.Sqrt(GameConfig.WaterGravity * k);
                 // Angular speed is rounded to a whole multiple of 2π/1000, so every wave completes
                 // whole cycles in 1000 s and the wrap is seamless. Example: wavelength 37 gives
                 // ideal ≈ 1.29, rounded to 205 × a ≈ 1.288.
@@ -51,10 +51,10 @@ namespace AlleTo.Core {
             float a = Math.Max(-1, Math.Min(1, axis));
             // Stick input drives speed up to ±2; with no input the swimmer drifts toward the top
             // at up to 0.35 per second.
-            float target = Math.Abs(a) > .01f ? a * 2 : Math.Max(-.35f, Math.Min(.35f, (top - y) * 3));
+            float target = Math.Abs(a) > .01f ? a * 2 : Math.Max(-GameConfig.WaterPassiveRiseSpeed, Math.Min(GameConfig.WaterPassiveRiseSpeed, (top - y) * 3));
             // Exponential easing keeps the response frame-rate independent; a negative dt counts
             // as zero.
-            velocity += (target - velocity) * (1 - (float)Math.Exp(-5 * Math.Max(0, dt)));
+            velocity += (target - velocity) * (1 - (float)Math.Exp(-GameConfig.WaterDrag * Math.Max(0, dt)));
             y += velocity * Math.Max(0, dt);
             // At a limit, speed pointing past it is dropped so the swimmer does not push into it.
             if (y <= ground) return new SwimVerticalState(ground, Math.Max(0, velocity));

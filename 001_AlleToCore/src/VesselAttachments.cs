@@ -37,7 +37,7 @@ namespace AlleTo.Core
             // the deck.
             if (!VesselRules.OnDeck(x, z, def.Radius)) return fail("Keep the whole object on deck");
             // Reach is measured in 3D from the player to the deck point.
-            if (Math.Sqrt(Math.Pow(world.X - player.X, 2) + Math.Pow(world.Y - player.Y, 2) + Math.Pow(world.Z - player.Z, 2)) > 5)
+            if (Math.Sqrt(Math.Pow(world.X - player.X, 2) + Math.Pow(world.Y - player.Y, 2) + Math.Pow(world.Z - player.Z, 2)) > GameConfig.DeployReach)
                 return fail("Too far away");
             double hypot(float a, float b) { return Math.Sqrt((double)a * a + (double)b * b); }
             // The mast centre is at deck z = -0.6; 0.13 is its clearance.

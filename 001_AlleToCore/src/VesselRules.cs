@@ -57,7 +57,7 @@ namespace AlleTo.Core
             int steps = Math.Max(1, (int)Math.Ceiling(length / 0.1));
             for (int step = 1; step <= steps; step++)
             {
-                float x = (float)step / steps, px = from.X + (to.X - from.X) * x, pz = from.Z + (to.Z - from.Z) * x;
+                float t = (float)step / steps, px = from.X + (to.X - from.X) * t, pz = from.Z + (to.Z - from.Z) * t;
                 // Keeps a 0.43 m circle clear round the mast at z = -0.6.
                 if (Math.Sqrt(px * px + (pz - MastZ) * (pz - MastZ)) < 0.43f ||
                     (blocked != null && blocked(px, pz, 0.3f))) return false;
@@ -80,13 +80,13 @@ namespace AlleTo.Core
             n.sail = Math.Max(0, Math.Min(1, v.sail + input.sail * dt));
             // Turns slowly at rest: the rate factor is 0.25 plus the speed, capped at 1.
             n.yaw = v.yaw - input.steer * TurnRate * dt * Math.Min(1, .25f + Math.Abs(v.speed));
-            float sin = -(float)Math.Sin(n.yaw), cos = -(float)Math.Cos(n.yaw);
+            float forwardX = -(float)Math.Sin(n.yaw), forwardZ = -(float)Math.Cos(n.yaw);
             // Sail wins over paddling; the paddle goes backward when the sail input is negative.
             float target = n.sail > 0 ? MaxSpeed * n.sail : input.paddle ? PaddleSpeed * (input.sail < 0 ? -1 : 1) : 0;
             // Exponential approach to the target speed; reverse speed is capped at -1.
             n.speed = Math.Max(-1, Math.Min(MaxSpeed, v.speed + (target - v.speed) * (1 - (float)Math.Exp(-Drag * dt))));
-            n.x = v.x + sin * n.speed * dt;
-            n.z = v.z + cos * n.speed * dt;
+            n.x = v.x + forwardX * n.speed * dt;
+            n.z = v.z + forwardZ * n.speed * dt;
             // If any sample is blocked, the whole move and turn are undone and speed drops to 0;
             // the sail and height still update.
             if (!WaterClear(terrain, n, blocked)) { n.x = v.x; n.z = v.z; n.yaw = v.yaw; n.speed = 0; }

@@ -457,7 +457,7 @@ namespace AlleTo.Net
 
     public sealed class StartTanningMsg
     {
-        /// <summary>World id of the <c>skinning-rack</c> structure to tan on.</summary>
+        /// <summary>World id of the <c>tanning_rack</c> deployable to tan on.</summary>
         public string id;
         public string t = "startTanning";
     }

@@ -236,8 +236,7 @@ namespace AlleTo.Net
             {
                 // Reads the public field "t" by reflection; message types without one raise no
                 // Sending event.
-                object typeField = msg.GetType().GetField("t")?.GetValue(msg);
-                string typeName = typeField as string;
+                string typeName = msg.GetType().GetField("t")?.GetValue(msg) as string;
                 if (typeName != null)
                 {
                     Sending?.Invoke(typeName);

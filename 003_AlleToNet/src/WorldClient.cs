@@ -157,7 +157,7 @@ namespace AlleTo.Net
                     // MemoryStream takes an int capacity; without a length it starts at 1 MiB and
                     // grows.
                     MemoryStream buffer = new MemoryStream(total > 0
-                        ? (int)Math.Min(total, (long)int.MaxValue)
+                        ? (int)Math.Min(total, int.MaxValue)
                         : 1024 * 1024);
                     using (Stream stream = await res.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     {
@@ -307,7 +307,7 @@ namespace AlleTo.Net
                 if (!int.TryParse(portText, out port) || port < 1 || port > 65535)
                 { error = "Bad port '" + portText + "'"; return false; }
             }
-            else port = (scheme == "https") ? 443 : 3000;
+            else port = (scheme == "https") ? 443 : GameConfig.DefaultPort;
             // Lowercasing makes "Host" and "host" normalize to the same key.
             hostPart = hostPart.ToLowerInvariant();
             if (hostPart.Length == 0) { error = "Missing host"; return false; }
