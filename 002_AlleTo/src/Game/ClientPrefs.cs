@@ -78,12 +78,12 @@ namespace AlleTo.Game
                     {
                         continue;
                     }
-                    var preferredKey = text.Substring(0, suffix);
+                    var prefsKey = text.Substring(0, suffix);
                     // Only strait.* keys are copied, and never over a value already in
                     // PlayerPrefs, so the import runs at every start without clobbering newer
                     // settings.
-                    if (!preferredKey.StartsWith("strait.", System.StringComparison.Ordinal)
-                        || PlayerPrefs.HasKey(preferredKey))
+                    if (!prefsKey.StartsWith("strait.", System.StringComparison.Ordinal)
+                        || PlayerPrefs.HasKey(prefsKey))
                     {
                         continue;
                     }
@@ -91,15 +91,15 @@ namespace AlleTo.Game
                     // 32-bit integer. Trailing NULs are dropped from both string cases.
                     if (type == 3)
                     {
-                        PlayerPrefs.SetString(preferredKey, System.Text.Encoding.UTF8.GetString(data, 0, (int)dataLength).TrimEnd('\0'));
+                        PlayerPrefs.SetString(prefsKey, System.Text.Encoding.UTF8.GetString(data, 0, (int)dataLength).TrimEnd('\0'));
                     }
                     else if (type == 1)
                     {
-                        PlayerPrefs.SetString(preferredKey, System.Text.Encoding.Unicode.GetString(data, 0, (int)dataLength).TrimEnd('\0'));
+                        PlayerPrefs.SetString(prefsKey, System.Text.Encoding.Unicode.GetString(data, 0, (int)dataLength).TrimEnd('\0'));
                     }
                     else if (type == 4 && dataLength == sizeof(int))
                     {
-                        PlayerPrefs.SetInt(preferredKey, System.BitConverter.ToInt32(data, 0));
+                        PlayerPrefs.SetInt(prefsKey, System.BitConverter.ToInt32(data, 0));
                     }
                 }
                 PlayerPrefs.Save();

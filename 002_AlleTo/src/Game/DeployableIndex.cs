@@ -138,15 +138,15 @@ namespace AlleTo.Game {
             // Nothing deployed means nothing to push against.
             if (_byId.Count == 0) return;
             foreach (DeployableState d in _byId.Values) {
-                float radMe, heightMe;
-                Footprint(d.type, out radMe, out heightMe);
-                if (heightMe <= 0f) continue;
+                float thingRadius, thingHeight;
+                Footprint(d.type, out thingRadius, out thingHeight);
+                if (thingHeight <= 0f) continue;
                 // A top less than 0.05 above the feet is stepped over: feet at 1.0 ignore a thing
                 // whose top is at 1.04.
-                if (feetY >= d.y + heightMe - 0.05f) continue;
+                if (feetY >= d.y + thingHeight - 0.05f) continue;
                 // The body's head is at or below the thing's base, so they cannot touch.
                 if (feetY + height <= d.y) continue;
-                float want = radMe + radius;
+                float want = thingRadius + radius;
                 float dx = x - d.x, dz = z - d.z;
                 float d2 = dx * dx + dz * dz;
                 // Distance at or beyond the two radii summed means no overlap; a 0.5 thing and a

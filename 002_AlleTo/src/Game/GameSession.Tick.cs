@@ -85,7 +85,7 @@ namespace AlleTo.Game
                 {
                     Transform cam = camera.transform;
                     // Reach counts from the camera, so the camera-to-eye distance is added to the body's reach.
-                    float reach = Vector3.Distance(cam.position, GameSpace.ToUnity(_player.X, _player.Y + 1.6f, _player.Z)) + 3f;
+                    float reach = Vector3.Distance(cam.position, GameSpace.ToUnity(_player.X, _player.Y + GameConfig.StandEyeHeight, _player.Z)) + 3f;
                     GameSpace.FromUnity(cam.position, out float ox, out float oy, out float oz);
                     GameSpace.FromUnity(cam.forward, out float dx, out float dy, out float dz);
                     _aimedVessel = _vessels.Pick(new Vec3f(ox, oy, oz), new Vec3f(dx, dy, dz), reach, _player);

@@ -91,8 +91,8 @@ namespace AlleTo.Game
         FishingCast _fishingCast;
         List<ItemStack> _slots = Items.EmptySlots();
         int _selected = -1;
-        int _hp = 100;
-        int _maxHp = 100;
+        int _hp = GameConfig.PlayerMaxHp;
+        int _maxHp = GameConfig.PlayerMaxHp;
         IReadOnlyList<PlayerState> _fishingPeers = Array.Empty<PlayerState>();
         readonly List<FishingLineInfo> _fishingLines = new List<FishingLineInfo>();
         PlacementResult _build;
@@ -103,7 +103,7 @@ namespace AlleTo.Game
         float _deployX, _deployY, _deployZ, _deployYaw;
         VesselAttachment _deployAttachment;
         double _lastPlaceMs = double.NegativeInfinity;
-        float _food = 100f, _water = 100f;
+        float _food = GameConfig.SurvivalMaxFood, _water = GameConfig.SurvivalMaxWater;
         double _lastDrinkMs = double.NegativeInfinity;
         double _lastTiredToastMs = double.NegativeInfinity;
         bool _timeKnown;
@@ -153,7 +153,7 @@ namespace AlleTo.Game
             // characters, e.g. a 20-character name keeps its first 16.
             string n = (raw == null ? "" : raw.Trim());
             if (n.Length == 0) n = "Wanderer";
-            if (n.Length > 16) n = n.Substring(0, 16);
+            if (n.Length > GameConfig.NameMaxLength) n = n.Substring(0, GameConfig.NameMaxLength);
             return n;
         }
 
@@ -252,7 +252,7 @@ namespace AlleTo.Game
             _terrain = _view.Terrain ?? new TerrainSampler(world);
             // The view's own tree list wins when present, so indices line up with the view's tree
             // objects.
-            _trees = new TreeIndex((IReadOnlyList<TreeDef>)_view.TreeDefs ?? trees, _view.Trees);
+            _trees = new TreeIndex(_view.TreeDefs ?? trees, _view.Trees);
             _entities = new RemoteEntities(_view);
             _structures = new StructureIndex();
             _bushes = new BushIndex(bushes, _view.Bushes);
@@ -351,7 +351,7 @@ namespace AlleTo.Game
             _ui.EatRequested += Eat;
             _ui.SetSlots(_slots, _selected);
             _ui.SetHealth(_hp, _maxHp);
-            _ui.SetVitals(_food, 100f, _water, 100f);
+            _ui.SetVitals(_food, GameConfig.SurvivalMaxFood, _water, GameConfig.SurvivalMaxWater);
             PushStamina(true);
 
             _pause = new PauseMenu();
@@ -544,7 +544,7 @@ namespace AlleTo.Game
                 if (vesselHeld == null || vesselHeld.StructureDamage <= 0) { Toast("Equip a tool to damage the raft"); return; }
                 // 450 ms is the minimum gap between raft hits, also held back when stamina can't
                 // afford a swing.
-                if (nowMs - _vesselSwingAt < 450 || !_stamina.CanSwing) return;
+                if (nowMs - _vesselSwingAt < GameConfig.SwingCooldownMs || !_stamina.CanSwing) return;
                 _vesselSwingAt = nowMs;
                 _stamina.SpendSwing(nowMs);
                 _net.Send(new HitVesselMsg { id = _aimedVessel.id });
@@ -590,7 +590,7 @@ namespace AlleTo.Game
         {
             // A second use while a cast is out reels in instead of casting again.
             if (_fishingCast != null) { _net.Send(new ReelFishingMsg()); return; }
-            var cameraTransform = ((Component)_view.Camera).transform;
+            var cameraTransform = _view.Camera.transform;
             GameSpace.FromUnity(cameraTransform.position, out float cameraX, out float cameraY, out float cameraZ);
             GameSpace.FromUnity(cameraTransform.forward, out float directionX, out float directionY, out float directionZ);
             var target = FishingRules.Aim(new FishingPoint(cameraX, cameraY, cameraZ), new FishingPoint(directionX, directionY, directionZ),
@@ -667,7 +667,7 @@ namespace AlleTo.Game
                 }
                 _throwCharge = ranged
                     ? RangedRules.Charge(Time.unscaledTime - _aimStartTime, sling)
-                    : Mathf.Clamp01((Time.unscaledTime - _aimStartTime) / 0.8f);
+                    : Mathf.Clamp01((Time.unscaledTime - _aimStartTime) / GameConfig.ThrowChargeSeconds);
                 if (!holdInput) ReleaseThrow(nowMs);
                 return;
             }
@@ -683,8 +683,8 @@ namespace AlleTo.Game
                 return;
             }
             // Stamina is checked here only to refuse the draw; it is spent on release.
-            if (_stamina.Exhausted || _stamina.Value < (ranged ? rangedDef.StaminaCost : 10f)) { if (attackPressed) Toast("Too tired"); return; }
-            if (nowMs - _lastThrowMs < (ranged ? rangedDef.CooldownMs : 900)) return;
+            if (_stamina.Exhausted || _stamina.Value < (ranged ? rangedDef.StaminaCost : GameConfig.ThrowStaminaCost)) { if (attackPressed) Toast("Too tired"); return; }
+            if (nowMs - _lastThrowMs < (ranged ? rangedDef.CooldownMs : GameConfig.ThrowCooldownMs)) return;
             // A bow/sling needs ammo the moment the draw starts
             if (ranged && Items.Count(_slots, rangedDef.Ammo) < 1) { Toast(sling ? "No stones" : "No arrows"); return; }
 
@@ -743,19 +743,19 @@ namespace AlleTo.Game
             // A hold shorter than the minimum draw cancels the aim instead of firing a feeble shot.
             if (ranged && charge < rangedDef.MinCharge) { SendCancelRanged(sling); return; }
             // The stamina cost is paid on release, not while charging.
-            if (_stamina.Exhausted || _stamina.Value < (ranged ? rangedDef.StaminaCost : 10f)) { if (ranged) SendCancelRanged(sling); Toast("Too tired"); return; }
+            if (_stamina.Exhausted || _stamina.Value < (ranged ? rangedDef.StaminaCost : GameConfig.ThrowStaminaCost)) { if (ranged) SendCancelRanged(sling); Toast("Too tired"); return; }
 
             // Aim = camera forward; in third person the camera exists, so this is what the player sees
             float aimX, aimY, aimZ;
             var cam = _view != null ? _view.Camera : null;
             if (cam != null) GameSpace.FromUnity(cam.transform.forward, out aimX, out aimY, out aimZ);
-            else { float pitch = (float)Math.Cos(_rig.Pitch); aimX = -(float)Math.Sin(_rig.Yaw) * pitch; aimY = (float)Math.Sin(_rig.Pitch); aimZ = -(float)Math.Cos(_rig.Yaw) * pitch; }
+            else { float cosPitch = (float)Math.Cos(_rig.Pitch); aimX = -(float)Math.Sin(_rig.Yaw) * cosPitch; aimY = (float)Math.Sin(_rig.Pitch); aimZ = -(float)Math.Cos(_rig.Yaw) * cosPitch; }
             float len = (float)Math.Sqrt(aimX * aimX + aimY * aimY + aimZ * aimZ);
             // Written with ! so a NaN length also returns without sending anything.
             if (!(len > 0.0001f)) return;
 
             _lastThrowMs = nowMs;
-            _stamina.Spend(ranged ? rangedDef.StaminaCost : 10f, nowMs);
+            _stamina.Spend(ranged ? rangedDef.StaminaCost : GameConfig.ThrowStaminaCost, nowMs);
             if (ranged)
             {
                 // Bow and sling shots carry only a direction; the charge is not sent for them.
@@ -920,8 +920,8 @@ namespace AlleTo.Game
                 foreach (DeployableState d in _stationScan)
                 {
                     float dist = UseTargeting.BodyDistance(pl.X, pl.Y, pl.Z, d.x, d.y, d.z);
-                    furnace |= d.type == "furnace" && dist <= 4f;
-                    workbench |= d.type == "workbench" && dist <= 4f;
+                    furnace |= d.type == "furnace" && dist <= GameConfig.FurnaceCraftRange;
+                    workbench |= d.type == "workbench" && dist <= GameConfig.PrimitiveWorkbenchRange;
                 }
             }
             // The two flags are packed into a mask so the UI is only called when either changes.
@@ -940,7 +940,7 @@ namespace AlleTo.Game
             if (cam == null) { HideBuildGhost(); return; }
             var pl = _player;
             Vector3 camPos = cam.transform.position;
-            Vector3 eye = GameSpace.ToUnity(pl.X, pl.Y + 1.6f, pl.Z);
+            Vector3 eye = GameSpace.ToUnity(pl.X, pl.Y + GameConfig.StandEyeHeight, pl.Z);
             // Reach counts from the camera, so the camera-to-eye distance is added to the 12 from
             // the eye.
             float reach = 12f + Vector3.Distance(camPos, eye);
@@ -998,7 +998,7 @@ namespace AlleTo.Game
             if (cam == null || ghostView == null) { _buildHint = null; return; }
             var pl = _player;
             Vector3 camPos = cam.transform.position;
-            Vector3 eye = GameSpace.ToUnity(pl.X, pl.Y + 1.6f, pl.Z);
+            Vector3 eye = GameSpace.ToUnity(pl.X, pl.Y + GameConfig.StandEyeHeight, pl.Z);
             float reach = 9f + Vector3.Distance(camPos, eye);
             Vector3 hit;
             VesselRider rider = _vessels.Rider;
@@ -1095,7 +1095,7 @@ namespace AlleTo.Game
             {
                 _net.Send(new HelloMsg
                 {
-                    protocol = 12,
+                    protocol = GameConfig.ProtocolVersion,
                     name = _requestedName,
                     token = string.IsNullOrEmpty(_token) || (_accountSession != null && !_claimSavedCharacter) ? null : _token,
                     session = _accountSession,
@@ -1110,7 +1110,7 @@ namespace AlleTo.Game
                 if (status == 4003) AccountSessionStore.Clear(_httpBase);
                 string message = status == 4000 ? "Logged in from another window or device."
                     : status == 4003 ? "Sign in again. Your account session expired or this character belongs to another account."
-                    : status == 4001 ? "This game version doesn't match the server (protocol " + 12 + "). Please update."
+                    : status == 4001 ? "This game version doesn't match the server (protocol " + GameConfig.ProtocolVersion + "). Please update."
                     : "Disconnected from the server.";
                 End(message, true, false);
                 // A closed connection ends the session here, so the banner isn't updated.
@@ -1214,14 +1214,14 @@ namespace AlleTo.Game
             _hp = m.hp;
             _ui.SetHealth(_hp, _maxHp);
             SetVitals(m.food, m.water);
-            _ui.SetOxygen(m.oxygen ?? 60f);
+            _ui.SetOxygen(m.oxygen ?? GameConfig.OxygenSeconds);
             _stamina.ApplyServer(m.stamina, exact: true);
             PushStamina(force: true);
             _timeKnown = true; _clockText = null;
             UpdateDayNight();
             _dead = m.hp <= 0;
             _player.Dead = _dead;
-            if (_dead) _ui.ShowDeath(null, Time.realtimeSinceStartup + 5f); else _ui.HideDeath();
+            if (_dead) _ui.ShowDeath(null, Time.realtimeSinceStartup + GameConfig.RespawnSeconds); else _ui.HideDeath();
             // Bumped so the map rebuilds its structure layer after rejoining.
             _structVersion++;
             _hud.AddSystem("Welcome, " + m.name + ". You are on the Calabrian shore, looking at Sicily.", false);
@@ -1326,7 +1326,7 @@ namespace AlleTo.Game
         // --- remaining per-session callbacks ---
         void SelectHotbar(int slot)
         {
-            if (slot < 0 || slot >= 10) return;
+            if (slot < 0 || slot >= GameConfig.InventoryHotbarSlots) return;
             // Selecting the already selected slot deselects it (-1).
             int selected = slot == _selected ? -1 : slot;
             _crossbow = null; _crossbowShotAt = 0;
@@ -1405,7 +1405,7 @@ namespace AlleTo.Game
         void SetSlots(List<ItemStack> raw, int selected, bool toasts)
         {
             // Incoming slots are normalised to 44 before the gains are counted.
-            List<ItemStack> sanitized = Items.Sanitize(raw, 44, true);
+            List<ItemStack> sanitized = Items.Sanitize(raw, GameConfig.InventoryTotalSlots, true);
             if (toasts)
             {
                 var before = Items.Totals(_slots);
@@ -1420,7 +1420,7 @@ namespace AlleTo.Game
             _slots = sanitized;
             // A selection outside the hotbar is treated as none.
             _selected = Items.IsHotbar(selected) ? selected : -1;
-            if (_player != null) _player.SpeedMultiplier = (float)Items.SpeedMultiplier(_slots);
+            if (_player != null) _player.SpeedMultiplier = Items.SpeedMultiplier(_slots);
             ApplyLocalArmor();
             if (_ui != null) _ui.SetSlots(_slots, _selected);
             if (_hud != null) _hud.SetInventory(Items.Totals(_slots), false);
@@ -1447,7 +1447,7 @@ namespace AlleTo.Game
             }
             else
             {
-                ox = player.X; oy = player.Y + 1.6f; oz = player.Z;
+                ox = player.X; oy = player.Y + GameConfig.StandEyeHeight; oz = player.Z;
                 dirX = -(float)Math.Sin(_rig.Yaw); dirY = 0f; dirZ = -(float)Math.Cos(_rig.Yaw);
             }
 
@@ -1488,7 +1488,7 @@ namespace AlleTo.Game
                     if (Items.Held(_slots, _selected)?.Id == "waterskin") { _net.Send(new FillWaterskinMsg()); break; }
                     double now = Time.realtimeSinceStartupAsDouble * 1000.0; // client-side spam throttle
                     // Drinks closer than 700 ms apart are dropped here.
-                    if (now - _lastDrinkMs < 700) break;
+                    if (now - _lastDrinkMs < GameConfig.SurvivalDrinkCooldownMs) break;
                     _lastDrinkMs = now;
                     _net.Send(new DrinkMsg());
                     break;
@@ -1542,7 +1542,7 @@ namespace AlleTo.Game
             DeployableState d = _deployables.Get(id);
             var pl = _player;
             if (_dead || d == null) { CloseContainerUi(true); return; }
-            float range = Deployables.Get(d.type)?.UseRange ?? 3f;
+            float range = Deployables.Get(d.type)?.UseRange ?? GameConfig.DeployUseRange;
             // The 2 margin keeps the card open when standing right at the edge of use range.
             if (UseTargeting.BodyDistance(pl.X, pl.Y, pl.Z, d.x, d.y, d.z) > range + ContainerCloseMargin) CloseContainerUi(true);
         }
@@ -1573,7 +1573,7 @@ namespace AlleTo.Game
         void SetVitals(float food, float water)
         {
             _food = food; _water = water;
-            if (_ui != null) _ui.SetVitals(_food, 100f, _water, 100f);
+            if (_ui != null) _ui.SetVitals(_food, GameConfig.SurvivalMaxFood, _water, GameConfig.SurvivalMaxWater);
         }
 
         void PushStamina(bool force)
@@ -1611,7 +1611,7 @@ namespace AlleTo.Game
         void UpdateDayNight()
         {
             if (_net == null || !_timeKnown) return;
-            float fraction = DevOptions.TimeOfDay.HasValue ? DevOptions.TimeOfDay.Value : (float)DayNight.DayFraction(_net.EstimatedServerTimeMs);
+            float fraction = DevOptions.TimeOfDay.HasValue ? DevOptions.TimeOfDay.Value : DayNight.DayFraction(_net.EstimatedServerTimeMs);
             _view.SetTimeOfDay(fraction);
             string clock = DayNight.ClockString(fraction);
             if (clock != _clockText) { _clockText = clock; if (_ui != null) _ui.SetClock(clock); }
@@ -1632,7 +1632,7 @@ namespace AlleTo.Game
                 var pl = _player;
                 // Bags must lie within 3 horizontally and 2.5 vertically; ties keep the earlier
                 // bag.
-                float best = 3f;
+                float best = GameConfig.LootRange;
                 for (int i = 0; i < _bags.Count; i++)
                 {
                     AlleTo.View.BagInfo b = _bags[i];

@@ -175,19 +175,19 @@ namespace AlleTo.Game
                 case BushUpdateMsg m: Play("gather", By(m.by, self)); break;
                 // Structure positions are grid cells; times 3 converts them to world units for the
                 // distance falloff.
-                case StructurePlacedMsg m: _structures[m.s.id] = m.s; Play("build", At(m.s.gx * 3f, m.s.gz * 3f)); break;
+                case StructurePlacedMsg m: _structures[m.s.id] = m.s; Play("build", At(m.s.gx * GameConfig.BuildCell, m.s.gz * GameConfig.BuildCell)); break;
                 case DeployablePlacedMsg m: Play("build", At(m.d.x, m.d.z)); break;
                 case StructuresMsg m: if (m.list != null) foreach (var s in m.list) _structures[s.id] = s; break;
                 case StructureUpdatedMsg m:
                     // Only a drop in hp makes a sound, and the first update for an unknown
                     // structure just records it.
                     if (_structures.TryGetValue(m.s.id, out var old) && m.s.hp < old.hp)
-                        Play(m.s.material == null || m.s.material == "wood" ? "wood" : "stone", At(m.s.gx * 3f, m.s.gz * 3f));
+                        Play(m.s.material == null || m.s.material == "wood" ? "wood" : "stone", At(m.s.gx * GameConfig.BuildCell, m.s.gz * GameConfig.BuildCell));
                     _structures[m.s.id] = m.s;
                     break;
                 case StructureRemovedMsg m:
                     if (m.reason == "destroyed" && _structures.TryGetValue(m.id, out var broken))
-                        Play(broken.material == null || broken.material == "wood" ? "wood" : "stone", At(broken.gx * 3f, broken.gz * 3f));
+                        Play(broken.material == null || broken.material == "wood" ? "wood" : "stone", At(broken.gx * GameConfig.BuildCell, broken.gz * GameConfig.BuildCell));
                     _structures.Remove(m.id);
                     break;
                 case ProjectileMsg m: Play(m.item == "arrow" ? "bow" : "swing", At(m.x, m.z)); break;

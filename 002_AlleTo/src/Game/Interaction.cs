@@ -44,7 +44,7 @@ namespace AlleTo.Game
         public System.Action<string, float, float, float> StructureHitEffect;
         private double lastSwingMs = double.NegativeInfinity;
         // Melee reach of the held weapon — unarmed when nothing's held.
-        private float reach = 2.6f;
+        private float reach = GameConfig.MeleeRange;
 
         public Stamina Stamina;
         public Interaction(TreeIndex trees, ITreeView treeView, RemoteEntities entities, NetClient net, StructureIndex structures = null)
@@ -199,7 +199,7 @@ namespace AlleTo.Game
             if (Stamina != null && !Stamina.CanSwing) return SwingResult.Tired;
             // A 450 ms cooldown between swings. lastSwingMs only advances once every gate above
             // has passed, so a refused swing doesn't restart the wait.
-            if (nowMs - lastSwingMs < 450) return SwingResult.Cooldown;
+            if (nowMs - lastSwingMs < GameConfig.SwingCooldownMs) return SwingResult.Cooldown;
             lastSwingMs = nowMs;
 
             var online = net != null && net.Welcomed;
@@ -258,7 +258,7 @@ namespace AlleTo.Game
             var dh = GameMath.Hypot(aim.X - px, aim.Z - pz);
             // The vertical gap is zero while the aim point lies between the feet and a body height
             // of 1.8 above them. Otherwise it is the distance to the nearer end.
-            var dv = (float)Math.Max(0, Math.Max(py - aim.Y, aim.Y - (py + 1.8f)));
+            var dv = Math.Max(0f, Math.Max(py - aim.Y, aim.Y - (py + GameConfig.PlayerHeight)));
             // An example: the aim is 3 across and 1 above the head, giving about 3.16, which is in
             // reach. Being 3 across and 1.2 above gives about 3.23, which is out of reach.
             if (GameMath.Hypot(dh, dv) > 3.1999998f) return new AimTarget();
@@ -308,8 +308,7 @@ namespace AlleTo.Game
                 var c = creatures[i];
                 if (c.Anim == "dead") continue;
                 // The vertical gap to the body must be within reach too.
-                var dv = 0f;
-                dv = Math.Max(dv, Math.Max(py - c.Y, c.Y - (py + 1.8f)));
+                var dv = Math.Max(0f, Math.Max(py - c.Y, c.Y - (py + GameConfig.PlayerHeight)));
                 if (dv > reach) continue;
                 // A creature whose species isn't configured can't be targeted, since it has no
                 // display name.
@@ -358,7 +357,7 @@ namespace AlleTo.Game
                 var dist = GameMath.Hypot(dx, dz);
                 var reachFromSurface = dist - TreeIndex.TrunkRadius(tree);
                 // Reach counts from the trunk's edge, not its center.
-                if (reachFromSurface > 3.2f) continue;
+                if (reachFromSurface > GameConfig.TreeHitRange) continue;
                 if (reachFromSurface >= bestDist) continue;
                 // A point-blank tree is underfoot (the radius fallback) — no facing to require there.
                 if (dist > 0.05f && (dx * fx + dz * fz) / dist < FrontDot && reachFromSurface > 0.15f) continue;
@@ -499,12 +498,12 @@ namespace AlleTo.Game
                     // Strict >= keeps the first of two nodes at an equal distance, in bucket scan
                     // order.
                     if (d > k.Range || d >= reach) continue;
-                    var toMx = n.x - px;
-                    var toMz = n.z - pz;
-                    var hd = GameMath.Hypot(toMx, toMz);
+                    var toNodeX = n.x - px;
+                    var toNodeZ = n.z - pz;
+                    var hd = GameMath.Hypot(toNodeX, toNodeZ);
                     // A node whose center is within its radius plus 0.6 is treated as underfoot
                     // and needs no facing. Past that, the player must face it.
-                    if (hd > n.radius + 0.6f && (toMx * fx + toMz * fz) / hd < frontDot) continue;
+                    if (hd > n.radius + 0.6f && (toNodeX * fx + toNodeZ * fz) / hd < frontDot) continue;
                     reach = d;
                     best = n;
                 }

@@ -261,7 +261,7 @@ namespace AlleTo.Game
             float prevGround = sprint && Stamina != null ? GroundAt(X, Z, Y) : 0f;
             // Speeds are in metres per second: swim 2.5, prone 0.9, crouch 2.2, sprint 7.5, walk
             // 4.5. Crouch and prone ignore the sprint flag for speed.
-            float speed = Swimming ? 2.5f : (Stance == "prone" ? 0.9f : (Stance == "crouch" ? 2.2f : (sprint ? 7.5f : 4.5f)));
+            float speed = Swimming ? GameConfig.SwimSpeed : (Stance == "prone" ? GameConfig.ProneSpeed : (Stance == "crouch" ? GameConfig.CrouchSpeed : (sprint ? GameConfig.SprintSpeed : GameConfig.WalkSpeed)));
             // A zero or negative multiplier falls back to 1, so it can never freeze or reverse
             // movement.
             speed *= SpeedMultiplier > 0f ? SpeedMultiplier : 1f;
@@ -283,11 +283,11 @@ namespace AlleTo.Game
             CollideTrees();
             // Blockers collide against the current stance's body height.
             float bodyHeight = Height;
-            if (Nodes != null) Nodes.Collide(ref X, ref Z, ref VelX, ref VelZ, Y, 0.35f, bodyHeight);
+            if (Nodes != null) Nodes.Collide(ref X, ref Z, ref VelX, ref VelZ, Y, GameConfig.PlayerRadius, bodyHeight);
             // Structures block the body as a cylinder of its radius.
             if (_structures != null && _structures.Count > 0)
-                Building.CollideCylinder(_structures, _terrain, ref X, ref Z, Y, 0.35f, bodyHeight);
-            if (Obstacles != null) Obstacles.Collide(ref X, ref Z, ref VelX, ref VelZ, Y, 0.35f, bodyHeight);
+                Building.CollideCylinder(_structures, _terrain, ref X, ref Z, Y, GameConfig.PlayerRadius, bodyHeight);
+            if (Obstacles != null) Obstacles.Collide(ref X, ref Z, ref VelX, ref VelZ, Y, GameConfig.PlayerRadius, bodyHeight);
             _terrain.ClampToBounds(ref X, ref Z, 0.5f);
             if (sprint)
             {
@@ -326,13 +326,13 @@ namespace AlleTo.Game
                 if (OnGround && input.Jump)
                 {
                     // Jump speed 6 against gravity 20 gives a peak of about 0.9 m after 0.3 s.
-                    VelY = 6.0f;
+                    VelY = GameConfig.JumpVelocity;
                     OnGround = false;
                     _jumpLatched = true;
                 }
                 // Gravity applies only while airborne. A grounded body stays at VelY 0 unless a
                 // jump set it.
-                if (!OnGround) VelY -= 20f * dt;
+                if (!OnGround) VelY -= GameConfig.Gravity * dt;
                 Y += VelY * dt;
                 if (Y <= groundY)
                 {
@@ -355,11 +355,11 @@ namespace AlleTo.Game
 
             // Horizontal speed after collision, so pushing against a blocker reads as idle rather
             // than run.
-            float halSpeed = GameMath.Hypot(VelX, VelZ);
+            float horizontalSpeed = GameMath.Hypot(VelX, VelZ);
             // Chopping, throwing or aiming turns the body toward the camera.
             // Otherwise the body faces its movement.
             if (_chopTimer > 0f || _throwTimer > 0f || Aiming) Yaw = GameMath.TurnToward(Yaw, cameraYaw, 18f, dt);
-            else if (hasInput && halSpeed > 0.3f) Yaw = GameMath.TurnToward(Yaw, (float)Math.Atan2(-VelX, -VelZ), TurnRate, dt);
+            else if (hasInput && horizontalSpeed > 0.3f) Yaw = GameMath.TurnToward(Yaw, (float)Math.Atan2(-VelX, -VelZ), TurnRate, dt);
             Yaw = GameMath.WrapAngle(Yaw);
 
             // Throw and chop hold until their timers run out. After that, the
@@ -369,8 +369,8 @@ namespace AlleTo.Game
             else if (Aiming) Anim = "aim";
             else if (Swimming) Anim = "swim";
             else if (!OnGround && (VelY > 0f || _airTime > 0.15f)) Anim = "jump";
-            else if (halSpeed > 5.175f) Anim = "run";
-            else if (halSpeed > 0.4f) Anim = "walk";
+            else if (horizontalSpeed > 5.175f) Anim = "run";
+            else if (horizontalSpeed > 0.4f) Anim = "walk";
             else Anim = "idle";
         }
 
@@ -386,13 +386,13 @@ namespace AlleTo.Game
             Swimming = false;
             OnGround = false;
             _airTime = 0f;
-            float cy = (float)Math.Sin(cameraYaw), cx = (float)Math.Cos(cameraYaw);
+            float yawSin = (float)Math.Sin(cameraYaw), yawCos = (float)Math.Cos(cameraYaw);
             // Jump and Down move straight up and down. The look pitch tilts the
             // forward direction.
             float pitch = CameraPitch;
             float sinP = (float)Math.Sin(pitch), cosP = (float)Math.Cos(pitch);
-            float fwdX = -cy * cosP, fwdY = sinP, fwdZ = -cx * cosP;
-            float rgtX = cx, rgtZ = -cy;
+            float fwdX = -yawSin * cosP, fwdY = sinP, fwdZ = -yawCos * cosP;
+            float rgtX = yawCos, rgtZ = -yawSin;
             float v = (input.Jump ? 1f : 0f) - (input.Down ? 1f : 0f);
             float x = fwdX * input.Forward + rgtX * input.Right;
             // Forward tilt and Jump/Down add together. The length clamp below keeps diagonal
@@ -441,7 +441,7 @@ namespace AlleTo.Game
                 if (Y > t.y + 6f) continue; // far above the tree
                 if (Y < t.y - 2f) continue;
                 // Bodies stop at the trunk radius plus the body radius.
-                float rr = TreeIndex.TrunkRadius(t) + 0.35f;
+                float rr = TreeIndex.TrunkRadius(t) + GameConfig.PlayerRadius;
                 float dx = X - t.x, dz = Z - t.z;
                 float d2 = dx * dx + dz * dz;
                 if (d2 >= rr * rr) continue;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AlleTo.Core;
 using AlleTo.Net;
 using UnityEngine;
 
@@ -31,7 +32,7 @@ namespace AlleTo.Game
                 if (Microphone.devices.Length == 0) { Status = "No microphone available"; return; }
                 _device = Microphone.devices[0];
                 // A looping 2 s buffer. Reads wrap modulo its sample count.
-                _microphone = Microphone.Start(_device, true, 2, 16000);
+                _microphone = Microphone.Start(_device, true, 2, SocialRules.VoiceSampleRate);
                 Enabled = _microphone != null;
                 _read = 0;
                 if (Enabled)
@@ -70,12 +71,12 @@ namespace AlleTo.Game
             _read = (_read + _frameSamples) % _microphone.samples;
             // At most one frame is sent per tick. A held key sends the next frame on a
             // later tick. Each frame is resampled to 1600 mono 16-bit samples.
-            var bytes = new byte[3200];
-            for (int i = 0; i < 1600; i++)
+            var bytes = new byte[SocialRules.VoiceFrameBytes];
+            for (int i = 0; i < SocialRules.VoiceFrameSamples; i++)
             {
                 // Linear resampling to 1600 points over the captured frame. Channels are averaged
                 // to mono.
-                float position = i * _frameSamples / 1600f;
+                float position = i * _frameSamples / (float)SocialRules.VoiceFrameSamples;
                 int first = (int)position, second = Math.Min(first + 1, _frameSamples - 1);
                 float sum = 0f;
                 int channels = _microphone.channels;
@@ -94,15 +95,15 @@ namespace AlleTo.Game
         {
             // 4268 is the Base64 length of 3200 bytes. Frames of any other length are rejected
             // before decoding.
-            if (!Listening || message.data == null || message.data.Length != 4268) return;
+            if (!Listening || message.data == null || message.data.Length != SocialRules.VoiceEncodedLength) return;
             try
             {
                 byte[] bytes = Convert.FromBase64String(message.data);
-                if (bytes.Length != 3200) return;
-                var samples = new float[1600];
+                if (bytes.Length != SocialRules.VoiceFrameBytes) return;
+                var samples = new float[SocialRules.VoiceFrameSamples];
                 // Dividing by 32768 maps the signed 16-bit range to -1..1.
-                for (int i = 0; i < 1600; i++) samples[i] = (short)(bytes[i * 2] | (bytes[i * 2 + 1] << 8)) / 32768f;
-                var clip = AudioClip.Create("Nearby voice", 1600, 1, 16000, false);
+                for (int i = 0; i < SocialRules.VoiceFrameSamples; i++) samples[i] = (short)(bytes[i * 2] | (bytes[i * 2 + 1] << 8)) / 32768f;
+                var clip = AudioClip.Create("Nearby voice", SocialRules.VoiceFrameSamples, 1, SocialRules.VoiceSampleRate, false);
                 clip.SetData(samples, 0);
                 var speaker = new GameObject("Voice frame") { transform = { parent = _root.transform } };
                 var player = speaker.AddComponent<AudioSource>();

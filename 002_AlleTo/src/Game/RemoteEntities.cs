@@ -164,7 +164,7 @@ namespace AlleTo.Game
             if (e.Hp == hp) return;
             e.Hp = hp;
             // Health is shown as a fraction of 100.
-            if (e.Avatar != null) e.Avatar.SetHealth(hp / 100f);
+            if (e.Avatar != null) e.Avatar.SetHealth(hp / (float)GameConfig.PlayerMaxHp);
         }
 
         private static bool SameItems(string[] a, List<string> b)

@@ -17,10 +17,10 @@ namespace AlleTo.Game
 
         public float Max
         {
-            get { return 200f; }
+            get { return GameConfig.StaminaMax; }
         }
 
-        public float Value { get; private set; } = 200f;
+        public float Value { get; private set; } = GameConfig.StaminaMax;
         public bool Exhausted { get; private set; }
 
         public bool CanSprint
@@ -32,12 +32,12 @@ namespace AlleTo.Game
 
         public bool CanSwing
         {
-            get { return !this.Exhausted && this.Value >= 5f; }
+            get { return !this.Exhausted && this.Value >= GameConfig.StaminaSwingCost; }
         }
 
         public bool CanThrow
         {
-            get { return !this.Exhausted && this.Value >= 10f; }
+            get { return !this.Exhausted && this.Value >= GameConfig.ThrowStaminaCost; }
         }
 
         public void Reset()
@@ -78,12 +78,12 @@ namespace AlleTo.Game
 
         public void SpendSwing(double nowMs)
         {
-            Spend(5f, nowMs);
+            Spend(GameConfig.StaminaSwingCost, nowMs);
         }
 
         public void SpendThrow(double nowMs)
         {
-            Spend(10f, nowMs);
+            Spend(GameConfig.ThrowStaminaCost, nowMs);
         }
 
         /// <summary>Regenerates 10 per second once a second has passed since the last
@@ -92,13 +92,13 @@ namespace AlleTo.Game
         {
             // The one-second delay is measured from the last spend. Reset sets that time to
             // negative infinity, so regeneration can start right away.
-            if (nowMs - this._lastSpendMs >= 1000d && this.Value < this.Max)
+            if (nowMs - this._lastSpendMs >= GameConfig.StaminaRegenDelayMs && this.Value < this.Max)
             {
                 // At 10 per second, an empty meter leaves exhaustion after 1.5 s of regeneration,
                 // following the 1 s delay.
-                this.Value = Math.Min(this.Max, this.Value + (10f * dt));
+                this.Value = Math.Min(this.Max, this.Value + (GameConfig.StaminaRegenPerSecond * dt));
             }
-            if (this.Exhausted && this.Value >= 15f)
+            if (this.Exhausted && this.Value >= GameConfig.StaminaResumeAt)
             {
                 this.Exhausted = false;
             }
@@ -134,7 +134,7 @@ namespace AlleTo.Game
                 this.Exhausted = true;
                 return;
             }
-            if (this.Exhausted && this.Value >= 15f)
+            if (this.Exhausted && this.Value >= GameConfig.StaminaResumeAt)
             {
                 this.Exhausted = false;
             }

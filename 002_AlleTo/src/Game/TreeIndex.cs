@@ -78,7 +78,7 @@ namespace AlleTo.Game
         /// </summary>
         public static float TrunkRadius(TreeDef t)
         {
-            return 0.35f * (t.scale > 0f ? t.scale : 1f);
+            return GameConfig.TreeTrunkRadius * (t.scale > 0f ? t.scale : 1f);
         }
 
         /// <summary>Visit standing trees that can reach the box (xz).</summary>
@@ -129,7 +129,7 @@ namespace AlleTo.Game
             bool wasFelled = _felled.Contains(state.id);
             // A tree with no earlier frame is taken to have had 5 hp, so its first frame plays a
             // hit only if it reports less than 5.
-            int prevHp; if (!_hp.TryGetValue(state.id, out prevHp)) prevHp = 5;
+            int prevHp; if (!_hp.TryGetValue(state.id, out prevHp)) prevHp = GameConfig.TreeMaxHp;
             if (state.felled) _felled.Add(state.id); else _felled.Remove(state.id);
             _hp[state.id] = state.hp;
             bool justFelled = state.felled && !wasFelled;

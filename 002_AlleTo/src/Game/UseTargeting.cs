@@ -63,14 +63,14 @@ namespace AlleTo.Game
             // Forward is -sin/-cos of the yaw, so yaw 0 faces -z; the same convention is used for
             // the launch ghost.
             float fx = -(float)Math.Sin(cameraYaw), fz = -(float)Math.Cos(cameraYaw);
-            float bodyX = px, bodyY = py + 1.6f, bodyZ = pz;
+            float bodyX = px, bodyY = py + GameConfig.StandEyeHeight, bodyZ = pz;
 
             // Door and deployable are found first and the others after; the result chain below is
             // what decides the winner, not this order.
             FindDoor(px, py, pz, ox, oy, oz, dx, dy, dz, bodyX, bodyY, bodyZ, myId);
             FindDeployable(px, py, pz, ox, oy, oz, dx, dy, dz, bodyX, bodyY, bodyZ);
 
-            var bush = _bushes != null ? _bushes.FindHarvestable(px, py, pz, fx, fz, 2.6f, FrontDot) : null;
+            var bush = _bushes != null ? _bushes.FindHarvestable(px, py, pz, fx, fz, GameConfig.BushHarvestRange, FrontDot) : null;
             BushId = bush != null ? bush.id : null;
 
             float gatherDist;
@@ -198,7 +198,7 @@ namespace AlleTo.Game
                 float bodyDist = BodyDistance(px, py, pz, c.X, c.Y, c.Z);
                 // Doorframes farther than 3 units from the body are skipped even when aimed at
                 // exactly.
-                if (bodyDist > 3.0f) continue;
+                if (bodyDist > GameConfig.DoorUseRange) continue;
 
                 float ty = s.y + 1.15f;   // the slab's middle
                 if (Aimed(ox, oy, oz, dx, dy, dz, ex, ey, ez, c.X, ty, c.Z, out float perp)
@@ -230,7 +230,7 @@ namespace AlleTo.Game
             {
                 var d = _nearDeployables[i];
                 if (!IsAccessible(d.type)) continue;
-                if (BodyDistance(px, py, pz, d.x, d.y, d.z) > (Deployables.Get(d.type)?.UseRange ?? 3f)) continue;
+                if (BodyDistance(px, py, pz, d.x, d.y, d.z) > (Deployables.Get(d.type)?.UseRange ?? GameConfig.DeployUseRange)) continue;
 
                 DeployableIndex.Footprint(d.type, out float half, out float height);
                 float aimY = d.y + Math.Max(height, 0.3f) * 0.5f;
@@ -261,7 +261,7 @@ namespace AlleTo.Game
         {
             if (_terrain == null) return false;
             float sea = _terrain.SeaLevel;
-            float reach = 2.5f;
+            float reach = GameConfig.SurvivalDrinkRange;
             // Above sea plus 2.5 the player is too high for water to be in reach, so drinking is
             // not offered.
             if (py > sea + reach) return false;   // you'd be walking, not reaching
@@ -316,7 +316,7 @@ namespace AlleTo.Game
         {
             // Gap is zero while y lies between the feet and feet + 1.8, so a point anywhere at
             // body height counts as flat distance only.
-            float gap = Math.Max(0f, Math.Max(y - (py + 1.8f), py - y));
+            float gap = Math.Max(0f, Math.Max(y - (py + GameConfig.PlayerHeight), py - y));
             float rx = x - px, rz = z - pz;
             return (float)Math.Sqrt(rx * rx + rz * rz + gap * gap);
         }

@@ -90,8 +90,8 @@ namespace AlleTo.Game
                 // same speed as a straight walk (3 × multiplier).
                 float len = Mathf.Max(1f, Mathf.Sqrt(input.Forward * input.Forward + input.Right * input.Right));
                 // Normalize first, then apply the shared multiplier; diagonal speed must stay bounded.
-                float nextX = r.x + (c * input.Right - s * input.Forward) / len * 3f * p.SpeedMultiplier * dt;
-                float nextZ = r.z + (-s * input.Right - c * input.Forward) / len * 3f * p.SpeedMultiplier * dt;
+                float nextX = r.x + (c * input.Right - s * input.Forward) / len * VesselRules.WalkSpeed * p.SpeedMultiplier * dt;
+                float nextZ = r.z + (-s * input.Right - c * input.Forward) / len * VesselRules.WalkSpeed * p.SpeedMultiplier * dt;
                 // Objects on deck are solid: only step when the route to the next spot is clear.
                 if (VesselRules.OnDeck(nextX, nextZ, 0.3f)
                     && VesselRules.DeckRouteClear(new DeckPoint(r.x, r.z), new DeckPoint(nextX, nextZ),
@@ -136,7 +136,7 @@ namespace AlleTo.Game
                 float? d = VesselCombat.Ray(v, origin, dir, max);
                 // Each hit shortens max, so a later vessel wins only if it is nearer along the ray
                 // and within 2.9 of the body.
-                if (d.HasValue && VesselCombat.BodyDistance(v, new Vec3f(p.X, p.Y, p.Z), 1.8f) <= 2.8999999f) { best = v; max = d.Value; }
+                if (d.HasValue && VesselCombat.BodyDistance(v, new Vec3f(p.X, p.Y, p.Z), GameConfig.PlayerHeight) <= 2.8999999f) { best = v; max = d.Value; }
             }
             return best;
         }
@@ -151,7 +151,7 @@ namespace AlleTo.Game
             {
                 // Board range is a body distance, like every other prompt, so a raft level with
                 // your body counts as close.
-                float floorDy = Math.Max(0f, Math.Max(v.y - p.Y - 1.8f, p.Y - v.y));
+                float floorDy = Math.Max(0f, Math.Max(v.y - p.Y - GameConfig.PlayerHeight, p.Y - v.y));
                 float d = Mathf.Sqrt((v.x - p.X) * (v.x - p.X) + (v.z - p.Z) * (v.z - p.Z) + floorDy * floorDy);
                 if (d < bd) { bd = d; best = v; }
             }
@@ -180,8 +180,8 @@ namespace AlleTo.Game
             float y = VesselRules.FloatHeight(_terrain, x, z, now);
             var pose = new VesselPose { x = x, y = y, z = z, yaw = yaw };
             // Only offer a spot within body reach and on clear water.
-            float dy = Math.Max(0f, Math.Max(y - p.Y - 1.8f, p.Y - y));
-            bool clear = Math.Sqrt(Math.Pow(x - p.X, 2) + Math.Pow(z - p.Z, 2) + dy * dy) <= 4.0
+            float dy = Math.Max(0f, Math.Max(y - p.Y - GameConfig.PlayerHeight, p.Y - y));
+            bool clear = Math.Sqrt(Math.Pow(x - p.X, 2) + Math.Pow(z - p.Z, 2) + dy * dy) <= VesselRules.LaunchRange
                 && VesselRules.WaterClear(_terrain, pose, _blocked);
             // Another vessel close by blocks the launch too.
             foreach (var v in _states.Values)
