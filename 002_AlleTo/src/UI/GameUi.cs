@@ -270,13 +270,13 @@ namespace AlleTo.UI
     private bool IsFurnace => _container != null && _container.type == "furnace";
     private bool IsBurner => IsCampfire || IsFurnace;
     private bool IsTanningRack => _container != null && _container.type == "tanning_rack";
-    private float BurnerSecondsPerFuel => IsFurnace ? 60 : 60;
+    private float BurnerSecondsPerFuel => IsFurnace ? GameConfig.FurnaceSecondsPerFuel : GameConfig.CampfireSecondsPerFuel;
 
     private float BurnerProcessSeconds
     {
       get
       {
-        if (IsFurnace) return 30f;
+        if (IsFurnace) return GameConfig.FurnaceSmeltSeconds;
         var cooking = _container != null ? _container.cooking : null;
         // The slot index comes from the server, so it is bounds-checked against the local list
         // before indexing.
@@ -285,7 +285,7 @@ namespace AlleTo.UI
         var def = cooked != null ? Items.Get(cooked.id) : null;
         // A campfire item with no cook time defined falls back to 60 s. Furnaces always use a
         // fixed 30 s.
-        return def != null && def.CookSeconds > 0 ? def.CookSeconds : 60;
+        return def != null && def.CookSeconds > 0 ? def.CookSeconds : GameConfig.CampfireCookSeconds;
       }
     }
 
@@ -320,8 +320,7 @@ namespace AlleTo.UI
         ? "Drag stacks to swap  |  I or Esc to close"
         : "Page " + (_containerPage + 1) + " / " + pages + "  |  Drag stacks to swap";
 
-      const float gridY = 88f;
-      float gridW = 5 * InvSlot + 4 * InvGap;
+      float gridW = ContainerCols * InvSlot + 4 * InvGap;
       float lx = (_cWidth - gridW) * 0.5f;
       // Slot widgets are only ever added, never destroyed. They are reused across containers and
       // hidden when beyond the current size.
@@ -356,14 +355,14 @@ namespace AlleTo.UI
         if (s.gameObject.activeSelf != on) s.gameObject.SetActive(on);
         if (!on) continue;
         int slot = i - first;
-        int row = slot / 5, col = slot % 5;
-        ((RectTransform)s.transform).anchoredPosition = new Vector2(lx + col * 78, -(gridY + row * 78));
+        int row = slot / ContainerCols, col = slot % ContainerCols;
+        ((RectTransform)s.transform).anchoredPosition = new Vector2(lx + col * 78, -(ContainerGridY + row * 78));
       }
       // The campfire row sits under whatever rows the grid actually grew to.
-      int rows = Mathf.CeilToInt(Mathf.Min(total, ContainerPageSize) / 5f);
+      int rows = Mathf.CeilToInt(Mathf.Min(total, ContainerPageSize) / (float)ContainerCols);
       // Example: 20 slots makes 4 rows, so actionY = 88 + 288 + 18 + 18 = 412 px from the panel
       // top.
-      float actionY = gridY + rows * 72 + Math.Max(0, rows - 1) * 6 + 18;
+      float actionY = ContainerGridY + rows * 72 + Math.Max(0, rows - 1) * 6 + 18;
       _fireRootRt.anchoredPosition = new Vector2(0, -actionY);
 
       var def = _container != null ? Deployables.Get(_container.type) : null;
@@ -431,7 +430,7 @@ namespace AlleTo.UI
         var tan = _container.tanning;
         // Tanning progress is extrapolated over a fixed 600 s (10 minutes) batch, which matches
         // the "10 real minutes" text below. Unlike cooking, it is not gated on a lit flag.
-        float trueProgress = tan != null ? Mathf.Clamp01(tan.progress + age / 600f) : 0;
+        float trueProgress = tan != null ? Mathf.Clamp01(tan.progress + age / GameConfig.PrimitiveTanningSeconds) : 0;
         _fireIcon.sprite = ItemIcons.Get("leather");
         _fireIcon.rectTransform.localScale = Vector3.one;
         _fireIcon.color = Color.white;
@@ -881,7 +880,7 @@ namespace AlleTo.UI
       var resume = UiFactory.Panel("ResumeMark", staminaTrack.transform, new Color(1, 1, 1, 0.35f), false);
       // 15 of a 200-point reference tank gives a notch at 7.5% of the bar. This matches the 15 ×
       // (max / 200) threshold that SetStamina uses to clear exhaustion.
-      float mark = Mathf.Clamp01(15f / 200f);
+      float mark = Mathf.Clamp01(GameConfig.StaminaResumeAt / GameConfig.StaminaMax);
       resume.rectTransform.anchorMin = new Vector2(mark, 0);
       resume.rectTransform.anchorMax = new Vector2(mark, 1);
       resume.rectTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -958,7 +957,7 @@ namespace AlleTo.UI
     {
       if (_disposed) return;
       // A non-positive max falls back to 100, so the fraction below never divides by zero.
-      if (maxHp <= 0) maxHp = 100;
+      if (maxHp <= 0) maxHp = GameConfig.PlayerMaxHp;
       hp = Mathf.Clamp(hp, 0, maxHp);
       // _hp below 0 means no value has been seen yet, so the first update is never treated as
       // damage.
@@ -991,9 +990,9 @@ namespace AlleTo.UI
       if (_disposed) return;
       // 60 s is the full tank. The panel is shown only while oxygen is below it, meaning
       // underwater or recovering.
-      oxygen = Mathf.Clamp(oxygen, 0, 60f);
-      _oxygenPanel.SetActive(oxygen < 60f);
-      _oxygenFill.rectTransform.anchorMax = new Vector2(oxygen / 60f, 1);
+      oxygen = Mathf.Clamp(oxygen, 0, GameConfig.OxygenSeconds);
+      _oxygenPanel.SetActive(oxygen < GameConfig.OxygenSeconds);
+      _oxygenFill.rectTransform.anchorMax = new Vector2(oxygen / GameConfig.OxygenSeconds, 1);
       // The bar turns red at 12 s or less, which is the last 20% of the tank.
       _oxygenFill.color = oxygen <= 12 ? WarnRed : UiTheme.Hex(0x68C9D2);
       _oxygenText.text = oxygen <= 0
@@ -1006,13 +1005,13 @@ namespace AlleTo.UI
     {
       if (_disposed) return;
       // A non-positive max falls back to the 200 reference tank.
-      if (maxStamina <= 0) maxStamina = 200f;
+      if (maxStamina <= 0) maxStamina = GameConfig.StaminaMax;
       stamina = Mathf.Clamp(stamina, 0, maxStamina);
       // Exhaustion latches on at empty and clears only once stamina climbs back past the scaled
       // notch. Example: a 300 tank clears at 22.5. Between the two it keeps its previous state,
       // which is the hysteresis.
       if (stamina <= 0.01f) _staminaExhausted = true;
-      else if (stamina >= 15f * (maxStamina / 200f)) _staminaExhausted = false;
+      else if (stamina >= GameConfig.StaminaResumeAt * (maxStamina / GameConfig.StaminaMax)) _staminaExhausted = false;
       // The exhausted flag is updated before this early return, so an unchanged value still
       // refreshes it.
       if (Mathf.Abs(stamina - _stamina) < 0.001f && Mathf.Approximately(maxStamina, _maxStamina)) return;
@@ -1025,8 +1024,8 @@ namespace AlleTo.UI
     {
       if (_disposed) return;
       // A non-positive max falls back to 100, so the fraction never divides by zero.
-      SetGauge(_foodGauge, food, maxFood > 0 ? maxFood : 100f);
-      SetGauge(_waterGauge, water, maxWater > 0 ? maxWater : 100f);
+      SetGauge(_foodGauge, food, maxFood > 0 ? maxFood : GameConfig.SurvivalMaxFood);
+      SetGauge(_waterGauge, water, maxWater > 0 ? maxWater : GameConfig.SurvivalMaxWater);
     }
 
     private void SetGauge(VitalGauge g, float v, float max)
@@ -1081,7 +1080,7 @@ namespace AlleTo.UI
         // This is the fraction of the day. Daylight runs from 05:00 up to 20:30. Example: 20:15
         // gives 1215 / 1440 = 0.84375, which is below 0.854, so it is day.
         double day = (h * 60.0 + m) / 1440.0;
-        bool daylight = day >= 5.0 / 24.0 && day < 20.5 / 24.0;
+        bool daylight = day >= GameConfig.DaySunrise && day < GameConfig.DaySunset;
         _clockIcon.sprite = daylight ? ItemIcons.Sun : ItemIcons.Moon;
         _clockText.color = daylight ? UiTheme.Text : UiTheme.Hex(0xBFD0EA);
       }
@@ -1144,12 +1143,12 @@ namespace AlleTo.UI
     private readonly Dictionary<string, GameObject> _craftHeaders = new Dictionary<string, GameObject>();
     private readonly Dictionary<string, Button> _craftTabs = new Dictionary<string, Button>();
 
-    private float _hp = -1, _maxHp = 100, _trail = 1;
-    private float _stamina = -1, _maxStamina = 200f;
-    private readonly UiSlot[] _hudSlots = new UiSlot[10];
+    private float _hp = -1, _maxHp = GameConfig.PlayerMaxHp, _trail = 1;
+    private float _stamina = -1, _maxStamina = GameConfig.StaminaMax;
+    private readonly UiSlot[] _hudSlots = new UiSlot[GameConfig.InventoryHotbarSlots];
     private readonly List<ToastView> _toasts = new List<ToastView>();
 
-    private readonly UiSlot[] _invSlots = new UiSlot[44];
+    private readonly UiSlot[] _invSlots = new UiSlot[GameConfig.InventoryTotalSlots];
     private readonly List<UiSlot> _flashing = new List<UiSlot>();
     private List<ItemStack> _display = Items.EmptySlots();
     private int _deathShown = int.MinValue;
@@ -1184,14 +1183,13 @@ namespace AlleTo.UI
       fx.gameObject.SetActive(false);
 
       // The hotbar, centred at the bottom: the quickslots.
-      int HB = 10;
       // Ten 64 px slots plus nine 6 px gaps plus 16 px of padding gives a 710 px panel. Slots are
       // placed 70 px apart from x = 8.
-      float hb = HB * HudSlot + (HB - 1) * HudGap + PanelGap;
+      float hotbarWidth = GameConfig.InventoryHotbarSlots * HudSlot + (GameConfig.InventoryHotbarSlots - 1) * HudGap + PanelGap;
       var panel = UiFactory.Panel("Hotbar", _root, UiTheme.WithAlpha(UiTheme.Panel, 0.5f), true, 1.4f);
       UiFactory.Place(panel.rectTransform,
-        new Vector2(0.5f, 0), new Vector2(0, PanelGap), new Vector2(hb, 80));
-      for (int i = 0; i < HB; i++)
+        new Vector2(0.5f, 0), new Vector2(0, PanelGap), new Vector2(hotbarWidth, 80));
+      for (int i = 0; i < GameConfig.InventoryHotbarSlots; i++)
         _hudSlots[i] = MakeSlot(panel.transform, i, HudSlot, new Vector2(8 + i * 70, -8), true, 14);
 
       BuildVitals();
@@ -1264,7 +1262,7 @@ namespace AlleTo.UI
       // The first render fills every slot and text before SetHealth. The hotbar shows at once, and
       // the backpack renders while hidden.
       Render();
-      SetHealth(100f, 100f);
+      SetHealth(GameConfig.PlayerMaxHp, GameConfig.PlayerMaxHp);
       _hp = -1;  // the first real value must not flash as damage
       _driver.OnUpdate = Tick;
       _driver.OnLateUpdate = LateTick;
@@ -1292,8 +1290,8 @@ namespace AlleTo.UI
       // The snapshot is cloned and forced to exactly 44 entries: hotbar 0–9, backpack 10–39,
       // armour 40–43. Every index used by the slot widgets is therefore valid.
       var copy = Items.Clone(slots);
-      while (copy.Count < 44) copy.Add(null);
-      if (copy.Count > 44) copy.RemoveRange(44, copy.Count - 44);
+      while (copy.Count < GameConfig.InventoryTotalSlots) copy.Add(null);
+      if (copy.Count > GameConfig.InventoryTotalSlots) copy.RemoveRange(GameConfig.InventoryTotalSlots, copy.Count - GameConfig.InventoryTotalSlots);
       _display = copy;
       _selected = selected;
       Render();
@@ -1377,7 +1375,7 @@ namespace AlleTo.UI
       _toasts.Add(new ToastView { Rt = rt, Group = group, BornAt = Time.unscaledTime });
       // Only six toasts are kept. The oldest is destroyed first, which is index 0 since new toasts
       // are appended.
-      while (_toasts.Count > 6)
+      while (_toasts.Count > MaxToasts)
       {
         UnityEngine.Object.Destroy(_toasts[0].Rt.gameObject);
         _toasts.RemoveAt(0);
@@ -1661,10 +1659,10 @@ namespace AlleTo.UI
 
     private void BuildInventory()
     {
-      const int gridW = 10;
+      const int backpackCols = 10;
       // The 30 backpack slots in rows of 10 make 3 rows.
-      int rows = Mathf.CeilToInt(30f / gridW);
-      float panelW = gridW * InvSlot + (gridW - 1) * InvGap + 48;
+      int rows = Mathf.CeilToInt((float)GameConfig.InventoryBackpackSlots / backpackCols);
+      float panelW = backpackCols * InvSlot + (backpackCols - 1) * InvGap + 48;
       float titleY = 18f;
       float labelY = titleY + 44;                          // BACKPACK label
       float gridY = labelY + 28;
@@ -1692,17 +1690,17 @@ namespace AlleTo.UI
       TopLeft(Label("BackpackLabel", bt, "BACKPACK", 14, UiTheme.Muted, TextAnchor.MiddleLeft, FontStyle.Bold).rectTransform,
         Pad, labelY, 300, 22);
 
-      for (int i = 0; i < 30; i++)
+      for (int i = 0; i < GameConfig.InventoryBackpackSlots; i++)
       {
-        int r = i / gridW, c = i % gridW;
+        int r = i / backpackCols, c = i % backpackCols;
         // Backpack widgets map to display indices 10–39, after the ten hotbar slots.
-        int sl = 10 + i;
+        int sl = GameConfig.InventoryHotbarSlots + i;
         _invSlots[sl] = MakeSlot(bt, sl, InvSlot, new Vector2(Pad + c * 78, -(gridY + r * 78)), false, 15);
       }
 
       TopLeft(Label("HotbarLabel", bt, "HOTBAR  <color=#8a96a3>(keys 1 – 0 · food: press to eat)</color>", 14,
         UiTheme.Muted, TextAnchor.MiddleLeft, FontStyle.Bold).rectTransform, Pad, hotbarLabelY, 500, 22);
-      for (int i = 0; i < 10; i++)
+      for (int i = 0; i < GameConfig.InventoryHotbarSlots; i++)
         _invSlots[i] = MakeSlot(bt, i, InvSlot, new Vector2(Pad + i * 78, -(hotbarY)), true, 15);
 
       // The drop zone sits below the hotbar.
@@ -1728,7 +1726,7 @@ namespace AlleTo.UI
         24, UiTheme.Accent, TextAnchor.MiddleCenter, FontStyle.Bold).rectTransform, 0, titleY, EquipW, 36);
       TopLeft(Label("Label", equipPanel.transform, "WORN", 14, UiTheme.Muted, TextAnchor.MiddleCenter, FontStyle.Bold).rectTransform, 0, labelY, EquipW, 22);
 
-      const int eq = 4;
+      const int eq = GameConfig.InventoryEquipSlots;
       float eqH = eq * InvSlot + (eq - 1) * InvGap;
       var body = UiFactory.Panel("Body", equipPanel.transform, new Color(1, 1, 1, 0.06f), false);
       body.sprite = ItemIcons.Body;
@@ -1740,7 +1738,7 @@ namespace AlleTo.UI
       {
         // Armour slots are display indices 40–43, in the order of ArmorSlotNames: Head, Chest,
         // Legs, Feet.
-        int sl = 40 + i;
+        int sl = GameConfig.InventoryEquipStart + i;
         var slot = MakeSlot(equipPanel.transform, sl, InvSlot, new Vector2(equipColX, -(gridY + i * 78)), false, 15);
         var sil = UiFactory.Panel("Silhouette", slot.transform, new Color(1, 1, 1, 0.16f), false);
         sil.sprite = ItemIcons.Silhouette(Items.EquipSlotType(sl));
@@ -1828,7 +1826,7 @@ namespace AlleTo.UI
       int stocked = 0;
       // The count covers hotbar and backpack (indices 0–39). Worn armour is not counted against
       // capacity.
-      int capacity = 40;
+      int capacity = GameConfig.InventoryHotbarSlots + GameConfig.InventoryBackpackSlots;
       for (int i = 0; i < _invSlots.Length; i++)
       {
         var st = i < _display.Count ? _display[i] : null;
@@ -1879,7 +1877,7 @@ namespace AlleTo.UI
         // defaulting to 300 s (5:00) when unset. Other items show a count when stackable or when
         // more than one is held.
         s.Count.text = st.id == "waterskin" ? st.water.GetValueOrDefault().ToString(CultureInfo.InvariantCulture) + "/" + 5
-          : st.id == "torch" ? TimeSpan.FromSeconds(Math.Ceiling(st.fuel.GetValueOrDefault(300d))).ToString("m\\:ss")
+          : st.id == "torch" ? TimeSpan.FromSeconds(Math.Ceiling(st.fuel.GetValueOrDefault(GameConfig.PrimitiveTorchSeconds))).ToString("m\\:ss")
           : def == null || def.Stack > 1 || st.count > 1 ? st.count.ToString(CultureInfo.InvariantCulture) : "";
       }
       if (s.Placeholder != null) s.Placeholder.enabled = s.ItemId == null;
@@ -2017,7 +2015,7 @@ namespace AlleTo.UI
     private static string ArmorSlotName(int index)
     {
       // Slots 40–43 map to Head to Feet, and anything else is just "Armour".
-      int i = index - 40;
+      int i = index - GameConfig.InventoryEquipStart;
       return i >= 0 && i < ArmorSlotNames.Length ? ArmorSlotNames[i] : "Armour";
     }
 
@@ -2310,8 +2308,8 @@ namespace AlleTo.UI
     /// An unset reduction falls back to 12.5% and an unset slow to 1.25%, matching what the tooltip
     /// shows.
     /// </summary>
-    private static float ArmorReductionOf(ItemDef d) => d != null && d.ArmorReduction > 0 ? (float)d.ArmorReduction : 0.125f;
-    private static float ArmorSlowOf(ItemDef d) => d != null && d.ArmorSlow > 0 ? (float)d.ArmorSlow : 0.0125f;
+    private static float ArmorReductionOf(ItemDef d) => d != null && d.ArmorReduction > 0 ? (float)d.ArmorReduction : (float)GameConfig.ArmorDamageReductionPerPiece;
+    private static float ArmorSlowOf(ItemDef d) => d != null && d.ArmorSlow > 0 ? (float)d.ArmorSlow : (float)GameConfig.ArmorSpeedPenaltyPerPiece;
 
     private static void AppendFood(StringBuilder sb, int v, string what, ref int parts)
     {
@@ -2347,7 +2345,7 @@ namespace AlleTo.UI
       if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
         _root, Input.mousePosition, EventCamera(), out var p)) return;
       // This is the full canvas size. Halving it gives the edge distance from the centre anchor.
-      var half = _root.rect.size;
+      var canvasSize = _root.rect.size;
 
       if (_dragFrom >= 0) _ghost.anchoredPosition = p;
 
@@ -2357,8 +2355,8 @@ namespace AlleTo.UI
         float x = p.x + 20, y = p.y - 20;                    // below-right of the pointer
         // If the tooltip would pass the right edge minus 8 px, it flips to the pointer's left. If
         // it would pass the bottom, it flips above.
-        if (x + size.x > half.x * 0.5f - 8f) x = p.x - 20 - size.x;
-        if (y - size.y < -half.y * 0.5f + 8f) y = p.y + 20 + size.y;
+        if (x + size.x > canvasSize.x * 0.5f - 8f) x = p.x - 20 - size.x;
+        if (y - size.y < -canvasSize.y * 0.5f + 8f) y = p.y + 20 + size.y;
         _tooltip.anchoredPosition = new Vector2(x, y);
       }
     }

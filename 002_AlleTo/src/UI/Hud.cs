@@ -125,7 +125,7 @@ namespace AlleTo.UI
             UiFactory.Place(bar.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0f, -24f), new Vector2(ChargeBarWidth, 8f));
             bar.rectTransform.pivot = new Vector2(0.5f, 0.5f);
             bar.gameObject.AddComponent<Outline>().effectColor = new Color(0f, 0f, 0f, 0.4f);
-            _chargeFill = UiFactory.Panel("Fill", bar.transform, UiTheme.Accent, raycast: false, radius: ToastSeconds);
+            _chargeFill = UiFactory.Panel("Fill", bar.transform, UiTheme.Accent, raycast: false, radius: 1.6f);
             UiFactory.Place(_chargeFill.rectTransform, new Vector2(0f, 0.5f), new Vector2(1.5f, 0f), new Vector2(0f, 5f));
             _charge = bar.gameObject;
             _charge.SetActive(false);
@@ -144,7 +144,7 @@ namespace AlleTo.UI
             _noclip.SetActive(false);
 
             // ----- Location card (top-left). -----
-            var locCard = UiFactory.Panel("Location", root, UiTheme.Panel, raycast: true, radius: ToastSeconds);
+            var locCard = UiFactory.Panel("Location", root, UiTheme.Panel, raycast: true, radius: 1.6f);
             UiFactory.Place(locCard.rectTransform, new Vector2(0f, 1f), new Vector2(18f, -18f), new Vector2(330f, 0f));
             UiFactory.VStack(locCard.gameObject, 18, 12, 2f, TextAnchor.UpperLeft);
             UiFactory.FitContent(locCard.gameObject, fitWidth: true, fitHeight: true);
@@ -153,7 +153,7 @@ namespace AlleTo.UI
             _elev = UiFactory.Label("Elevation", locCard.transform, "—", 17, UiTheme.Muted);
 
             // ----- Stats card (top-right): nearby · ping · FPS. -----
-            var statsCard = UiFactory.Panel("Stats", root, UiTheme.Panel, raycast: true, radius: ToastSeconds);
+            var statsCard = UiFactory.Panel("Stats", root, UiTheme.Panel, raycast: true, radius: 1.6f);
             UiFactory.Place(statsCard.rectTransform, new Vector2(1f, 1f), new Vector2(-18f, -70f), new Vector2(170f, 0f));
             UiFactory.VStack(statsCard.gameObject, 18, 12, 0f, TextAnchor.UpperRight);
             UiFactory.FitContent(statsCard.gameObject, fitWidth: true, fitHeight: true);
@@ -173,7 +173,7 @@ namespace AlleTo.UI
             _banner.gameObject.SetActive(false);
 
             // ----- Inventory panel (bottom-right). -----
-            var invCard = UiFactory.Panel("Inventory", root, UiTheme.Panel, raycast: true, radius: ToastSeconds);
+            var invCard = UiFactory.Panel("Inventory", root, UiTheme.Panel, raycast: true, radius: 1.6f);
             UiFactory.Place(invCard.rectTransform, new Vector2(1f, 0f), new Vector2(-18f, 18f), new Vector2(200f, 0f));
             UiFactory.VStack(invCard.gameObject, 18, 12, 6f, TextAnchor.UpperLeft);
             UiFactory.FitContent(invCard.gameObject, fitWidth: false, fitHeight: true);
@@ -195,7 +195,7 @@ namespace AlleTo.UI
             UiFactory.FitContent(chat.gameObject, fitWidth: false, fitHeight: true);
             _chatLog = UiFactory.Rect("Log", chat); // grows upward inside chat
             UiFactory.VStack(_chatLog.gameObject, 0, 0, 2f, TextAnchor.LowerLeft);
-            _chatInput = UiFactory.InputField("Input", chat, "Say something… (Enter to send, Esc to cancel)", 200, 18);
+            _chatInput = UiFactory.InputField("Input", chat, "Say something… (Enter to send, Esc to cancel)", GameConfig.ChatMaxLength, 18);
             UiFactory.Size(_chatInput, -1f, 40f);
             _chatInput.onEndEdit.AddListener(OnChatEndEdit);
             // The input exists only while chat is open, and OpenChat reactivates it.
@@ -233,7 +233,7 @@ namespace AlleTo.UI
             _lockHint.SetActive(false);
 
             // ----- Help overlay (top-right; H toggles). -----
-            var helpCard = UiFactory.Panel("Help", root, UiTheme.Panel, raycast: true, radius: ToastSeconds);
+            var helpCard = UiFactory.Panel("Help", root, UiTheme.Panel, raycast: true, radius: 1.6f);
             UiFactory.Place(helpCard.rectTransform, new Vector2(1f, 1f), new Vector2(-18f, -172f), new Vector2(430f, 0f));
             UiFactory.VStack(helpCard.gameObject, 20, 14, 6f, TextAnchor.UpperLeft);
             UiFactory.FitContent(helpCard.gameObject, fitWidth: false, fitHeight: true);

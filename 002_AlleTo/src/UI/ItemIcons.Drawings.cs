@@ -62,8 +62,8 @@ namespace AlleTo.UI {
             Func<float, float, float> panel = Box(32, 32, 16, 27, 0f, 2f);
             p.Paint(panel, Frame, 1.8f);
             p.Paint(panel, (x, y) => Planks(x - 16f, 8f));
-            Func<float, float, float> top = Box(32, 32, 16, 2.6f, 0f, 1f);
-            p.Paint(top, Hex(0x7A5230));                                             // middle rail
+            Func<float, float, float> middleRail = Box(32, 32, 16, 2.6f, 0f, 1f);
+            p.Paint(middleRail, Hex(0x7A5230));                                             // middle rail
             p.Paint(Box(32, 52, 16, 2.6f, 0f, 1f), Hex(0x7A5230));                   // top rail
             p.Paint(Box(32, 12, 16, 2.6f, 0f, 1f), Hex(0x7A5230));                   // bottom rail
             for (int i = 0; i < 4; i++) {
@@ -135,11 +135,11 @@ namespace AlleTo.UI {
             var along = (tip - butt).normalized;
             var n = new Vector2(-along.y, along.x);
             Func<float, float, float> shaft = Seg(butt.x, butt.y, tip.x, tip.y, 2.5f);
-            var barb = new Vector2(60, 60);
+            var point = new Vector2(60, 60);
             var mid = tip + along * 3f;
             // The blade runs from just below the tip out to the fixed point (60, 60), 6.5 pixels
             // wide either side.
-            Func<float, float, float> blade = Poly(barb, mid + n * 6.5f, tip - along * 3f, mid - n * 6.5f);
+            Func<float, float, float> blade = Poly(point, mid + n * 6.5f, tip - along * 3f, mid - n * 6.5f);
             p.Paint(shaft, Hex(0x2E1C0E), 1.7f);
             p.Paint(blade, headLine, 1.7f);
             p.Paint(shaft, Hex(0x9A6A36));
@@ -149,7 +149,7 @@ namespace AlleTo.UI {
             p.Paint(blade, headCol);
             // The edge highlight runs from the point to one shoulder, kept 1.6 pixels inside the
             // blade.
-            p.Paint((x, y) => Math.Max(blade(x, y) + 1.6f, Seg(barb.x, barb.y, (mid + n * 6.5f).x, (mid + n * 6.5f).y, 1.4f)(x, y)), edgeCol);
+            p.Paint((x, y) => Math.Max(blade(x, y) + 1.6f, Seg(point.x, point.y, (mid + n * 6.5f).x, (mid + n * 6.5f).y, 1.4f)(x, y)), edgeCol);
             for (int i = 0; i < 3; i++) {
                 var a = tip - along * (1.5f + i * 2.6f);
                 var lo = a - n * 3.6f;

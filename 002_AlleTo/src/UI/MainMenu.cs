@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using AlleTo.Core;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -80,7 +81,7 @@ namespace AlleTo.UI
             backdrop.raycastTarget = true;
             UiFactory.Stretch(backdrop.rectTransform, 0);
             var glow = UiFactory.Panel("Glow", backdrop.transform, new Color(0.08f, 0.22f, 0.3f, 0.35f), raycast: true, radius: 0.08f);
-            var glowRt = (RectTransform)glow.rectTransform;
+            var glowRt = glow.rectTransform;
             // The glow spills past the screen edges on purpose. Anchors outside 0–1 push its
             // rounded corners off screen.
             glowRt.anchorMin = new Vector2(-0.2f, -0.6f);
@@ -89,7 +90,7 @@ namespace AlleTo.UI
 
             // Release card, anchored outside the main card rather than borrowing its space.
             var releasePanel = UiFactory.Panel("ReleaseCard", root, UiTheme.PanelStrong, true, 1.6f);
-            var releaseRt = (RectTransform)releasePanel.rectTransform;
+            var releaseRt = releasePanel.rectTransform;
             releaseRt.anchorMin = releaseRt.anchorMax = releaseRt.pivot = new Vector2(0f, 0f);
             releaseRt.anchoredPosition = new Vector2(18f, 18f);
             releaseRt.sizeDelta = new Vector2(400f, 114f);
@@ -98,7 +99,7 @@ namespace AlleTo.UI
 
             // Card
             var panel = UiFactory.Panel("Card", root, UiTheme.PanelStrong, true, 1.2f);
-            var card = (RectTransform)panel.rectTransform;
+            var card = panel.rectTransform;
             card.anchorMin = card.anchorMax = card.pivot = new Vector2(0.5f, 0.5f);
             card.anchoredPosition = Vector2.zero;
             // The width is fixed. The height of 0 is replaced by FitContent, which sizes the card
@@ -116,7 +117,7 @@ namespace AlleTo.UI
             _hint = UiFactory.Label("AccountHint", panel.transform, "Checking account service…", 17, UiTheme.Muted, TextAnchor.MiddleLeft);
 
             _nameLabel = UiFactory.Label("NameLabel", panel.transform, "Character name (optional)", 18, UiTheme.Muted, TextAnchor.LowerLeft, FontStyle.Bold);
-            _name = UiFactory.InputField("Name", panel.transform, "Wanderer", 16, 22);
+            _name = UiFactory.InputField("Name", panel.transform, "Wanderer", GameConfig.NameMaxLength, 22);
             UiFactory.Size(_name, height: 50f);
             _emailLabel = UiFactory.Label("EmailLabel", panel.transform, "Email", 18, UiTheme.Muted, TextAnchor.MiddleLeft);
             _email = UiFactory.InputField("Email", panel.transform, "Email", 254, 22);
@@ -168,7 +169,7 @@ namespace AlleTo.UI
             UiFactory.Size(barBg, height: 6f);
             _bar = barBg.gameObject;
             var fill = UiFactory.Panel("Fill", barBg.transform, UiTheme.Accent2, raycast: true, radius: 6f);
-            _barFill = (RectTransform)fill.rectTransform;
+            _barFill = fill.rectTransform;
             _barFill.anchorMin = Vector2.zero;
             // The fill starts at zero width. SetProgress widens it by moving anchorMax.x.
             _barFill.anchorMax = new Vector2(0f, 1f);
@@ -187,14 +188,14 @@ namespace AlleTo.UI
 
             // Footer: version, tiny, unobtrusive.
             var footer = UiFactory.Label("Footer", root, "Protocol v12 · " + UnityEngine.Application.version, 15, UiTheme.WithAlpha(UiTheme.Muted, 0.6f), TextAnchor.LowerRight);
-            UiFactory.Place(((Graphic)footer).rectTransform, new Vector2(1f, 0f), new Vector2(-18f, 14f), new Vector2(600f, 24f));
+            UiFactory.Place(footer.rectTransform, new Vector2(1f, 0f), new Vector2(-18f, 14f), new Vector2(600f, 24f));
 
             // onEndEdit also fires when focus is lost. The SubmitPressed check makes only Enter
             // act as Play.
-            _name.onEndEdit.AddListener(_ => OnNameEndEdit());
-            _email.onEndEdit.AddListener(_ => OnNameEndEdit());
-            _password.onEndEdit.AddListener(_ => OnNameEndEdit());
-            _confirm.onEndEdit.AddListener(_ => OnNameEndEdit());
+            _name.onEndEdit.AddListener(_ => OnFieldEndEdit());
+            _email.onEndEdit.AddListener(_ => OnFieldEndEdit());
+            _password.onEndEdit.AddListener(_ => OnFieldEndEdit());
+            _confirm.onEndEdit.AddListener(_ => OnFieldEndEdit());
             SetMode("loading");
         }
 
@@ -402,7 +403,7 @@ namespace AlleTo.UI
             if (_canvas != null) UnityEngine.Object.Destroy(_canvas.gameObject);
         }
 
-        private void OnNameEndEdit()
+        private void OnFieldEndEdit()
         {
             if (!_busy && Game.InputService.SubmitPressed) OnPlay();
         }
@@ -515,8 +516,7 @@ namespace AlleTo.UI
 
         private static void Spacer(Transform parent, float height)
         {
-            var go = UiFactory.Rect("Spacer", parent);
-            UiFactory.Size(go, height: height);
+            UiFactory.Size(UiFactory.Rect("Spacer", parent), height: height);
         }
     }
 }

@@ -103,7 +103,7 @@ namespace AlleTo.UI
         /// <summary>
         /// Only stages with an index above this are outlined as planned expansion.
         /// </summary>
-        private const int LiveStage = 4;
+        private const int LiveStage = GameConfig.ExpansionStageLive;
         private static float[] StageSqMiles => GameConfig.ExpansionStageSqMiles;
 
         private const double MetersPerMile = 1609.344;
@@ -158,7 +158,7 @@ namespace AlleTo.UI
             // Game extents are scaled by world.scale squared to get real area. The 400 fallback
             // matches the 20 real metres per game metre used by the scale bar.
             float areaSqMi = b == null ? 0f : (float)((b.maxX - b.minX) * (b.maxZ - b.minZ) *
-                                                      (_world != null ? _world.scale * _world.scale : 400f)
+                                                      (_world != null ? _world.scale * _world.scale : GameConfig.Scale * GameConfig.Scale)
                                                       / 2589988.110336);
             _playableLabel = MakeLabel("Playable", "Playable area · " + FormatSqMi(areaSqMi),
                 15, UiTheme.Accent, FontStyle.Bold);
@@ -340,9 +340,9 @@ namespace AlleTo.UI
                 // The half-side is in game metres: the square root of the area in square miles,
                 // times metres per mile, divided by 20 real metres per game metre. For example, 4
                 // sq mi gives 2 * 1609.344 / 20 / 2 ≈ 80.5.
-                float half = (float)(Math.Sqrt(StageSqMiles[i]) * MetersPerMile / 20.0 * 0.5);
-                MercatorOf(-17.1f - half, -17.1f - half, out _stageX0[i], out _stageYN[i]);
-                MercatorOf(-17.1f + half, -17.1f + half, out _stageX1[i], out _stageYS[i]);
+                float half = (float)(Math.Sqrt(StageSqMiles[i]) * MetersPerMile / GameConfig.Scale * 0.5);
+                MercatorOf(GameConfig.StageCenterX - half, GameConfig.StageCenterZ - half, out _stageX0[i], out _stageYN[i]);
+                MercatorOf(GameConfig.StageCenterX + half, GameConfig.StageCenterZ + half, out _stageX1[i], out _stageYS[i]);
                 // Only stages that fully enclose the play area get an outline or label. The others
                 // are skipped at layout time.
                 _stageContainsPlayable[i] = _stageX0[i] <= _pX0 && _stageX1[i] >= _pX1
@@ -497,15 +497,15 @@ namespace AlleTo.UI
             float sea = _terrain.SeaLevel;
 
             // Pad with a one-sample ring so normals are correct at the tile edges.
-            int pad = w + 2;
-            float[] hs = new float[pad * (h + 2)];
+            int stride = w + 2;
+            float[] hs = new float[stride * (h + 2)];
             for (int j = -1; j <= h; j++)
             {
                 // Samples are taken at cell centres, with row 0 at the north edge (maxZ). This
                 // matches Mercator y growing southward.
                 float wz = maxZ - (j + 0.5f) * oz;
                 for (int i = -1; i <= w; i++)
-                    hs[(j + 1) * pad + (i + 1)] = _terrain.HeightAt(minX + (i + 0.5f) * ox, wz);
+                    hs[(j + 1) * stride + (i + 1)] = _terrain.HeightAt(minX + (i + 0.5f) * ox, wz);
             }
 
             Vector3 light = new Vector3(-1f, 1f, 1.25f).normalized;
@@ -523,10 +523,10 @@ namespace AlleTo.UI
                 float wz = maxZ - (j + 0.5f) * oz;
                 for (int i = 0; i < w; i++)
                 {
-                    int k = (j + 1) * pad + (i + 1);
+                    int k = (j + 1) * stride + (i + 1);
                     float above = hs[k] - sea;
                     float g = (hs[k + 1] - hs[k - 1]) / (2f * ox);
-                    float gz = (hs[k + pad] - hs[k - pad]) / (2f * oz);
+                    float gz = (hs[k + stride] - hs[k - stride]) / (2f * oz);
                     // The 2.5 factor exaggerates slope to strengthen the hillshade.
                     Vector3 nrm = new Vector3(-g * 2.5f, -gz * 2.5f, 1f).normalized;
                     // Dividing by light.z makes flat ground come out at 0.30 + 0.70 = 1.0, so only
@@ -555,7 +555,7 @@ namespace AlleTo.UI
                         c = Color.Lerp(c, tree, veg * 0.75f);
                         c *= hsf;
                         // Contour lines: cells straddling a 5 m band.
-                        float east = hs[k + 1], south = hs[k + pad];
+                        float east = hs[k + 1], south = hs[k + stride];
                         // A contour falls on a cell when its 5 m band index differs from the east
                         // or south neighbour. Darkening by 0.86 draws the line.
                         if (Mathf.FloorToInt(hs[k] / 5f) != Mathf.FloorToInt(east / 5f) ||
@@ -912,11 +912,11 @@ namespace AlleTo.UI
             for (int i = StageSqMiles.Length - 1; i > LiveStage; i--)
             {
                 if (!_stageContainsPlayable[i]) continue;
-                Vector2 t = ToLocal(_stageX0[i], _stageYN[i], s), m = ToLocal(_stageX1[i], _stageYS[i], s);
+                Vector2 tl = ToLocal(_stageX0[i], _stageYN[i], s), br = ToLocal(_stageX1[i], _stageYS[i], s);
                 // Squares under 10 px wide, or entirely outside the view, are skipped.
-                if (m.x - t.x < 10f || t.x > hw || m.x < -hw || m.y > hh || t.y < -hh) continue;
+                if (br.x - tl.x < 10f || tl.x > hw || br.x < -hw || br.y > hh || tl.y < -hh) continue;
                 Color32 c = new Color32(0xDC, 0xE6, 0xF0, i == 5 ? (byte)150 : (byte)95);
-                _marks.Outline(t.x, m.y, m.x, t.y, 1.5f, c, clip);
+                _marks.Outline(tl.x, br.y, br.x, tl.y, 1.5f, c, clip);
             }
 
             // Placed structures on the 3 m building grid.
@@ -926,24 +926,24 @@ namespace AlleTo.UI
                 Color32 other = new Color32(0xC9, 0xA2, 0x7A, 0xEB);
                 // Walls are drawn as lines whose thickness is 0.35 of a game metre, but never
                 // thinner than 1.5 px.
-                float side = Mathf.Max(1.5f, 0.35f * pxPerGame);
+                float wallPx = Mathf.Max(1.5f, 0.35f * pxPerGame);
                 for (int i = 0; i < _frame.Structures.Count; i++)
                 {
                     MapStructure st = _frame.Structures[i];
                     Color32 col = st.Mine ? mine : other;
                     // Structure coordinates are cell indices on a 3 m grid. A wall runs along the
                     // west or south edge of its cell, depending on Side.
-                    float x = st.Gx * 3.0f, z = st.Gz * 3.0f;
+                    float x = st.Gx * GameConfig.BuildCell, z = st.Gz * GameConfig.BuildCell;
                     if (st.Type == "wall")
                     {
-                        if (st.Side == "w") GameRect(x, z, x, z + 3f, side, col, s, clip);
-                        else GameRect(x, z, x + 3f, z, side, col, s, clip);
+                        if (st.Side == "w") GameRect(x, z, x, z + GameConfig.BuildCell, wallPx, col, s, clip);
+                        else GameRect(x, z, x + GameConfig.BuildCell, z, wallPx, col, s, clip);
                     }
                     else
                     {
                         float pad = st.Type == "ceiling" ? 0.35f : 0.08f;
                         Color32 fill = st.Type == "ceiling" ? new Color32(col.r, col.g, col.b, 150) : col;
-                        GameRect(x + pad, z + pad, x + 3f - pad, z + 3f - pad, 1.5f, fill, s, clip);
+                        GameRect(x + pad, z + pad, x + GameConfig.BuildCell - pad, z + GameConfig.BuildCell - pad, 1.5f, fill, s, clip);
                     }
                 }
             }
@@ -1041,13 +1041,13 @@ namespace AlleTo.UI
         {
             Vector2 a = ToLocal(_gax + _gbx * x0, _gaz + _gbz * z0, s);
             Vector2 b = ToLocal(_gax + _gbx * x1, _gaz + _gbz * z1, s);
-            float l = Mathf.Min(a.x, b.x), r = Mathf.Max(a.x, b.x);
-            float t = Mathf.Min(a.y, b.y), bo = Mathf.Max(a.y, b.y);
+            float xMin = Mathf.Min(a.x, b.x), xMax = Mathf.Max(a.x, b.x);
+            float yMin = Mathf.Min(a.y, b.y), yMax = Mathf.Max(a.y, b.y);
             // Shapes below the minimum size are grown about their centre, so small cells stay
             // visible and centred.
-            if (r - l < minPx) { float mx = (l + r) * 0.5f; l = mx - minPx * 0.5f; r = mx + minPx * 0.5f; }
-            if (bo - t < minPx) { float my = (t + bo) * 0.5f; t = my - minPx * 0.5f; bo = my + minPx * 0.5f; }
-            _marks.ClippedRect(l, t, r, bo, c, clip);
+            if (xMax - xMin < minPx) { float mx = (xMin + xMax) * 0.5f; xMin = mx - minPx * 0.5f; xMax = mx + minPx * 0.5f; }
+            if (yMax - yMin < minPx) { float my = (yMin + yMax) * 0.5f; yMin = my - minPx * 0.5f; yMax = my + minPx * 0.5f; }
+            _marks.ClippedRect(xMin, yMin, xMax, yMax, c, clip);
         }
 
         // ------------------------------------------------------------ points
@@ -1084,13 +1084,13 @@ namespace AlleTo.UI
             float pxWidth = (float)(best / metresPerScreenPx);
             _scaleBar.sizeDelta = new Vector2(pxWidth, 3f);
             // Real-world distance, plus the game distance at close range.
-            string km = best >= 1000 ? (best / 1000.0).ToString("#,0.##", CultureInfo.InvariantCulture) + " km"
+            string scaleLabel = best >= 1000 ? (best / 1000.0).ToString("#,0.##", CultureInfo.InvariantCulture) + " km"
                                      : best.ToString("0.##", CultureInfo.InvariantCulture) + " m";
             // Game distance is shown only below 20 km, using 20 real metres per game metre.
             if (best < 20000)
-                km += "  <color=#8a96a3>(" + (best / 20.0).ToString("#,0.##", CultureInfo.InvariantCulture)
+                scaleLabel += "  <color=#8a96a3>(" + (best / GameConfig.Scale).ToString("#,0.##", CultureInfo.InvariantCulture)
                     + " game m)</color>";
-            _scaleText.text = km;
+            _scaleText.text = scaleLabel;
         }
 
         private static string FormatSqMi(float sq) { return sq.ToString("#,0.##", CultureInfo.InvariantCulture) + " sq mi"; }

@@ -69,7 +69,7 @@ namespace AlleTo.UI
                 // Copied into a local so each button's closure keeps its own tier rather than the
                 // final loop value.
                 var chosenTier = (GraphicsTier)index;
-                var quality = UiFactory.Button("Tier" + GraphicsOptions.Names[index], graphics,
+                var tierButton = UiFactory.Button("Tier" + GraphicsOptions.Names[index], graphics,
                     GraphicsOptions.Names[index], TierOff, UiTheme.Text, () =>
                     {
                         GraphicsOptions.Choose(chosenTier);
@@ -77,8 +77,8 @@ namespace AlleTo.UI
                     }, 18);
                 // Assumes the factory's button uses an Image as its target graphic; otherwise the
                 // slot stays null and RefreshTiers skips it.
-                _tierButtons[index] = quality.targetGraphic as Image;
-                _tierLabels[index] = quality.GetComponentInChildren<Text>();
+                _tierButtons[index] = tierButton.targetGraphic as Image;
+                _tierLabels[index] = tierButton.GetComponentInChildren<Text>();
             }
             // Who's around: a list clipped by a RectMask2D that scrolls vertically.
             var roster = UiFactory.Panel("Roster", card.transform, UiTheme.PanelStrong, false, 1.6f);
