@@ -145,7 +145,7 @@ namespace AlleTo.World
             sun.transform.rotation = Quaternion.LookRotation(-SunDirection, Vector3.up);
             var directional = sun.AddComponent<Light>();
             directional.type = LightType.Directional;
-            directional.color = WorldPalette.Srgb(0xFFE3BD);
+            directional.color = WorldPalette.Srgb(WorldPalette.Sun);
             directional.intensity = 1.55f;
             directional.shadows = LightShadows.Soft;
             directional.shadowStrength = 0.8f;
@@ -207,9 +207,9 @@ namespace AlleTo.World
             if (sky == null) return;
             if (sky.HasProperty("_ZenithColor"))
             {
-                sky.SetColor("_ZenithColor", WorldPalette.Srgb(0x3F78B8));
-                sky.SetColor("_HorizonColor", WorldPalette.Srgb(0xD9DFE0));
-                sky.SetColor("_GlowColor", WorldPalette.Srgb(0xFFD9A0));
+                sky.SetColor("_ZenithColor", WorldPalette.Srgb(WorldPalette.SkyZenith));
+                sky.SetColor("_HorizonColor", WorldPalette.Srgb(WorldPalette.SkyHorizon));
+                sky.SetColor("_GlowColor", WorldPalette.Srgb(WorldPalette.SunGlow));
                 sky.SetVector("_SunDirection", SunDirection);
             }
         }
@@ -219,14 +219,14 @@ namespace AlleTo.World
             RenderSettings.sun = sun;
             if (sky != null) RenderSettings.skybox = sky;
             RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Trilight;
-            RenderSettings.ambientSkyColor = WorldPalette.Srgb(0xBDD4EA);
-            RenderSettings.ambientEquatorColor = WorldPalette.Srgb(0xB3B5A6);
-            RenderSettings.ambientGroundColor = WorldPalette.Srgb(0x8A7350);
+            RenderSettings.ambientSkyColor = WorldPalette.Srgb(WorldPalette.AmbientSky);
+            RenderSettings.ambientEquatorColor = WorldPalette.Srgb(WorldPalette.AmbientEquator);
+            RenderSettings.ambientGroundColor = WorldPalette.Srgb(WorldPalette.AmbientGround);
             RenderSettings.ambientIntensity = 1f;
             RenderSettings.fog = true;
             RenderSettings.fogMode = FogMode.ExponentialSquared;
             RenderSettings.fogDensity = FogDensity;
-            RenderSettings.fogColor = WorldPalette.Srgb(0xD9DFE0);
+            RenderSettings.fogColor = WorldPalette.Srgb(WorldPalette.Fog);
             DynamicGI.UpdateEnvironment();
         }
 
@@ -249,7 +249,7 @@ namespace AlleTo.World
             camera.fieldOfView = 70f;
             camera.depth = 0f;
             camera.clearFlags = CameraClearFlags.Skybox;
-            camera.backgroundColor = WorldPalette.Srgb(0xD9DFE0);
+            camera.backgroundColor = WorldPalette.Srgb(WorldPalette.Fog);
             camera.allowHDR = true;
             camera.allowMSAA = false;
             ConfigureUrpCamera(camera);

@@ -20,7 +20,7 @@ namespace AlleTo.World
         /// <summary>
         /// This converts radians to degrees, about 57.3 per radian.
         /// </summary>
-        protected const float R = 360f / (2f * Mathf.PI);
+        protected const float RadToDeg = 360f / (2f * Mathf.PI);
         protected const float TwoPi = 2f * Mathf.PI;
         private const float FlashTime = 0.22f;
         private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");

@@ -104,9 +104,9 @@ namespace AlleTo.World
             bg.color = new Color(0.06f, 0.08f, 0.1f, 0.55f);
             bg.raycastTarget = false;
 
-            var go2 = new GameObject("Label", typeof(RectTransform));
-            go2.transform.SetParent(go.transform, false);
-            var t = go2.AddComponent<Text>();
+            var labelGo = new GameObject("Label", typeof(RectTransform));
+            labelGo.transform.SetParent(go.transform, false);
+            var t = labelGo.AddComponent<Text>();
             t.font = _font;
             t.fontSize = 34;
             t.fontStyle = FontStyle.Bold;
@@ -117,7 +117,7 @@ namespace AlleTo.World
             t.raycastTarget = false;
             t.supportRichText = false;
             t.text = text;
-            var r = (RectTransform)go2.transform;
+            var r = (RectTransform)labelGo.transform;
             r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one;
             r.offsetMin = Vector2.zero; r.offsetMax = Vector2.zero;
             var bgr = (RectTransform)bgGo.transform;

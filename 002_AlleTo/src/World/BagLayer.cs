@@ -234,7 +234,7 @@ namespace AlleTo.World
                 // gives 20 + 0.5 × 15 = 27.5 degrees.
                 float tilt = MinTilt + (Hash(s.Id, 374761393u) % 1000) / 1000f * (MaxTilt - MinTilt);
                 if (s.Hinted) { yaw = s.HintYaw; tilt = s.HintTilt; }
-                ItemPose.Stuck(s.Ground, yaw, tilt, mesh.bounds.max.y, 0.2f,
+                ItemPose.Stuck(s.Ground, yaw, tilt, mesh.bounds.max.y, ProjectileLayer.Bury,
                     out Vector3 pos, out Quaternion rot);
                 s.Item.SetPositionAndRotation(pos, rot);
             }
@@ -435,7 +435,7 @@ namespace AlleTo.World
             // is seen.
             var nor = new Vector3[pos.Count]; for (int i=0;i<nor.Length;i++) nor[i]=Vector3.up;
             mesh.normals = nor;
-            if (material != null) { material.SetColor("_Color", WorldPalette.Srgb(0xBFE6FF)); material.SetFloat("_Intensity", 0.22f); }
+            if (material != null) { material.SetColor("_Color", WorldPalette.Srgb(WorldPalette.BoundaryGlow)); material.SetFloat("_Intensity", 0.22f); }
             var go = new GameObject("BoundaryCurtain"); go.transform.SetParent(parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>();

@@ -161,7 +161,7 @@ namespace AlleTo.World
             Vector3 sun = ToUnityDir(SunDirectionGame(fraction));
             // The moon is kept roughly opposite the sun but offset, so it never sits on the exact
             // antisolar line and its shadows differ from the sun's.
-            Vector3 moon = (-sun + new Vector3(0.15f, 0.25f, GroundAlbedo)).normalized;
+            Vector3 moon = (-sun + new Vector3(0.15f, 0.25f, 0.2f)).normalized;
             Daylight = DayNight.Daylight(fraction);
             float night = 1f - Daylight;
             float elevation = sun.y;
@@ -255,7 +255,7 @@ namespace AlleTo.World
                 MoonSky = moonSky,
                 SkyScale = 1f,
                 Night = night,
-                MoonVisibility = Smooth(-0.05f, 0.05f, moon.y) * Smooth(GroundAlbedo, 0.7f, night),
+                MoonVisibility = Smooth(-0.05f, 0.05f, moon.y) * Smooth(0.2f, 0.7f, night),
                 SunTransmittance = ToColor(sunT) * sunUp,
                 SunDiskScale = 54f,
                 NightFloor = nightFloor,
@@ -296,7 +296,7 @@ namespace AlleTo.World
             SkyRenderer.ShaftStrength = Mathf.Lerp(0.9f, 0.25f, Smooth(0.15f, 0.6f, elevation)) * sunUp;
             // The shaft mask reference never drops below 0.2, so a dark night horizon cannot make
             // it near zero.
-            SkyRenderer.ShaftMaskReference = Mathf.Max(GroundAlbedo, (_horizonAverage.r + _horizonAverage.g + _horizonAverage.b) * 0.7f);
+            SkyRenderer.ShaftMaskReference = Mathf.Max(0.2f, (_horizonAverage.r + _horizonAverage.g + _horizonAverage.b) * 0.7f);
 
             if (_water != null && _water.HasProperty("_SkyZenith"))
             {

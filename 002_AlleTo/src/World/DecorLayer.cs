@@ -176,7 +176,7 @@ namespace AlleTo.World
             // The RNG is seeded from block coordinates, so a rebuilt block reproduces the same
             // tufts.
             var rng = new WorldNoise.Mulberry32(WorldNoise.Hash2(bx, bz, Salt));
-            float origin = bx * BlockSize;
+            float originX = bx * BlockSize;
             float originZ = bz * BlockSize;
             var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             var max = new Vector3(-float.MaxValue, -float.MaxValue, -float.MaxValue);
@@ -190,7 +190,7 @@ namespace AlleTo.World
                 float hskip = rng.NextFloat();
                 float hval = rng.NextFloat();
                 float hrot = rng.NextFloat();
-                float gx = origin + (i + jx) * step;
+                float gx = originX + (i + jx) * step;
                 float uz = originZ + (j + jz) * step;
                 float x = gx;
                 float z = -uz;
@@ -228,7 +228,7 @@ namespace AlleTo.World
                 max = Vector3.Max(max, pos);
             }
 
-            var block = new Block { MinX = origin, MinZ = originZ };
+            var block = new Block { MinX = originX, MinZ = originZ };
             int count = _tmpMats.Count;
             block.Mats = new Matrix4x4[count];
             block.Keep = new float[count];
@@ -262,16 +262,14 @@ namespace AlleTo.World
 
             Shader.SetGlobalTexture(MaskId, _mask);
             Shader.SetGlobalVector(MaskStId, _maskSt);
-            float r = _radius;
-            const float blockSize = BlockSize;
-            int minBx = Mathf.FloorToInt((cameraPosition.x - r) / blockSize);
-            int maxBx = Mathf.FloorToInt((cameraPosition.x + r) / blockSize);
-            int minBz = Mathf.FloorToInt((cameraPosition.z - r) / blockSize);
-            int maxBz = Mathf.FloorToInt((cameraPosition.z + r) / blockSize);
+            int minBx = Mathf.FloorToInt((cameraPosition.x - _radius) / BlockSize);
+            int maxBx = Mathf.FloorToInt((cameraPosition.x + _radius) / BlockSize);
+            int minBz = Mathf.FloorToInt((cameraPosition.z - _radius) / BlockSize);
+            int maxBz = Mathf.FloorToInt((cameraPosition.z + _radius) / BlockSize);
             // At most six new blocks are built per frame, spreading the cost as the camera moves.
             int newBlocksLeft = BuildPerFrame;
-            int cxb = Mathf.FloorToInt(cameraPosition.x / blockSize);
-            int czb = Mathf.FloorToInt(cameraPosition.z / blockSize);
+            int cxb = Mathf.FloorToInt(cameraPosition.x / BlockSize);
+            int czb = Mathf.FloorToInt(cameraPosition.z / BlockSize);
             int maxRing = Mathf.Max(Mathf.Max(cxb - minBx, maxBx - cxb), Mathf.Max(czb - minBz, maxBz - czb));
             // Visits blocks in square rings outward from the camera block, so nearby blocks get
             // the limited build budget first.
@@ -283,14 +281,14 @@ namespace AlleTo.World
                     // Only cells on the current ring's edge are processed; inner cells were
                     // handled in earlier rings.
                     if (Mathf.Max(Mathf.Abs(bx - cxb), Mathf.Abs(bz - czb)) != ring) continue;
-                    float bsx = bx * blockSize;
-                    float bsz = bz * blockSize;
+                    float bsx = bx * BlockSize;
+                    float bsz = bz * BlockSize;
                     // Distance from the camera to the nearest point of the block, 0 when the
                     // camera is inside it.
-                    float ddx = Mathf.Max(0f, Mathf.Max(bsx - cameraPosition.x, cameraPosition.x - (bsx + blockSize)));
-                    float ddz = Mathf.Max(0f, Mathf.Max(bsz - cameraPosition.z, cameraPosition.z - (bsz + blockSize)));
+                    float ddx = Mathf.Max(0f, Mathf.Max(bsx - cameraPosition.x, cameraPosition.x - (bsx + BlockSize)));
+                    float ddz = Mathf.Max(0f, Mathf.Max(bsz - cameraPosition.z, cameraPosition.z - (bsz + BlockSize)));
                     float dist = Mathf.Sqrt((ddx * ddx) + (ddz * ddz));
-                    if (dist >= r) continue;
+                    if (dist >= _radius) continue;
                     long key = Key(bx, bz);
                     if (!_blocks.TryGetValue(key, out Block b))
                     {
@@ -301,7 +299,7 @@ namespace AlleTo.World
                     }
 
                     if (b.Mats.Length == 0) continue;
-                    float blockFade = 1f - Mathf.Clamp01((dist - _fadeStart) / Mathf.Max(r - _fadeStart, 1e-3f));
+                    float blockFade = 1f - Mathf.Clamp01((dist - _fadeStart) / Mathf.Max(_radius - _fadeStart, 1e-3f));
                     // Over-scaled by 1.2 plus 0.02 so every tuft remains visible until the fade
                     // has clearly started; e.g. fade 0.5 keeps instances with keep below 0.62.
                     int visible = UpperBound(b.Keep, blockFade * 1.2f + 0.02f);

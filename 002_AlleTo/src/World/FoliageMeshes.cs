@@ -829,7 +829,6 @@ namespace AlleTo.World
             }
 
             // racemes dense enough to read at distance
-            var flowerGeo = flowers;
             // With 48 racemes over 24 whips, each whip carries exactly two.
             for (int i = 0; i < 48; i++)
             {
@@ -839,7 +838,7 @@ namespace AlleTo.World
                 Vector3 p = Vector3.Lerp(anchorPool[idx], coordPool[idx], 0.4f + rng.NextFloat() * 0.6f);
                 Vector3 n = new Vector3(p.x, 0.4f, p.z).normalized;
                 float size = 0.20f + rng.NextFloat() * 0.12f;
-                Card(flowerGeo, p - Vector3.up * size * 0.4f, Vector3.up + RandomUnit(ref rng) * 0.3f,
+                Card(flowers, p - Vector3.up * size * 0.4f, Vector3.up + RandomUnit(ref rng) * 0.3f,
                      RandomUnit(ref rng), size, size * 1.2f, n, 1f,
                      0.8f, rng.NextFloat(), flowerCols, flowerRows, (int)(rng.NextFloat() * 64f));
             }
@@ -848,7 +847,7 @@ namespace AlleTo.World
             {
                 Twigs = stems.ToMesh("BroomTwigs"),
                 Leaves = leaves.ToMesh("BroomLeaves"),
-                Extra = flowerGeo.ToMesh("BroomFlowers"),
+                Extra = flowers.ToMesh("BroomFlowers"),
             };
         }
     }

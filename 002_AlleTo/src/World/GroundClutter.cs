@@ -138,10 +138,9 @@ namespace AlleTo.World
                     else if (gate < stoneRate + twigRate)
                     {
                         float sc = Mathf.Lerp(0.25f, 0.85f, scaleR);
-                        int ti = 0;
                         var rot = Quaternion.FromToRotation(Vector3.up, n) * Quaternion.Euler(0, ry * Mathf.Rad2Deg, 0);
                         var p = View.GameSpace.ToUnity(x, y + 0.004f, z);
-                        items[twigBase + ti].Add((fade, Matrix4x4.TRS(p, rot, new Vector3(sc, sc, sc))));
+                        items[twigBase].Add((fade, Matrix4x4.TRS(p, rot, new Vector3(sc, sc, sc))));
                     }
                     else if (gate < stoneRate + twigRate + coneRate)
                     {
@@ -266,7 +265,7 @@ namespace AlleTo.World
             _drawDistance = GraphicsQuality.Pick(0f, 25f, 36f, 60f);
             _density = GraphicsQuality.Pick(0f, 0.5f, 0.85f, 1f);
             // Shadows from High up, and only for kinds that cast them.
-            bool on = (int)tier >= (int)GraphicsTier.High;
+            bool on = tier >= GraphicsTier.High;
             _shadowsOn = on;
             foreach (var kind in _kinds)
             {

@@ -140,8 +140,8 @@ namespace AlleTo.World
             Vector3 h = size * 0.5f;
             // Per-box UV offset hashed from the center; each face lays its UVs out so that
             // its longer side runs along v.
-            float rx = (float)WorldNoise.Hash2(Mathf.RoundToInt(center.x * 97f), Mathf.RoundToInt(center.y * 89f + center.z * 83f), 1777) / 4.2949673e+09f;
-            float ry = (float)WorldNoise.Hash2(Mathf.RoundToInt(center.z * 71f), Mathf.RoundToInt(center.x * 67f + center.y * 61f), 4111) / 4.2949673e+09f;
+            float rx = WorldNoise.Hash2(Mathf.RoundToInt(center.x * 97f), Mathf.RoundToInt(center.y * 89f + center.z * 83f), 1777) / 4.2949673e+09f;
+            float ry = WorldNoise.Hash2(Mathf.RoundToInt(center.z * 71f), Mathf.RoundToInt(center.x * 67f + center.y * 61f), 4111) / 4.2949673e+09f;
             var off = new Vector2(rx * 7.31f, ry * 5.17f);
             Vector3 P(float sx, float sy, float sz) => center + new Vector3(sx * h.x, sy * h.y, sz * h.z);
             Vector2 Uv(Vector3 p, int u, int v)
@@ -265,7 +265,7 @@ namespace AlleTo.World
             int ix = Mathf.RoundToInt(u.x * 4096f), iy = Mathf.RoundToInt(u.y * 4096f), iz = Mathf.RoundToInt(u.z * 4096f);
             // The x value is mixed with z through a large prime multiplier, and y and the seed go
             // straight into Hash2.
-            return (float)WorldNoise.Hash2(ix * 73856093 ^ iz, iy, seed) / 4.2949673e+09f;
+            return WorldNoise.Hash2(ix * 73856093 ^ iz, iy, seed) / 4.2949673e+09f;
         }
 
         public Mesh ToMesh(string name, bool tangents = false)

@@ -98,8 +98,8 @@ namespace AlleTo.World
             for (int v = 0; v < BoulderVariants; v++)
             {
                 int ix = v % ScannedBoulders;
-                var scanned = RockMeshes.ScannedBoulder(PropAssets.Model("Boulder" + ix), ix, v + 1, out float scanFootprint);
-                _boulders[v] = scanned != null ? scanned : RockMeshes.Boulder(v + 1, out scanFootprint);
+                var scanned = RockMeshes.ScannedBoulder(PropAssets.Model("Boulder" + ix), ix, v + 1, out float standTop);
+                _boulders[v] = scanned != null ? scanned : RockMeshes.Boulder(v + 1, out standTop);
                 owned.Add(_boulders[v]);
                 Bounds b = _boulders[v].bounds;
                 // Footprint is the mean of the X and Z half-extents, floored at 0.1 so the scale
@@ -108,7 +108,7 @@ namespace AlleTo.World
                 // Height uses the value the scanned or procedural builder reports through its out
                 // parameter, not the mesh bounds. It is floored at 0.1 so the heightScale division
                 // stays finite.
-                _boulderHeight[v] = Mathf.Max(0.1f, scanFootprint);
+                _boulderHeight[v] = Mathf.Max(0.1f, standTop);
             }
             var pebbleComponents = new Mesh[ScannedBoulders];
             for (int c = 0; c < ScannedBoulders; c++) pebbleComponents[c] = PropAssets.Model("Pebble" + c);
@@ -212,16 +212,16 @@ namespace AlleTo.World
 
             NodeKindDef kindDef = Nodes.Kind(d.kind);
             int maxHp = kindDef != null && kindDef.Hp > 0 ? kindDef.Hp : 5;
-            var rock2 = new Rock
+            var rock = new Rock
             {
                 Def = d, Go = go, Visual = vt, Renderer = mr,
                 Ore = d.kind == "ore",
                 MaxHp = maxHp, Hp = maxHp,
                 Height = Mathf.Max(0.3f, walkTop - setInto)
             };
-            _rocks.Add(d.id, rock2);
+            _rocks.Add(d.id, rock);
             RockCount++;
-            if (rock2.Ore) OreCount++;
+            if (rock.Ore) OreCount++;
         }
 
         // Top of the stone in world Y: the authored height, or one derived from its scale.
@@ -337,7 +337,7 @@ namespace AlleTo.World
                 p.velocity = d * (2.5f + Random.value * 3.5f);
                 p.startSize = 0.02f + Random.value * 0.02f;
                 p.startLifetime = 0.18f + Random.value * 0.3f;
-                p.startColor = (Color32)Color.Lerp(new Color(1f, 0.8f, 0.5f, 1f), new Color(1f, 0.45f, 0.15f, 1f), Random.value);
+                p.startColor = Color.Lerp(new Color(1f, 0.8f, 0.5f, 1f), new Color(1f, 0.45f, 0.15f, 1f), Random.value);
                 _sparks.Emit(p, 1);
             }
         }
@@ -595,7 +595,7 @@ namespace AlleTo.World
                 p.velocity = new Vector3(Mathf.Cos(a) * sp, 0.25f + Random.value * 0.6f, Mathf.Sin(a) * sp);
                 p.startSize = (0.35f + Random.value * 0.35f) * Mathf.Max(0.6f, spread);
                 p.startLifetime = 0.9f + Random.value * 0.7f;
-                p.startColor = (Color32)new Color(1f, 1f, 1f, 0.55f + Random.value * 0.3f);
+                p.startColor = new Color(1f, 1f, 1f, 0.55f + Random.value * 0.3f);
                 p.rotation = Random.value * 360f;
                 _dust.Emit(p, 1);
             }

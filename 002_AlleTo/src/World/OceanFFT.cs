@@ -70,10 +70,10 @@ namespace AlleTo.World
             // The fixed seed gives every client the same wave field.
             var rnd = new System.Random(20261002);
             var hr = new float[n * n]; var hi = new float[n * n];
-            const float patchLength = 0.7f;
+            const float minWavelengthCells = 0.7f;
             // Wavelengths shorter than 0.7 of a grid cell are damped by the exp(-k² lmin²) factor,
             // which limits aliasing.
-            float lmin = patch / n * patchLength;
+            float lmin = patch / n * minWavelengthCells;
             double acc = 0;
             for (int z = 0; z < n; z++)
                 for (int x = 0; x < n; x++)

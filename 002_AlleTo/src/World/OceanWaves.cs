@@ -9,11 +9,11 @@ namespace AlleTo.World
     /// </summary>
     internal sealed class OceanWaves
     {
-        public const int Count = 6;
-        const float Gravity = 9.81f;
+        public const int Count = WaterRules.WaveCount;
+        const float Gravity = GameConfig.WaterGravity;
         /// <summary>Slowest angular frequency; every octave's omega is a whole multiple of it.</summary>
         public static readonly float Omega0 = 0.0062831854f;
-        public const double LoopSeconds = 1000d;
+        public const double LoopSeconds = GameConfig.WaterLoopSeconds;
         const float Choppiness = 0.42f;
         public readonly Vector4[] A = new Vector4[Count]; // dir.xy, k, A
         public readonly Vector4[] B = new Vector4[Count]; // omega, phase, choppy factor

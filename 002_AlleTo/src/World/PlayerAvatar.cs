@@ -240,7 +240,7 @@ namespace AlleTo.World
             if (_heldKind != "crossbow") return;
             if (_isLocal && AvatarDevOverrides.CrossbowReload >= 0f) _crossbowReload = AvatarDevOverrides.CrossbowReload;
             else if (_crossbowReload >= 0f)
-                _crossbowReload = Mathf.Min(1f, _crossbowReload + dt / 1.5f);
+                _crossbowReload = Mathf.Min(1f, _crossbowReload + dt / GameConfig.CrossbowReloadSeconds);
             bool loaded = _crossbowLoaded || (_isLocal && AvatarDevOverrides.CrossbowLoaded);
             if (_held.TryGetValue(_heldKind, out Transform model))
                 model.GetComponent<MeshFilter>().sharedMesh =
@@ -391,7 +391,7 @@ namespace AlleTo.World
 
         private void Plate(Transform parent, Mesh mesh, bool patina = false)
         {
-            // Patina bands are less emissive than the shiny plate blocks.
+            // Patina bands are less glossy than the shiny plate blocks.
             Part(parent, mesh, patina ? CopperPatina : CopperColor, patina ? 0.1f : 0.9f);   // shiny metal blocks
         }
 
@@ -447,9 +447,9 @@ namespace AlleTo.World
                     // metal items take the rig's held-metal material when there is one
                     Material metalMaterial = HeldItemMeshes.IsMetal(_heldKind) ? Kit.Characters?.HeldMetal : null;
                     // Metal items glow most, hatchets middle, everything else slightly.
-                    float emissive = HeldItemMeshes.IsMetal(_heldKind) ? 0.9f
+                    float gloss = HeldItemMeshes.IsMetal(_heldKind) ? 0.9f
                                    : cls == "hatchet" ? 0.6f : 0.15f;
-                    Transform part = Part(_grip, mesh, Color.white, emissive, true, metalMaterial);
+                    Transform part = Part(_grip, mesh, Color.white, gloss, true, metalMaterial);
                     _held[_heldKind] = part;
                     if (_heldKind == "torch")
                         _torch = HeldTorchVisual.Create(part, part.gameObject.layer);
@@ -696,12 +696,12 @@ namespace AlleTo.World
 
             _torso.localScale = new Vector3(1f, scaleT, 1f);    // breathing scales the torso only
             _body.localPosition = new Vector3(0f, _bodyY, 0f);
-            _body.localRotation = Quaternion.Euler(-_tilt * R, -_twist * R, 0f);
-            _head.localRotation = Quaternion.Euler(-_headX * R, 0f, 0f);
-            _legL.localRotation = Quaternion.Euler(-_legLx * R, 0f, 0f);
-            _legR.localRotation = Quaternion.Euler(-_legRx * R, 0f, 0f);
-            _armL.localRotation = Quaternion.Euler(-_armLx * R, 0f, _armLz * R);
-            _armR.localRotation = Quaternion.Euler(-_armRx * R, 0f, _armRz * R);
+            _body.localRotation = Quaternion.Euler(-_tilt * RadToDeg, -_twist * RadToDeg, 0f);
+            _head.localRotation = Quaternion.Euler(-_headX * RadToDeg, 0f, 0f);
+            _legL.localRotation = Quaternion.Euler(-_legLx * RadToDeg, 0f, 0f);
+            _legR.localRotation = Quaternion.Euler(-_legRx * RadToDeg, 0f, 0f);
+            _armL.localRotation = Quaternion.Euler(-_armLx * RadToDeg, 0f, _armLz * RadToDeg);
+            _armR.localRotation = Quaternion.Euler(-_armRx * RadToDeg, 0f, _armRz * RadToDeg);
 
             // while aiming, the held item points along the throw direction; afterwards it returns to rest
             if (aiming && _grip != null)

@@ -121,7 +121,7 @@ namespace AlleTo.World
                 ? Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg : 0f;
             // The tilt is held between 20 and 35 degrees from vertical whatever the flight angle.
             // A flat skim still stands up, and a straight drop still leans.
-            float tilt = Mathf.Clamp(Vector3.Angle(Vector3.down, d), 20f, 35f);
+            float tilt = Mathf.Clamp(Vector3.Angle(Vector3.down, d), BagLayer.MinTilt, BagLayer.MaxTilt);
             Vector3 pos; Quaternion rot;
             ItemPose.Stuck(end, yaw, tilt, f.TipY, Bury, out pos, out rot);
             f.Renderer.transform.SetPositionAndRotation(pos, rot);
@@ -253,7 +253,7 @@ namespace AlleTo.World
             if (mesh == null) return null;
             // Metal kinds use the characters' metal material when there is one, and otherwise the
             // kit's base material.
-            Material mat = HeldItemMeshes.IsMetal(kind) ? _kit.Characters?.HeldMetal : (Material)null;
+            Material mat = HeldItemMeshes.IsMetal(kind) ? _kit.Characters?.HeldMetal : null;
             if (mat == null) mat = _kit.Material;
             if (mat == null) return null;
 

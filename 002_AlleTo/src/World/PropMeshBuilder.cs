@@ -291,12 +291,12 @@ namespace AlleTo.World
                 // The length is floored at 2 cm so a very thin box cannot blow up the U scale.
                 float len = Mathf.Max(0.02f, a.size[a.wa]);
                 float wid = a.u1 - a.u0;
-                float boardLen = wid / len;
+                float uPerMetre = wid / len;
                 // U is centred in the plank column and scaled by column width over board length.
                 // For example, column 0 is 0.104 wide, so a 0.5 m side maps to 0.208 per metre and
                 // spans ±0.052 about 0.0056.
-                return new Vector2((a.u0 + a.u1) * 0.5f + p[nw] * boardLen,
-                                   g * boardLen * 0.9f + a.r1 * 3.7f);
+                return new Vector2((a.u0 + a.u1) * 0.5f + p[nw] * uPerMetre,
+                                   g * uPerMetre * 0.9f + a.r1 * 3.7f);
             }
 
             return new Vector2(p[nw] / a.tile + a.r0 * 5.3f,

@@ -197,10 +197,10 @@ namespace AlleTo.World
             Shader.SetGlobalVector(CloudAmbientId, new Vector4(f.CloudAmbient.r, f.CloudAmbient.g, f.CloudAmbient.b, 1f));
             Shader.SetGlobalVector(CloudOffsetId, new Vector4(_cumulusDrift.x, _cumulusDrift.y, _cirrusDrift.x, _cirrusDrift.y));
 
-            bool pipeline = ScreenSpaceAtmosphere;
-            Shader.SetGlobalVector(FogParamsId, new Vector4(f.HazeDensity, f.HazeFalloff, f.SeaLevel, pipeline ? 1f : 0f));
+            bool screenSpace = ScreenSpaceAtmosphere;
+            Shader.SetGlobalVector(FogParamsId, new Vector4(f.HazeDensity, f.HazeFalloff, f.SeaLevel, screenSpace ? 1f : 0f));
 
-            bool fallback = !pipeline;
+            bool fallback = !screenSpace;
             // While the fallback is on, the fog settings are written every frame so density and
             // colour follow the frame; they are written once more on the switch to off, to disable
             // fog.

@@ -98,7 +98,7 @@ namespace AlleTo.World
             _needleLod = new Material[3];
             _one = new Matrix4x4[1];
             _mpb = new MaterialPropertyBlock();
-            _chipColor = WorldPalette.Srgb(0xC9A46C);
+            _chipColor = WorldPalette.Srgb(WorldPalette.WoodChip);
             // An out of range tier, so the first Tick always differs from the live tier and
             // reapplies the LOD ranges.
             _tier = (GraphicsTier)(-1);
@@ -181,7 +181,7 @@ namespace AlleTo.World
                 collider.direction = 1;
                 // Dividing by scale cancels the transform's scaling: at scale 2 the local radius
                 // 0.175 becomes 0.35 m in the world.
-                collider.radius = 0.35f / scale;
+                collider.radius = GameConfig.TreeTrunkRadius / scale;
                 collider.height = TrunkHeight;
                 collider.center = new Vector3(0.2f, 3.2f, 0f);
 

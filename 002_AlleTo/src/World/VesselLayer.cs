@@ -65,9 +65,9 @@ namespace AlleTo.World
 
             var rigB = new PropMeshBuilder();
             // Shrouds from the masthead down to the four deck corners, and two cross lashings.
-            foreach (float y in new[] { -1.35f, 1.35f })
+            foreach (float x in new[] { -1.35f, 1.35f })
                 foreach (float z in new[] { -1.8f, 1.8f })
-                    rigB.Cylinder(GameSpace.ToUnity(0f, 3.6f, -0.6f), GameSpace.ToUnity(y, 0f, z), 0.012f, 0.012f,
+                    rigB.Cylinder(GameSpace.ToUnity(0f, 3.6f, -0.6f), GameSpace.ToUnity(x, 0f, z), 0.012f, 0.012f,
                         5, 1, 1, Color.white, 3f);
             foreach (float z in new[] { -1.4f, 1.4f })
                 rigB.Cylinder(GameSpace.ToUnity(-1.5f, -0.08f, z), GameSpace.ToUnity(1.5f, -0.08f, z), 0.025f, 0.025f,

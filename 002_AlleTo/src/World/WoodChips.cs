@@ -55,7 +55,7 @@ namespace AlleTo.World
                 p.startLifetime = life * (0.7f + Random.value * 0.5f);
                 // Each chip a little lighter or darker than the burst colour.
                 float shade = 0.85f + Random.value * 0.3f;
-                p.startColor = (Color32)new Color(color.r * shade, color.g * shade, color.b * shade, 1f);
+                p.startColor = new Color(color.r * shade, color.g * shade, color.b * shade, 1f);
                 p.rotation3D = new Vector3(Random.value, Random.value, Random.value) * 360f;
                 p.angularVelocity3D = Random.insideUnitSphere * 720f;
                 _ps.Emit(p, 1);

@@ -117,10 +117,10 @@ namespace AlleTo.World
             Material twigMat = ConfigureTextured(WorldMaterials.Instance(WorldMaterials.BushTwigs, _owned), 0.03f, 1.2f, 2f);
             Material leafMat = ConfigureFoliage(WorldMaterials.Instance(WorldMaterials.ShrubLeaves, _owned), 0.03f, 1.2f, 0.02f, 0.15f, 1);
             Material flowerMat = ConfigureFoliage(WorldMaterials.Instance(WorldMaterials.BroomFlowers, _owned), 0.03f, 1.2f, 0.025f, 0.10f, 2);
-            Material strawberryMat = ConfigureFoliage(WorldMaterials.Instance(WorldMaterials.Berries, _owned), 0.03f, 1.2f, 0.010f, 0.10f, 2);
-            FoliageMeshes.BushMeshes thorn = OwnBush(FoliageMeshes.Lentisk(2, 2, 2, 2));
-            FoliageMeshes.BushMeshes light = OwnBush(FoliageMeshes.Broom(2, 2, 2, 2));
-            _bushes = new BushLayer(bushes, thorn, light, twigMat, leafMat, strawberryMat, flowerMat, _owned);
+            Material berryMat = ConfigureFoliage(WorldMaterials.Instance(WorldMaterials.Berries, _owned), 0.03f, 1.2f, 0.010f, 0.10f, 2);
+            FoliageMeshes.BushMeshes lentisk = OwnBush(FoliageMeshes.Lentisk(2, 2, 2, 2));
+            FoliageMeshes.BushMeshes broom = OwnBush(FoliageMeshes.Broom(2, 2, 2, 2));
+            _bushes = new BushLayer(bushes, lentisk, broom, twigMat, leafMat, berryMat, flowerMat, _owned);
             _decor = new DecorLayer(Terrain, _owned);
 
             // characters
@@ -137,14 +137,14 @@ namespace AlleTo.World
             _structures = new StructureLayer(root, Terrain, structMat, ghostMat, null);
 
             // deployables
-            Material ghostMinigline = WorldMaterials.Instance(WorldMaterials.Ghost, _owned, false);
-            if (ghostMinigline != null) ghostMinigline.enableInstancing = false;
+            Material deployGhostMat = WorldMaterials.Instance(WorldMaterials.Ghost, _owned, false);
+            if (deployGhostMat != null) deployGhostMat.enableInstancing = false;
             _deployables = new DeployableLayer(root,
                 ConfigureTextured(WorldMaterials.Instance(WorldMaterials.CampfireStones, _owned), 0f, 1f, 2f),
                 ConfigureTextured(WorldMaterials.Instance(WorldMaterials.PineBark, _owned, false), 0f, 1f, 2f),
                 structMat,
                 ConfigureTextured(WorldMaterials.Instance(WorldMaterials.Hide, _owned), 0f, 1f, 2f),
-                ghostMinigline,
+                deployGhostMat,
                 ConfigureParticle(WorldMaterials.Instance(WorldMaterials.Fire, _owned), 1f, new UnityEngine.Color(2.4f, 2.2f, 2f, 1f), additive: true),
                 ConfigureParticle(WorldMaterials.Instance(WorldMaterials.Smoke, _owned), 2f, new UnityEngine.Color(0.62f, 0.6f, 0.58f, 0.45f), additive: false),
                 ConfigureParticle(WorldMaterials.Instance(WorldMaterials.Embers, _owned), 3f, new UnityEngine.Color(4f, 1.5f, 0.4f, 1f), additive: true),
@@ -174,8 +174,8 @@ namespace AlleTo.World
 
             // The world origin is the spawn point; water and lighting start there before any
             // player position arrives.
-            float spawnHeight = Terrain.HeightAt(0f, 0f);
-            SetFocus(GameSpace.ToUnity(0f, spawnHeight, 0f));
+            float spawnHeight = Terrain.HeightAt(GameConfig.SpawnX, GameConfig.SpawnZ);
+            SetFocus(GameSpace.ToUnity(GameConfig.SpawnX, spawnHeight, GameConfig.SpawnZ));
             SetTimeOfDay(0.69f);
 
             // Update and LateUpdate do nothing until this is set, so layers are never ticked

@@ -249,11 +249,11 @@ namespace AlleTo.World.Characters
                 for (int x = 0; x < 64; x++)
                 {
                     // one ring per 16 px cell, every other row of cells shifted by half a cell
-                    float col = Mathf.Floor(y / 16f);
+                    float row = Mathf.Floor(y / 16f);
                     // u and v are offsets from the cell centre, each in [-8, 8). For odd rows of
-                    // cells, x is pushed by 8 px. For example, at y = 20, col is 1, so x = 0 maps
+                    // cells, x is pushed by 8 px. For example, at y = 20, row is 1, so x = 0 maps
                     // to u = Repeat(8, 16) - 8 = 0, a ring centre.
-                    float u = Mathf.Repeat(x + col % 2f * 8f, 16f) - 8f, v = Mathf.Repeat(y, 16f) - 8f;
+                    float u = Mathf.Repeat(x + row % 2f * 8f, 16f) - 8f, v = Mathf.Repeat(y, 16f) - 8f;
                     // Each pixel is lit when its distance from the cell centre lies within 1.5 of
                     // a 5.5 px radius. Scaling v by 0.65 stretches the ring vertically. Ring
                     // brightness runs from 0.62 - 8 * 0.018 = 0.476 at the cell's top to just
@@ -433,7 +433,7 @@ namespace AlleTo.World.Characters
                     // model must therefore have a parent, or this line throws. The vertices come
                     // from sharedMesh, so this is the mesh as stored, placed by each renderer's
                     // transform, not any animated pose.
-                    var body = (Vector3)(fall * model.parent.InverseTransformPoint(world));
+                    var body = fall * model.parent.InverseTransformPoint(world);
                     // lift starts at 0, so a model whose rolled vertices all lie above the
                     // parent's origin gets a lift of 0, never a negative one. For example, a
                     // lowest rolled vertex at y = -0.3 gives a lift of 0.3.

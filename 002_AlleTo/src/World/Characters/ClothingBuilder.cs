@@ -259,7 +259,7 @@ namespace AlleTo.World.Characters
             var weldIndex = new Dictionary<Vector3, int>(n);
             var weldPos = new List<Vector3>(n);
             var weldNormal = new List<Vector3>(n);
-            var weldUnit = new List<float>(n);
+            var weldOffset = new List<float>(n);
             var weldAlpha = new List<float>(n);
             for (int k = 0; k < n; k++)
             {
@@ -297,7 +297,7 @@ namespace AlleTo.World.Characters
                     }
                     float alpha = 1f;
                     if (IsPlate(g)) PlateFit(g, vertices[src], ref off, out alpha, ref a);
-                    weldUnit.Add(off);
+                    weldOffset.Add(off);
                     weldAlpha.Add(alpha);
                 }
                 srcShell[k] = shell;
@@ -322,11 +322,11 @@ namespace AlleTo.World.Characters
                 var delta = smoothed[s] - weldPos[s];
                 var nrm = weldNormal[s];
                 float along = Vector3.Dot(delta, nrm);
-                float unit = weldUnit[s];
+                float shellOffset = weldOffset[s];
                 // Inward smoothing may eat into the offset, but at least 45% of it always remains.
                 // Example: offset 1 and smoothing shifted −0.8 along the normal gives max(0.2,
                 // 0.45) = 0.45.
-                float push = Mathf.Max(along + unit, unit * MinClearance);
+                float push = Mathf.Max(along + shellOffset, shellOffset * MinClearance);
                 shellPos[s] = weldPos[s] + (delta - nrm * along) + nrm * push;
             }
             // Normals recomputed from the final shell positions, oriented like the body normals.
@@ -500,8 +500,8 @@ namespace AlleTo.World.Characters
                     // A face whose normal points toward the box's centre is flipped, and its
                     // winding is reversed to match. This keeps faces outward even if the corners
                     // come in mirrored order.
-                    bool wi = Vector3.Dot(nn, (p0 + p1 + p2 + p3) * 0.25f - cen) < 0f;
-                    if (wi) nn = -nn; nn = nn.sqrMagnitude > 1e-20f ? nn.normalized : Vector3.up;
+                    bool inward = Vector3.Dot(nn, (p0 + p1 + p2 + p3) * 0.25f - cen) < 0f;
+                    if (inward) nn = -nn; nn = nn.sqrMagnitude > 1e-20f ? nn.normalized : Vector3.up;
                     int i = Pos.Count;
                     foreach (Vector3 p in new[] { p0, p1, p2, p3 })
                     {
@@ -511,7 +511,7 @@ namespace AlleTo.World.Characters
                         Col.Add(new Color(1f, 1f, 1f, alpha));
                         Weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1f });
                     }
-                    if (!wi) { Tris.Add(i); Tris.Add(i + 1); Tris.Add(i + 2); Tris.Add(i); Tris.Add(i + 2); Tris.Add(i + 3); }
+                    if (!inward) { Tris.Add(i); Tris.Add(i + 1); Tris.Add(i + 2); Tris.Add(i); Tris.Add(i + 2); Tris.Add(i + 3); }
                     else { Tris.Add(i); Tris.Add(i + 2); Tris.Add(i + 1); Tris.Add(i); Tris.Add(i + 3); Tris.Add(i + 2); }
                 }
             }

@@ -424,7 +424,7 @@ namespace AlleTo.World.Characters
 
             // The copy stands still at rest and draws nothing of its own; the
             // cut-out arm meshes added below are what is seen.
-            ((Behaviour)anim).enabled = false;
+            anim.enabled = false;
             foreach (var r in model.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
 
             // A model whose head sits at an implausible height is rescaled to

@@ -191,7 +191,7 @@ namespace AlleTo.World.Characters
                 this._deadT = Mathf.Min(1f, this._deadT + (dt * 2f));
                 this._body.localRotation = Quaternion.Euler(0f, 0f, this._deadT * 180f);
                 this._tailY = AvatarBase.Damp(this._tailY, 0f, 4f, dt);
-                this._tail.localRotation = Quaternion.Euler(0f, -this._tailY * AvatarBase.R, 0f);
+                this._tail.localRotation = Quaternion.Euler(0f, -this._tailY * AvatarBase.RadToDeg, 0f);
                 return;
             }
 
@@ -204,9 +204,9 @@ namespace AlleTo.World.Characters
             this._tailY = Mathf.Sin(this._phase) * amp;
             // The body trails the tail by 1.2 in phase and swings 15% as far.
             this._bodyYaw = Mathf.Sin(this._phase - 1.2f) * amp * 0.15f;
-            this._tail.localRotation = Quaternion.Euler(0f, -this._tailY * AvatarBase.R, 0f);
+            this._tail.localRotation = Quaternion.Euler(0f, -this._tailY * AvatarBase.RadToDeg, 0f);
             // Adds a slow roll of ±3 degrees at 0.31 times the wag rate.
-            this._body.localRotation = Quaternion.Euler(0f, -this._bodyYaw * AvatarBase.R,
+            this._body.localRotation = Quaternion.Euler(0f, -this._bodyYaw * AvatarBase.RadToDeg,
                 Mathf.Sin(this._phase * 0.31f) * 3f);
         }
     }

@@ -194,7 +194,7 @@ namespace AlleTo.World.Characters
             var allC = new List<Color>(oc); var allW = new List<BoneWeight>(ob);
             var allUv2 = new List<Vector2>(total);
             for (int i = 0; i < total; i++) allUv2.Add(Vector2.zero);
-            var cap = new List<int[]>();
+            var submeshTris = new List<int[]>();
             float area = 0f;
             var tris = source.triangles;
             for (int i = 0; i < tris.Length; i += 3)
@@ -271,13 +271,13 @@ namespace AlleTo.World.Characters
                             }
                         }
                     }
-                cap.Add(ti.ToArray());
+                submeshTris.Add(ti.ToArray());
             }
             baked.SetVertices(allV); baked.SetNormals(allN);
             baked.SetUVs(0, allU); baked.SetUVs(1, allShell); baked.SetUVs(2, allUv2); baked.SetColors(allC);
             baked.boneWeights = allW.ToArray(); baked.bindposes = source.bindposes;
-            for (int s = 0; s < cap.Count; s++)
-                baked.SetTriangles(cap[s], s, false);
+            for (int s = 0; s < submeshTris.Count; s++)
+                baked.SetTriangles(submeshTris[s], s, false);
             // The source bounds are reused unchanged.
             baked.bounds = source.bounds;
             return baked;

@@ -134,8 +134,8 @@ namespace AlleTo.World.Characters
                     GripWrap(b, -0.12f, 0.08f, 0.027f);
                     if (kind == "stone_mace")
                     {
-                        b.Cylinder(new Vector3(0, 0.43f, 0), new Vector3(0, 0.63f, 0), 0.095f, 0.075f, 10, 2, 6, StoneTint);
-                        b.Helix(new Vector3(0, 0.44f, 0), new Vector3(0, 0.62f, 0), 0.098f, 0.006f, 3f, -1, SinewCord, 0f, 0f);
+                        b.Cylinder(new Vector3(0, 0.43f, 0), new Vector3(0, 0.63f, 0), 0.095f, 0.075f, 10, 2, StoneLayer, StoneTint);
+                        b.Helix(new Vector3(0, 0.44f, 0), new Vector3(0, 0.62f, 0), 0.098f, 0.006f, 3f, Plain, SinewCord, 0f, 0f);
                     }
                 }));
             }
@@ -159,7 +159,7 @@ namespace AlleTo.World.Characters
                 return kit.CachedMesh("held-hammer", () => Props(b =>
                 {
                     Haft(b, -0.13f, 0.40f, 0.018f, 0.014f, 0.017f, 13f);
-                    b.Cylinder(new Vector3(0, 0.36f, -0.11f), new Vector3(0, 0.36f, 0.11f), 0.052f, 0.052f, 8, 1, -1, WorldPalette.Srgb(0x89949E));
+                    b.Cylinder(new Vector3(0, 0.36f, -0.11f), new Vector3(0, 0.36f, 0.11f), 0.052f, 0.052f, 8, 1, Plain, WorldPalette.Srgb(0x89949E));
                 }));
             }
             switch (kind)
@@ -240,8 +240,8 @@ namespace AlleTo.World.Characters
             // crossguard at 0.12.
             float point = sword ? 0.94f : 0.39f;
             float halfW = sword ? 0.045f : 0.03f;
-            b.Cylinder(new Vector3(-0.085f, 0.12f, 0), new Vector3(0.085f, 0.12f, 0), 0.014f, 0.014f, 8, 1, -1, metal);
-            b.Cylinder(new Vector3(0, -0.15f, 0), new Vector3(0, -0.12f, 0), 0.032f, 0.028f, 10, 1, -1, metal);
+            b.Cylinder(new Vector3(-0.085f, 0.12f, 0), new Vector3(0.085f, 0.12f, 0), 0.014f, 0.014f, 8, 1, Plain, metal);
+            b.Cylinder(new Vector3(0, -0.15f, 0), new Vector3(0, -0.12f, 0), 0.032f, 0.028f, 10, 1, Plain, metal);
             b.Hull(new[] { new Vector3(-halfW, 0.14f, -0.005f), new Vector3(halfW, 0.14f, -0.005f),
                 new Vector3(0.002f, point, -0.002f), new Vector3(-0.002f, point, -0.002f),
                 new Vector3(-halfW, 0.14f, 0.005f), new Vector3(halfW, 0.14f, 0.005f),
@@ -259,7 +259,7 @@ namespace AlleTo.World.Characters
                 // The radius tapers from 0.017 at the butt to 0.004 at the tip. Each segment ends
                 // 3% narrower so the seams stay hidden.
                 float r0 = Mathf.Lerp(0.017f, 0.004f, t0);
-                b.Cylinder(Point(t0), Point(t1), r0, r0 * 0.97f, 10, 1, 1, HandleTint, i * 0.7f);
+                b.Cylinder(Point(t0), Point(t1), r0, r0 * 0.97f, 10, 1, WoodLayer, HandleTint, i * 0.7f);
             }
             // The wrapped grip and four line guides along the rod.
             GripWrap(b, -0.08f, 0.12f, 0.019f);
@@ -268,7 +268,7 @@ namespace AlleTo.World.Characters
                 // The guides sit at 0.4, 0.8, 1.2 and 1.6, and each is 0.002 narrower to follow
                 // the taper.
                 float y = i * 0.4f;
-                b.Helix(new Vector3(0, y - 0.012f, 0), new Vector3(0, y + 0.012f, 0), 0.018f - i * 0.002f, 0.0015f, 4f, -1, SinewCord, i);
+                b.Helix(new Vector3(0, y - 0.012f, 0), new Vector3(0, y + 0.012f, 0), 0.018f - i * 0.002f, 0.0015f, 4f, Plain, SinewCord, i);
             }
         }
 
@@ -283,7 +283,7 @@ namespace AlleTo.World.Characters
                 float radius = 0.037f * (1f + 0.08f * Mathf.Sin(meridian * 3f + ring * 2f));
                 return center + new Vector3(Mathf.Sin(ring) * Mathf.Cos(meridian) * radius, Mathf.Cos(ring) * radius * 0.8f,
                     Mathf.Sin(ring) * Mathf.Sin(meridian) * radius);
-            }, p => p - center, 6, (u, v) => StoneTint, 1f, 1f, null, null);
+            }, p => p - center, StoneLayer, (u, v) => StoneTint, 1f, 1f, null, null);
         }
 
         private static void PropSling(PropMeshBuilder b)
@@ -292,20 +292,20 @@ namespace AlleTo.World.Characters
             for (int i = -1; i <= 1; i += 2)
             {
                 Vector3 start = new Vector3(i * 0.012f, 0f, 0f), end = new Vector3(i * 0.083f, -0.31f, 0f);
-                b.Cylinder(start, end, 0.0025f, 0.0025f, 8, 4, -1, SinewCord, i);
-                b.Helix(start, end, 0.003f, 0.001f, 24f, -1, SinewCord, i, 0f);
+                b.Cylinder(start, end, 0.0025f, 0.0025f, 8, 4, Plain, SinewCord, i);
+                b.Helix(start, end, 0.003f, 0.001f, 24f, Plain, SinewCord, i, 0f);
             }
             Vector3 center = new Vector3(0f, -0.31f, 0f);
             b.Surface(24, 12, (u, v) =>
             {
                 float ring = v * Mathf.PI, meridian = u * Mathf.PI * 2f;
                 return center + new Vector3(Mathf.Sin(ring) * Mathf.Cos(meridian) * 0.09f, Mathf.Cos(ring) * 0.018f, Mathf.Sin(ring) * Mathf.Sin(meridian) * 0.045f);
-            }, p => p - center, -1, (u, v) => LeatherTint * (0.9f + 0.05f * Mathf.Sin(u * 35f)), 1f, 1f, null, null);
+            }, p => p - center, Plain, (u, v) => LeatherTint * (0.9f + 0.05f * Mathf.Sin(u * 35f)), 1f, 1f, null, null);
             for (int i = 0; i < 24; i++)
             {
                 float angle = i / 24f * Mathf.PI * 2f;
                 Vector3 p = center + new Vector3(Mathf.Cos(angle) * 0.083f, 0f, Mathf.Sin(angle) * 0.041f);
-                b.Cylinder(p - Vector3.up * 0.004f, p + Vector3.up * 0.004f, 0.001f, 0.001f, 6, 1, -1, SinewCord, i);
+                b.Cylinder(p - Vector3.up * 0.004f, p + Vector3.up * 0.004f, 0.001f, 0.001f, 6, 1, Plain, SinewCord, i);
             }
             // A stone rests in the cup between the cords - the loaded-sling tell.
             PropPebble(b, center + Vector3.up * 0.022f);
@@ -314,8 +314,8 @@ namespace AlleTo.World.Characters
         private static void PropTorch(PropMeshBuilder b)
         {
             Haft(b, -0.12f, 0.39f, 0.019f, 0.020f, 0.025f, 2f);
-            b.Cylinder(new Vector3(0f, 0.32f, 0f), new Vector3(0f, 0.43f, 0f), 0.05f, 0.04f, 12, 2, -1, WorldPalette.Srgb(0x30261B), 1f);
-            b.Helix(new Vector3(0, 0.34f, 0), new Vector3(0, 0.42f, 0), 0.051f, 0.004f, 5f, -1, SinewCord, 3f);
+            b.Cylinder(new Vector3(0f, 0.32f, 0f), new Vector3(0f, 0.43f, 0f), 0.05f, 0.04f, 12, 2, Plain, WorldPalette.Srgb(0x30261B), 1f);
+            b.Helix(new Vector3(0, 0.34f, 0), new Vector3(0, 0.42f, 0), 0.051f, 0.004f, 5f, Plain, SinewCord, 3f);
         }
 
         private static void PropWaterskin(PropMeshBuilder b)
@@ -326,15 +326,15 @@ namespace AlleTo.World.Characters
                 float ring = v * Mathf.PI, meridian = u * Mathf.PI * 2f;
                 return center + new Vector3(Mathf.Sin(ring) * Mathf.Cos(meridian) * 0.11f, Mathf.Cos(ring) * 0.15f,
                     Mathf.Sin(ring) * Mathf.Sin(meridian) * 0.065f);
-            }, p => p - center, -1, (u, v) => LeatherTint * (0.86f + Mathf.Sin(u * 31f + v * 17f) * 0.08f), 1f, 1f, null, null);
-            b.Cylinder(new Vector3(0, 0.01f, 0), new Vector3(0, 0.06f, 0), 0.021f, 0.016f, 12, 2, -1, LeatherTint, 3f);
+            }, p => p - center, Plain, (u, v) => LeatherTint * (0.86f + Mathf.Sin(u * 31f + v * 17f) * 0.08f), 1f, 1f, null, null);
+            b.Cylinder(new Vector3(0, 0.01f, 0), new Vector3(0, 0.06f, 0), 0.021f, 0.016f, 12, 2, Plain, LeatherTint, 3f);
             b.Cylinder(new Vector3(0, 0.06f, 0), new Vector3(0, 0.079f, 0), 0.013f, 0.013f, 10, 1, 1, HandleTint, 3f);
-            b.Helix(new Vector3(0, 0.02f, 0), new Vector3(0, 0.055f, 0), 0.022f, 0.002f, 5f, -1, SinewCord, 3f);
+            b.Helix(new Vector3(0, 0.02f, 0), new Vector3(0, 0.055f, 0), 0.022f, 0.002f, 5f, Plain, SinewCord, 3f);
             for (int i = 0; i < 20; i++)
             {
                 float angle = i / 20f * Mathf.PI * 2f;
                 Vector3 p = center + new Vector3(Mathf.Cos(angle) * 0.11f, Mathf.Sin(angle) * 0.15f, 0f);
-                b.Cylinder(p - Vector3.forward * 0.007f, p + Vector3.forward * 0.007f, 0.0015f, 0.0015f, 6, 1, -1, SinewCord, i);
+                b.Cylinder(p - Vector3.forward * 0.007f, p + Vector3.forward * 0.007f, 0.0015f, 0.0015f, 6, 1, Plain, SinewCord, i);
             }
         }
 
@@ -349,7 +349,7 @@ namespace AlleTo.World.Characters
                 new Vector3(0.002f, 0.31f, -0.001f), new Vector3(-0.002f, 0.31f, -0.001f),
                 new Vector3(-0.032f, 0.070f, 0.006f), new Vector3(0.032f, 0.070f, 0.006f),
                 new Vector3(0.002f, 0.31f, 0.001f), new Vector3(-0.002f, 0.31f, 0.001f)
-            }, new Vector3(0, 0.130f, 0), c: StoneTint, layer: 6, axis: Vector3.up, dip: 0.47f);
+            }, new Vector3(0, 0.130f, 0), c: StoneTint, layer: StoneLayer, axis: Vector3.up, dip: 0.47f);
         }
 
         /// <summary>The bow at a draw fraction, quantized to 16 steps so each step is built once;
@@ -372,20 +372,20 @@ namespace AlleTo.World.Characters
                 float t0 = i / 24f;
                 // The limb is thickest at the handle (0.022) and thinnest at the tips (0.012).
                 float radius = 0.012f + 0.010f * (1f - Mathf.Abs(t0 * 2f - 1f));
-                b.Cylinder(Point(t0), Point((i + 1) / 24f), radius, radius, 10, 1, 1, HandleTint, i * 0.3f);
+                b.Cylinder(Point(t0), Point((i + 1) / 24f), radius, radius, 10, 1, WoodLayer, HandleTint, i * 0.3f);
             }
-            b.Helix(new Vector3(0f, -0.08f, 0f), new Vector3(0f, 0.08f, 0f), 0.025f, 0.003f, 16f, -1, LeatherTint, 3f);
+            b.Helix(new Vector3(0f, -0.08f, 0f), new Vector3(0f, 0.08f, 0f), 0.025f, 0.003f, 16f, Plain, LeatherTint, 3f);
             // At rest the nock sits level with the tips; at full draw it is pulled 0.38 further
             // back.
             Vector3 nock = new Vector3(0f, 0f, -0.20f - charge * 0.38f);
-            b.Cylinder(Point(0f), nock, 0.0015f, 0.0015f, 6, 1, -1, SinewCord);
-            b.Cylinder(nock, Point(1f), 0.0015f, 0.0015f, 6, 1, -1, SinewCord);
+            b.Cylinder(Point(0f), nock, 0.0015f, 0.0015f, 6, 1, Plain, SinewCord);
+            b.Cylinder(nock, Point(1f), 0.0015f, 0.0015f, 6, 1, Plain, SinewCord);
             // Only a drawn bow carries an arrow; step 0 shows an empty bow.
             if (charge > 0f)
             {
                 // The nocked arrow: shaft and stone head.
                 b.Cylinder(nock, nock + new Vector3(0, 0, 0.72f), 0.004f, 0.004f, 8, 2, 1, HandleTint, 7f);
-                b.Cylinder(nock + new Vector3(0, 0, 0.72f), nock + new Vector3(0, 0, 0.80f), 0.015f, 0f, 4, 1, 6, StoneTint, 4f);
+                b.Cylinder(nock + new Vector3(0, 0, 0.72f), nock + new Vector3(0, 0, 0.80f), 0.015f, 0f, 4, 1, StoneLayer, StoneTint, 4f);
             }
         }
 
@@ -402,17 +402,17 @@ namespace AlleTo.World.Characters
         private static void PropCrossbow(PropMeshBuilder b, bool loaded, float progress)
         {
             // Stock: a thick staff running along the forearm.
-            b.Cylinder(new Vector3(0, 0, -0.22f), new Vector3(0, 0, 0.6f), 0.055f, 0.035f, 4, 3, 1, HandleTint);
+            b.Cylinder(new Vector3(0, 0, -0.22f), new Vector3(0, 0, 0.6f), 0.055f, 0.035f, 4, 3, WoodLayer, HandleTint);
             // Grip piece below the stock.
             b.Cylinder(new Vector3(0, -0.18f, 0), new Vector3(0, 0, 0), 0.035f, 0.040f, 6, 1, 1, HandleTint, 1f);
             // The prod: two iron limbs, each with its string running back toward the nut.
             for (int i = -1; i <= 1; i += 2)
             {
                 Vector3 tip = new Vector3(i * 0.42f, 0f, 0.38f);
-                b.Cylinder(new Vector3(0, 0, 0.48f), tip, 0.023f, 0.010f, 6, 1, 2, IronTint, 2f);
+                b.Cylinder(new Vector3(0, 0, 0.48f), tip, 0.023f, 0.010f, 6, 1, IronLayer, IronTint, 2f);
                 // The strings reach full draw at 65% progress and then stay put. A loaded crossbow
                 // always shows them drawn.
-                b.Cylinder(tip, new Vector3(0, 0, Mathf.Lerp(0.38f, 0.10f, loaded ? 1f : Mathf.Clamp01(progress / 0.65f))), 0.002f, 0.002f, 6, 1, -1, SinewCord);
+                b.Cylinder(tip, new Vector3(0, 0, Mathf.Lerp(0.38f, 0.10f, loaded ? 1f : Mathf.Clamp01(progress / 0.65f))), 0.002f, 0.002f, 6, 1, Plain, SinewCord);
             }
             // The bolt on the deck: lowered while cocking, level once loaded.
             if (loaded || progress > 0.65f)
@@ -421,19 +421,19 @@ namespace AlleTo.World.Characters
                 // example, at progress 0.8 it is 0.07 above. It settles as cocking completes.
                 float drop = loaded ? 0f : (1f - progress) * 0.35f;
                 b.Cylinder(new Vector3(0, 0.055f + drop, 0.06f), new Vector3(0, 0.055f + drop, 0.68f), 0.005f, 0.004f, 8, 2, 1, HandleTint);
-                b.Cylinder(new Vector3(0, 0.055f + drop, 0.68f), new Vector3(0, 0.055f + drop, 0.77f), 0.018f, 0f, 4, 1, 6, StoneTint);
+                b.Cylinder(new Vector3(0, 0.055f + drop, 0.68f), new Vector3(0, 0.055f + drop, 0.77f), 0.018f, 0f, 4, 1, StoneLayer, StoneTint);
             }
         }
 
         private static void PropArrow(PropMeshBuilder b)
         {
-            b.Cylinder(new Vector3(0, -0.12f, 0), new Vector3(0, 0.60f, 0), 0.0045f, 0.004f, 8, 4, 1, HandleTint, 7f);
-            b.Cylinder(new Vector3(0, 0.60f, 0), new Vector3(0, 0.70f, 0), 0.020f, 0f, 4, 1, 6, StoneTint, 4f);
+            b.Cylinder(new Vector3(0, -0.12f, 0), new Vector3(0, 0.60f, 0), 0.0045f, 0.004f, 8, 4, WoodLayer, HandleTint, 7f);
+            b.Cylinder(new Vector3(0, 0.60f, 0), new Vector3(0, 0.70f, 0), 0.020f, 0f, 4, 1, StoneLayer, StoneTint, 4f);
             for (int i = 0; i < 3; i++)
             {
                 float angle = i * Mathf.PI * 2f / 3f;
                 b.Cylinder(new Vector3(Mathf.Cos(angle) * 0.020f, -0.10f, Mathf.Sin(angle) * 0.020f),
-                    new Vector3(Mathf.Cos(angle) * 0.020f, 0f, Mathf.Sin(angle) * 0.020f), 0.006f, 0.008f, 4, 1, -1, SinewCord, i);
+                    new Vector3(Mathf.Cos(angle) * 0.020f, 0f, Mathf.Sin(angle) * 0.020f), 0.006f, 0.008f, 4, 1, Plain, SinewCord, i);
             }
         }
 
@@ -452,7 +452,7 @@ namespace AlleTo.World.Characters
             // The haft swells at 45% of its length, using the middle radius there.
             float mid = Mathf.Lerp(y0, y1, 0.45f);
             Color WoodG(float t, float ang) => HandleTint * (0.9f + 0.1f * Mathf.Sin(ang * 2f + seed) * Mathf.Sin(t * 13f + seed));
-            b.Cylinder(new Vector3(0, y0, 0), new Vector3(0, mid, 0), r0, rMid, 14, 6, 1, HandleTint, seed, lit: false, gradient: WoodG);
+            b.Cylinder(new Vector3(0, y0, 0), new Vector3(0, mid, 0), r0, rMid, 14, 6, WoodLayer, HandleTint, seed, lit: false, gradient: WoodG);
             b.Cylinder(new Vector3(0, mid, 0), new Vector3(0, y1, 0), rMid, r1, 14, 6, 1, HandleTint, seed + 3f, lit: false, gradient: WoodG);
             // The butt cap sits just below y0 and flares to 1.3 times the base radius.
             b.Cylinder(new Vector3(0, y0 - 0.022f, 0), new Vector3(0, y0 - 0.004f, 0), r0 * 1.12f, r0 * 1.3f, 14, 2, 1, HandleDark, seed + 5f);
@@ -535,28 +535,28 @@ namespace AlleTo.World.Characters
                 P(-0.017f, -0.017f, -0.094f), P(0.016f, -0.015f, -0.096f), P(0.014f, 0.019f, -0.098f), P(-0.015f, 0.018f, -0.096f)
             }, new Vector3(0, PickYp, -0.060f), layer: StoneLayer, c: StoneTint * 0.92f, axis: Vector3.forward, dip: 0.83f);
             // A cord binding on the haft under the head.
-            b.Helix(new Vector3(0f, PickYp - 0.085f, 0f), new Vector3(0f, PickYp - 0.032f, 0f), 0.0185f, 0.0026f, 4.5f, -1, SinewCord, 4f);
+            b.Helix(new Vector3(0f, PickYp - 0.085f, 0f), new Vector3(0f, PickYp - 0.032f, 0f), 0.0185f, 0.0026f, 4.5f, Plain, SinewCord, 4f);
             // Four crossed lashings tie the head to the haft, and one runs across its top.
             for (int i = -1; i <= 1; i += 2)
                 for (int j = -1; j <= 1; j += 2)
                 {
                     Vector3 a = new Vector3(i * 0.0285f, PickYp - 0.045f, -j * 0.026f);
                     Vector3 c = new Vector3(i * 0.0285f, PickYp + 0.030f, j * 0.026f);
-                    b.Cylinder(a, c, 0.0028f, 0.0028f, 5, 2, -1, SinewCord * 0.92f, i * 3f + j, lit: false);
+                    b.Cylinder(a, c, 0.0028f, 0.0028f, 5, 2, Plain, SinewCord * 0.92f, i * 3f + j, lit: false);
                 }
-            b.Cylinder(new Vector3(-0.029f, PickYp + 0.034f, 0), new Vector3(0.029f, PickYp + 0.034f, 0), 0.0028f, 0.0028f, 5, 1, -1, SinewCord * 0.85f, 9f, lit: false);
+            b.Cylinder(new Vector3(-0.029f, PickYp + 0.034f, 0), new Vector3(0.029f, PickYp + 0.034f, 0), 0.0028f, 0.0028f, 5, 1, Plain, SinewCord * 0.85f, 9f, lit: false);
         }
 
         /// <summary>Spear: a wooden shaft with wrapped bindings and a fire-charred, sharpened tip.</summary>
         private static void PropSpear(PropMeshBuilder b)
         {
             Color Grain(float t, float ang) => HandleTint * (0.88f + 0.12f * Mathf.Sin(t * 41f + ang * 2f));
-            b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.20f, 0), 0.0168f, 0.0162f, 12, 10, 1, HandleTint, 31f, gradient: Grain);
+            b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.20f, 0), 0.0168f, 0.0162f, 12, 10, WoodLayer, HandleTint, 31f, gradient: Grain);
             b.Cylinder(new Vector3(0, 0.20f, 0), new Vector3(0, 0.80f, 0), 0.0162f, 0.0158f, 12, 6, 1, HandleTint, 33f, lit: false, gradient: Grain);
             b.Cylinder(new Vector3(0, 0.80f, 0), new Vector3(0, 1.00f, 0), 0.0158f, 0.0142f, 12, 5, 1, HandleTint, 35f, lit: false, gradient: (t, ang) => Color.Lerp(HandleTint * 0.8f, CharTint, t * t));
             b.Cylinder(new Vector3(0, 1.00f, 0), new Vector3(0, 1.25f, 0), 0.0142f, 0.0008f, 12, 6, 3, CharTint, 37f, lit: false, gradient: (t, ang) => Color.Lerp(CharTint, CharTint * 1.7f, t));
-            b.Helix(new Vector3(0, -0.075f, 0), new Vector3(0, 0.075f, 0), 0.0175f, 0.0027f, 11f, -1, SinewCord, 6f);
-            b.Helix(new Vector3(0, 0.735f, 0), new Vector3(0, 0.790f, 0), 0.0167f, 0.0025f, 4.5f, -1, SinewCord * 0.9f, 8f);
+            b.Helix(new Vector3(0, -0.075f, 0), new Vector3(0, 0.075f, 0), 0.0175f, 0.0027f, 11f, Plain, SinewCord, 6f);
+            b.Helix(new Vector3(0, 0.735f, 0), new Vector3(0, 0.790f, 0), 0.0167f, 0.0025f, 4.5f, Plain, SinewCord * 0.9f, 8f);
         }
 
         /// <summary>Gathered bundle: sticks held together by a hide band.</summary>
@@ -568,11 +568,11 @@ namespace AlleTo.World.Characters
                 float angle = i * 1.047f;
                 Vector3 bottom = new Vector3(Mathf.Cos(angle) * 0.022f, -0.13f, Mathf.Sin(angle) * 0.022f + 0.02f);
                 Vector3 top = bottom + new Vector3(Mathf.Sin(angle * 3f) * 0.01f, 0.3f + 0.03f * Mathf.Sin(angle * 5f), Mathf.Cos(angle * 2f) * 0.01f);
-                b.Cylinder(bottom, top, 0.011f, 0.009f, 8, 2, 3, new Color(0.8f, 0.75f, 0.7f, 1f), i * 2.3f);
+                b.Cylinder(bottom, top, 0.011f, 0.009f, 8, 2, BarkLayer, new Color(0.8f, 0.75f, 0.7f, 1f), i * 2.3f);
             }
-            b.Cylinder(new Vector3(0, -0.03f, 0.02f), new Vector3(0, 0.08f, 0.02f), 0.043f, 0.041f, 14, 3, -1, Hide,
+            b.Cylinder(new Vector3(0, -0.03f, 0.02f), new Vector3(0, 0.08f, 0.02f), 0.043f, 0.041f, 14, 3, Plain, Hide,
                 3f, gradient: (t, ang) => Hide * (0.85f + 0.15f * Mathf.Sin(ang * 3f + t * 5f)));
-            b.Helix(new Vector3(0, 0.012f, 0.02f), new Vector3(0, 0.036f, 0.02f), 0.044f, 0.003f, 2f, -1, SinewCord, 5f);
+            b.Helix(new Vector3(0, 0.012f, 0.02f), new Vector3(0, 0.036f, 0.02f), 0.044f, 0.003f, 2f, Plain, SinewCord, 5f);
         }
 
         /// <summary>Copper hatchet: the hatchet's haft and grip with a copper head and a polished
@@ -609,20 +609,20 @@ namespace AlleTo.World.Characters
             Haft(b, -0.175f, 0.56f, 0.0185f, 0.0158f, 0.0175f, 23f);
             GripWrap(b, -0.16f, -0.02f, 0.0192f);
             // The copper socket with a ring at each end.
-            b.Cylinder(new Vector3(0, 0.455f, 0), new Vector3(0, 0.540f, 0), 0.026f, 0.024f, 16, 3, 8, CopperF0, 3f);
-            b.Cylinder(new Vector3(0, 0.448f, 0), new Vector3(0, 0.460f, 0), 0.0295f, 0.0295f, 16, 1, 8, CopperF0 * 0.8f, 4f);
-            b.Cylinder(new Vector3(0, 0.535f, 0), new Vector3(0, 0.545f, 0), 0.028f, 0.028f, 16, 1, 8, CopperF0 * 0.8f, 5f);
+            b.Cylinder(new Vector3(0, 0.455f, 0), new Vector3(0, 0.540f, 0), 0.026f, 0.024f, 16, 3, CopperLayer, CopperF0, 3f);
+            b.Cylinder(new Vector3(0, 0.448f, 0), new Vector3(0, 0.460f, 0), 0.0295f, 0.0295f, 16, 1, CopperLayer, CopperF0 * 0.8f, 4f);
+            b.Cylinder(new Vector3(0, 0.535f, 0), new Vector3(0, 0.545f, 0), 0.028f, 0.028f, 16, 1, CopperLayer, CopperF0 * 0.8f, 5f);
             // The pick forward and the flat blade behind.
             b.Hull(new[]
             {
                 P(-0.017f, -0.024f, 0.018f), P(0.017f, -0.024f, 0.018f), P(0.017f, 0.022f, 0.018f), P(-0.017f, 0.022f, 0.018f),
                 P(-0.0025f, -0.034f, 0.190f), P(0.0025f, -0.034f, 0.190f), P(0.0025f, -0.029f, 0.190f), P(-0.0025f, -0.029f, 0.190f)
-            }, new Vector3(0, 0.496f, 0.090f), layer: 8, c: CopperF0, axis: Vector3.forward, dip: 0.30f);
+            }, new Vector3(0, 0.496f, 0.090f), layer: CopperLayer, c: CopperF0, axis: Vector3.forward, dip: 0.30f);
             b.Hull(new[]
             {
                 P(-0.017f, -0.024f, -0.018f), P(0.017f, -0.024f, -0.018f), P(0.017f, 0.022f, -0.018f), P(-0.017f, 0.022f, -0.018f),
                 P(-0.030f, -0.024f, -0.130f), P(0.030f, -0.024f, -0.130f), P(0.030f, -0.019f, -0.130f), P(-0.030f, -0.019f, -0.130f)
-            }, new Vector3(0, 0.494f, -0.06f), layer: 8, c: CopperF0, axis: Vector3.forward, dip: 0.50f);
+            }, new Vector3(0, 0.494f, -0.06f), layer: CopperLayer, c: CopperF0, axis: Vector3.forward, dip: 0.50f);
             // A dark wooden cap on top of the socket.
             b.Cylinder(new Vector3(0, 0.545f, 0), new Vector3(0, 0.555f, 0), 0.016f, 0.012f, 10, 1, 1, HandleDark, 9f);
         }
@@ -633,9 +633,9 @@ namespace AlleTo.World.Characters
         {
             Color Grain(float t, float ang) => HandleTint * (0.88f + 0.12f * Mathf.Sin(t * 41f + ang * 2f));
             b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.97f, 0), 0.0166f, 0.0158f, 12, 14, 1, HandleTint, 41f, gradient: Grain);
-            b.Helix(new Vector3(0f, -0.075f, 0f), new Vector3(0f, 0.075f, 0f), 0.0175f, 0.0027f, 11f, -1, SinewCord, 6f);
-            b.Cylinder(new Vector3(0, 0.93f, 0), new Vector3(0, 1.07f, 0), 0.0195f, 0.0145f, 12, 3, 8, CopperF0, 43f);
-            b.Helix(new Vector3(0, 0.905f, 0), new Vector3(0, 0.94f, 0), 0.0198f, 0.0026f, 3.5f, -1, SinewCord * 0.9f, 8f);
+            b.Helix(new Vector3(0f, -0.075f, 0f), new Vector3(0f, 0.075f, 0f), 0.0175f, 0.0027f, 11f, Plain, SinewCord, 6f);
+            b.Cylinder(new Vector3(0, 0.93f, 0), new Vector3(0, 1.07f, 0), 0.0195f, 0.0145f, 12, 3, CopperLayer, CopperF0, 43f);
+            b.Helix(new Vector3(0, 0.905f, 0), new Vector3(0, 0.94f, 0), 0.0198f, 0.0026f, 3.5f, Plain, SinewCord * 0.9f, 8f);
             // Four-sided leaf blade, widest near its base and closing to a point.
             float[] ys = { 1.06f, 1.10f, 1.15f, 1.20f, 1.26f, 1.31f, 1.350f };
             float[] ws = { 0.0120f, 0.0300f, 0.0380f, 0.0340f, 0.0220f, 0.0090f, 0f };
@@ -651,7 +651,7 @@ namespace AlleTo.World.Characters
                     // The last band closes to the point, so it uses triangles; the four points of
                     // the final section all meet there.
                     var face = k + 2 < ys.Length?new[] { cap[i], cap[j], next[j], next[i] }: new[] { cap[i], cap[j], next[i] };
-                    b.Poly(face, c, layer: 8, c: CopperF0, axis: Vector3.up, seed: k * 0.17f);
+                    b.Poly(face, c, layer: CopperLayer, c: CopperF0, axis: Vector3.up, seed: k * 0.17f);
                 }
             }
         }

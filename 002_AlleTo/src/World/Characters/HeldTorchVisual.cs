@@ -33,9 +33,9 @@ namespace AlleTo.World.Characters
             visual._light.shadows = LightShadows.None;
             // On layer 23 the light reaches only that layer; on any other layer it lights
             // everything except layer 23.
-            visual._light.cullingMask = layer == 23
+            visual._light.cullingMask = layer == FirstPersonViewmodel.Layer
                 ? (1 << layer)
-                : ~(1 << 23);
+                : ~(1 << FirstPersonViewmodel.Layer);
 
             Material sheet = WorldMaterials.Load("Fire", true);
             // Without the Fire material the torch is a bare light with no particle flame.

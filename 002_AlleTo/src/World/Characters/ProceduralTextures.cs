@@ -120,7 +120,7 @@ namespace AlleTo.World.Characters
             var height = new float[size * size];
             // The first argument selects the column and the second the row, with both wrapping, so
             // the edge gradients match across the seam.
-            float H(int ct, int cx) { return height[((cx % size + size) % size) * size + ((ct % size + size) % size)]; }
+            float H(int tx, int ty) { return height[((ty % size + size) % size) * size + ((tx % size + size) % size)]; }
             for (int ty = 0; ty < size; ty++)
             {
                 for (int tx = 0; tx < size; tx++)
@@ -249,10 +249,10 @@ namespace AlleTo.World.Characters
                 for (int tx = 0; tx < size; tx++)
                 {
                     float hcur = H(tx, ty);
-                    float lit = Mathf.Clamp01(1f - hcur * 1.6f);               // ridge lines pale, recesses shadowed
+                    float recess = Mathf.Clamp01(1f - hcur * 1.6f);               // ridge lines pale, recesses shadowed
                     // Hashing on 3-pixel blocks adds a faint mottling that is coarser than single
                     // pixels.
-                    float v = Mathf.Lerp(0.95f, 0.62f, lit) * (0.94f + 0.06f * Hash(tx / 3, ty / 3, 141));
+                    float v = Mathf.Lerp(0.95f, 0.62f, recess) * (0.94f + 0.06f * Hash(tx / 3, ty / 3, 141));
                     ap[ty * size + tx] = new Color(v, v, v * 1.01f, 1f);       // neutral — the tissue colour multiplies in
                     // A lower gain than copper keeps the scale relief subtle.
                     float dh = (H(tx + 1, ty) - H(tx - 1, ty)) * 3f;
