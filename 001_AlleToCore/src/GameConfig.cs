@@ -14,7 +14,7 @@ namespace AlleTo.Core
         /// Geo divides metres by Scale and RealElevation multiplies by it, so one game unit spans
         /// 20 m of real ground.
         /// </summary>
-        public const float Scale = 20f;        // game units per metre
+        public const float Scale = 20f;        // metres per game unit
         /// <summary>
         /// Geo.RealElevation takes this as its default sea level.
         /// </summary>
