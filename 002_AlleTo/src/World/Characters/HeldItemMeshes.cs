@@ -328,7 +328,7 @@ namespace AlleTo.World.Characters
                     Mathf.Sin(ring) * Mathf.Sin(meridian) * 0.065f);
             }, p => p - center, Plain, (u, v) => LeatherTint * (0.86f + Mathf.Sin(u * 31f + v * 17f) * 0.08f), 1f, 1f, null, null);
             b.Cylinder(new Vector3(0, 0.01f, 0), new Vector3(0, 0.06f, 0), 0.021f, 0.016f, 12, 2, Plain, LeatherTint, 3f);
-            b.Cylinder(new Vector3(0, 0.06f, 0), new Vector3(0, 0.079f, 0), 0.013f, 0.013f, 10, 1, 1, HandleTint, 3f);
+            b.Cylinder(new Vector3(0, 0.06f, 0), new Vector3(0, 0.079f, 0), 0.013f, 0.013f, 10, 1, WoodLayer, HandleTint, 3f);
             b.Helix(new Vector3(0, 0.02f, 0), new Vector3(0, 0.055f, 0), 0.022f, 0.002f, 5f, Plain, SinewCord, 3f);
             for (int i = 0; i < 20; i++)
             {
@@ -384,7 +384,7 @@ namespace AlleTo.World.Characters
             if (charge > 0f)
             {
                 // The nocked arrow: shaft and stone head.
-                b.Cylinder(nock, nock + new Vector3(0, 0, 0.72f), 0.004f, 0.004f, 8, 2, 1, HandleTint, 7f);
+                b.Cylinder(nock, nock + new Vector3(0, 0, 0.72f), 0.004f, 0.004f, 8, 2, WoodLayer, HandleTint, 7f);
                 b.Cylinder(nock + new Vector3(0, 0, 0.72f), nock + new Vector3(0, 0, 0.80f), 0.015f, 0f, 4, 1, StoneLayer, StoneTint, 4f);
             }
         }
@@ -404,7 +404,7 @@ namespace AlleTo.World.Characters
             // Stock: a thick staff running along the forearm.
             b.Cylinder(new Vector3(0, 0, -0.22f), new Vector3(0, 0, 0.6f), 0.055f, 0.035f, 4, 3, WoodLayer, HandleTint);
             // Grip piece below the stock.
-            b.Cylinder(new Vector3(0, -0.18f, 0), new Vector3(0, 0, 0), 0.035f, 0.040f, 6, 1, 1, HandleTint, 1f);
+            b.Cylinder(new Vector3(0, -0.18f, 0), new Vector3(0, 0, 0), 0.035f, 0.040f, 6, 1, WoodLayer, HandleTint, 1f);
             // The prod: two iron limbs, each with its string running back toward the nut.
             for (int i = -1; i <= 1; i += 2)
             {
@@ -420,7 +420,7 @@ namespace AlleTo.World.Characters
                 // Before loading, the bolt starts 0.35 × (1 - progress) above the deck; for
                 // example, at progress 0.8 it is 0.07 above. It settles as cocking completes.
                 float drop = loaded ? 0f : (1f - progress) * 0.35f;
-                b.Cylinder(new Vector3(0, 0.055f + drop, 0.06f), new Vector3(0, 0.055f + drop, 0.68f), 0.005f, 0.004f, 8, 2, 1, HandleTint);
+                b.Cylinder(new Vector3(0, 0.055f + drop, 0.06f), new Vector3(0, 0.055f + drop, 0.68f), 0.005f, 0.004f, 8, 2, WoodLayer, HandleTint);
                 b.Cylinder(new Vector3(0, 0.055f + drop, 0.68f), new Vector3(0, 0.055f + drop, 0.77f), 0.018f, 0f, 4, 1, StoneLayer, StoneTint);
             }
         }
@@ -453,10 +453,10 @@ namespace AlleTo.World.Characters
             float mid = Mathf.Lerp(y0, y1, 0.45f);
             Color WoodG(float t, float ang) => HandleTint * (0.9f + 0.1f * Mathf.Sin(ang * 2f + seed) * Mathf.Sin(t * 13f + seed));
             b.Cylinder(new Vector3(0, y0, 0), new Vector3(0, mid, 0), r0, rMid, 14, 6, WoodLayer, HandleTint, seed, lit: false, gradient: WoodG);
-            b.Cylinder(new Vector3(0, mid, 0), new Vector3(0, y1, 0), rMid, r1, 14, 6, 1, HandleTint, seed + 3f, lit: false, gradient: WoodG);
+            b.Cylinder(new Vector3(0, mid, 0), new Vector3(0, y1, 0), rMid, r1, 14, 6, WoodLayer, HandleTint, seed + 3f, lit: false, gradient: WoodG);
             // The butt cap sits just below y0 and flares to 1.3 times the base radius.
-            b.Cylinder(new Vector3(0, y0 - 0.022f, 0), new Vector3(0, y0 - 0.004f, 0), r0 * 1.12f, r0 * 1.3f, 14, 2, 1, HandleDark, seed + 5f);
-            b.Cylinder(new Vector3(0, y0 - 0.004f, 0), new Vector3(0, y0 + 0.002f, 0), r0 * 1.3f, r0, 14, 1, 1, HandleDark, seed + 6f, lit: false);
+            b.Cylinder(new Vector3(0, y0 - 0.022f, 0), new Vector3(0, y0 - 0.004f, 0), r0 * 1.12f, r0 * 1.3f, 14, 2, WoodLayer, HandleDark, seed + 5f);
+            b.Cylinder(new Vector3(0, y0 - 0.004f, 0), new Vector3(0, y0 + 0.002f, 0), r0 * 1.3f, r0, 14, 1, WoodLayer, HandleDark, seed + 6f, lit: false);
         }
 
         /// <summary>Wrapped leather grip with an in-mesh seam spiral.</summary>
@@ -502,7 +502,7 @@ namespace AlleTo.World.Characters
                 P(-0.0006f, -0.078f, 0.123f), P(0.0006f, -0.078f, 0.123f), P(0.0006f, 0.057f, 0.128f), P(-0.0006f, 0.057f, 0.128f)
             }, new Vector3(0, 0.350f, 0.112f), layer: Plain, c: HonedEdge, mat: 1f, axis: Vector3.up, dip: 0f);
             // A dark collar on the haft at the head.
-            b.Cylinder(new Vector3(0, 0.393f, 0), new Vector3(0, 0.405f, 0), 0.0155f, 0.0125f, 12, 1, 1, HandleDark, 7f);
+            b.Cylinder(new Vector3(0, 0.393f, 0), new Vector3(0, 0.405f, 0), 0.0155f, 0.0125f, 12, 1, WoodLayer, HandleDark, 7f);
             // A thin iron wedge in the top of the eye.
             b.Box(new Vector3(0, 0.4f, 0), new Vector3(0.004f, 0.012f, 0.030f), Quaternion.identity, PropMeshBuilder.BoxStyle.Of(IronLayer, IronTint * 0.7f, 0.001f, 3f, -1));
         }
@@ -552,8 +552,8 @@ namespace AlleTo.World.Characters
         {
             Color Grain(float t, float ang) => HandleTint * (0.88f + 0.12f * Mathf.Sin(t * 41f + ang * 2f));
             b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.20f, 0), 0.0168f, 0.0162f, 12, 10, WoodLayer, HandleTint, 31f, gradient: Grain);
-            b.Cylinder(new Vector3(0, 0.20f, 0), new Vector3(0, 0.80f, 0), 0.0162f, 0.0158f, 12, 6, 1, HandleTint, 33f, lit: false, gradient: Grain);
-            b.Cylinder(new Vector3(0, 0.80f, 0), new Vector3(0, 1.00f, 0), 0.0158f, 0.0142f, 12, 5, 1, HandleTint, 35f, lit: false, gradient: (t, ang) => Color.Lerp(HandleTint * 0.8f, CharTint, t * t));
+            b.Cylinder(new Vector3(0, 0.20f, 0), new Vector3(0, 0.80f, 0), 0.0162f, 0.0158f, 12, 6, WoodLayer, HandleTint, 33f, lit: false, gradient: Grain);
+            b.Cylinder(new Vector3(0, 0.80f, 0), new Vector3(0, 1.00f, 0), 0.0158f, 0.0142f, 12, 5, WoodLayer, HandleTint, 35f, lit: false, gradient: (t, ang) => Color.Lerp(HandleTint * 0.8f, CharTint, t * t));
             b.Cylinder(new Vector3(0, 1.00f, 0), new Vector3(0, 1.25f, 0), 0.0142f, 0.0008f, 12, 6, 3, CharTint, 37f, lit: false, gradient: (t, ang) => Color.Lerp(CharTint, CharTint * 1.7f, t));
             b.Helix(new Vector3(0, -0.075f, 0), new Vector3(0, 0.075f, 0), 0.0175f, 0.0027f, 11f, Plain, SinewCord, 6f);
             b.Helix(new Vector3(0, 0.735f, 0), new Vector3(0, 0.790f, 0), 0.0167f, 0.0025f, 4.5f, Plain, SinewCord * 0.9f, 8f);
@@ -598,7 +598,7 @@ namespace AlleTo.World.Characters
                 P(-0.007f, -0.072f, 0.100f), P(0.007f, -0.072f, 0.100f), P(0.007f, 0.054f, 0.106f), P(-0.007f, 0.054f, 0.106f),
                 P(-0.0008f, -0.080f, 0.121f), P(0.0008f, -0.080f, 0.121f), P(0.0008f, 0.060f, 0.126f), P(-0.0008f, 0.060f, 0.126f)
             }, new Vector3(0, 0.350f, 0.110f), layer: CopperLayer, c: CopperPolished, mat: 1f, axis: Vector3.up, dip: 0.6f);
-            b.Cylinder(new Vector3(0, 0.394f, 0), new Vector3(0, 0.406f, 0), 0.0155f, 0.0125f, 12, 1, 1, HandleDark, 7f);
+            b.Cylinder(new Vector3(0, 0.394f, 0), new Vector3(0, 0.406f, 0), 0.0155f, 0.0125f, 12, 1, WoodLayer, HandleDark, 7f);
         }
 
         /// <summary>Copper pick: the stone pick's haft and grip with a banded copper socket, a long
@@ -624,7 +624,7 @@ namespace AlleTo.World.Characters
                 P(-0.030f, -0.024f, -0.130f), P(0.030f, -0.024f, -0.130f), P(0.030f, -0.019f, -0.130f), P(-0.030f, -0.019f, -0.130f)
             }, new Vector3(0, 0.494f, -0.06f), layer: CopperLayer, c: CopperF0, axis: Vector3.forward, dip: 0.50f);
             // A dark wooden cap on top of the socket.
-            b.Cylinder(new Vector3(0, 0.545f, 0), new Vector3(0, 0.555f, 0), 0.016f, 0.012f, 10, 1, 1, HandleDark, 9f);
+            b.Cylinder(new Vector3(0, 0.545f, 0), new Vector3(0, 0.555f, 0), 0.016f, 0.012f, 10, 1, WoodLayer, HandleDark, 9f);
         }
 
         /// <summary>Copper spear: a long shaft with a wrapped grip, a copper socket and a four-sided
@@ -632,7 +632,7 @@ namespace AlleTo.World.Characters
         private static void PropCopperSpear(PropMeshBuilder b)
         {
             Color Grain(float t, float ang) => HandleTint * (0.88f + 0.12f * Mathf.Sin(t * 41f + ang * 2f));
-            b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.97f, 0), 0.0166f, 0.0158f, 12, 14, 1, HandleTint, 41f, gradient: Grain);
+            b.Cylinder(new Vector3(0, -0.75f, 0), new Vector3(0, 0.97f, 0), 0.0166f, 0.0158f, 12, 14, WoodLayer, HandleTint, 41f, gradient: Grain);
             b.Helix(new Vector3(0f, -0.075f, 0f), new Vector3(0f, 0.075f, 0f), 0.0175f, 0.0027f, 11f, Plain, SinewCord, 6f);
             b.Cylinder(new Vector3(0, 0.93f, 0), new Vector3(0, 1.07f, 0), 0.0195f, 0.0145f, 12, 3, CopperLayer, CopperF0, 43f);
             b.Helix(new Vector3(0, 0.905f, 0), new Vector3(0, 0.94f, 0), 0.0198f, 0.0026f, 3.5f, Plain, SinewCord * 0.9f, 8f);
